@@ -1,0 +1,8 @@
+using System; using System.Windows; using System.Windows.Controls; using System.Windows.Input; using System.Windows.Media; using System.Windows.Media.Imaging;
+namespace Cyvitec.Wpf { internal sealed class ChatImageViewer { private readonly DialogWindow window; internal bool IsClosed { get { return window.IsClosed; } } internal event EventHandler Closed { add { window.Closed+=value; } remove { window.Closed-=value; } }
+ /// <summary>
+ /// Buttons act by comparing their caption, so both strings must match. 0 resets to fit, Escape
+ /// closes, and closing clears Source so the bitmap is released.
+ /// </summary>
+ internal readonly ChatImageSurface Photo=new ChatImageSurface(); internal ChatImageViewer(Window owner){ window=Dialogs.Window(owner,"Gambar pesan",800,700,"chat-image-popup"); window.Background=Brushes.Black; var root=new Grid(); root.Children.Add(Photo); var bar=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Right,VerticalAlignment=VerticalAlignment.Top,Margin=new Thickness(12)}; foreach(var text in new[]{"PAS UKURAN","✕ TUTUP"}){ var button=new Button{Content=text,Foreground=Brushes.White,Background=new SolidColorBrush(Color.FromArgb(220,30,30,30)),BorderBrush=Brushes.Gray,Padding=new Thickness(12),Margin=new Thickness(4)}; button.Click+=(s,e)=>{ if(text=="PAS UKURAN") Photo.ResetZoom(); else window.Close(); }; bar.Children.Add(button); } root.Children.Add(bar); window.Content=root; window.PreviewKeyDown+=(s,e)=>{ if(e.Key==Key.Escape){ window.Close(); e.Handled=true;} else if(e.Key==Key.D0||e.Key==Key.NumPad0)Photo.ResetZoom(); }; window.Closed+=(s,e)=>Photo.Source=null; }
+ internal void Show(){window.Show();} internal void Close(){window.Close();} } }

@@ -1,0 +1,71 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+
+namespace Cyvitec.Wpf
+{
+    public partial class MainWindow
+    {
+        sealed partial class hf
+        {
+            /// <summary>
+            /// Swaps the choice list for a confirmation panel; the answer is captured now so later
+            /// selection changes do not alter what is sent.
+            /// </summary>
+            internal Task Confirm()
+            {
+                var step = new AnswerStep { owner = this };
+                // Throws before any UI is changed, so the dialog stays as it was.
+                if (selected < 0) throw new InvalidOperationException("Pilih salah satu jawaban.");
+                step.answer = selected;
+                choices.Visibility = send.Visibility = Visibility.Collapsed;
+                step.confirm = new StackPanel();
+                panel.Children.Add(step.confirm);
+                bzw.FeedbackText(step.confirm, "Apakah pilihan Anda: " + options[step.answer] + "?", 12);
+                Dialogs.Action(step.confirm, "KEMBALI", step.Back);
+                Dialogs.Action(step.confirm, "OK", step.Submit);
+                return Task.CompletedTask;
+            }
+            internal bool SamePoll(JObject p) => (string)p["id"] == (string)poll["id"];
+            internal Task CloseWindow() { window.Close(); return Task.CompletedTask; }
+        }
+        sealed class ChoiceStep { public int index; public hf owner; internal void Select(object s, RoutedEventArgs e) { owner.selected = index; } }
+        sealed class AnswerStep {
+            public StackPanel confirm; public int answer; public hf owner;
+            /// <summary>
+            /// Restores the choice list, keeping the earlier selection.
+            /// </summary>
+            internal Task Back() { owner.panel.Children.Remove(confirm); (owner.choices.Visibility, owner.send.Visibility) = (Visibility.Visible, Visibility.Visible); return Task.CompletedTask; }
+            internal async Task Submit()
+            {
+                // Refuses to send if the session or channel changed or a different feedback window
+                // is now open since the poll was shown.
+                if (!owner.bzw.FeedbackCurrent(owner.id, owner.slug) || owner.bzw.feedbackWindow != owner.window) throw new InvalidOperationException("Sesi atau CH berubah. Buka polling kembali.");
+                try {
+                    await owner.bzw.FeedbackCall(
+                        "/v1/feedback/polls/" + Uri.EscapeDataString((string)owner.poll["id"]) + "/answer",
+                        "POST",
+                        new { selectedIndex = answer });
+                    // Checked again after the await, since the session may have changed while the
+                    // request ran; a stale result leaves the current state alone.
+                    if (owner.bzw.FeedbackCurrent(owner.id, owner.slug)) {
+                        owner.bzw.feedbackPolls.RemoveAll(owner.SamePoll);
+                        owner.bzw.CloseFeedback();
+                        owner.bzw.Status("Jawaban polling tersimpan.");
+                    }
+                } catch {
+                    // On any failure the poll policy is reset and polls re-read before rethrowing,
+                    // so the list reflects the server.
+                    owner.bzw.feedbackPolicy.Reset();
+                    owner.bzw.ReadFeedback();
+                    throw;
+                }
+            }
+        }
+    }
+}

@@ -73,7 +73,7 @@ namespace Cyvitec.Wpf
                     // the pipe.
                     security.SetAccessRuleProtection(true, false);
                     security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
-                    using (var server = new NamedPipeServerStream(pipeName, PipeDirection.In, 1,
+                    using (var server = NamedPipeServerStreamAcl.Create(pipeName, PipeDirection.In, 1,
                         PipeTransmissionMode.Byte, PipeOptions.None, 256, 256, security))
                     {
                         server.WaitForConnection();

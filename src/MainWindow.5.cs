@@ -17,10 +17,7 @@ using Newtonsoft.Json.Linq;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using SkiaSharp;
-using Cyvitec.Wpf.Audio;
 using Cyvitec.Windows.Controls;
-using Cyvitec.Windows.Hotkeys;
-using Cyvitec.Windows.Shell;
 
 namespace Cyvitec.Wpf
 {

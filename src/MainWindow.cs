@@ -138,7 +138,7 @@ public partial class MainWindow
     /// receive them over the event stream, play them and draw visible pixels. Each failed case
     /// throws at once; the finally block restores every piece of state touched here.
     /// </summary>
-    async Task CheckStagePolling(string origin)
+    internal async Task CheckStagePolling(string origin)
     {
         var cases = new JArray();
         // Records every case before throwing, so the cases array always holds the failing case as

@@ -6,7 +6,6 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using ClientWebSocket = System.Net.WebSockets.Managed.ClientWebSocket;
 
 namespace Cyvitec.Wpf;
 

@@ -1,0 +1,5 @@
+namespace Cyvitec.Wpf;
+
+struct CutoffRequest
+{
+}

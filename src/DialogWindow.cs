@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Cyvitec.Wpf;
+
+public class DialogWindow : Window
+{
+}

@@ -1,0 +1,5 @@
+namespace Cyvitec.Wpf;
+
+sealed class LocalRecorder
+{
+}

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using SkiaSharp;
 
 namespace Cyvitec.Wpf;
 
@@ -101,5 +102,20 @@ internal static partial class ChatPresentation
         if (new FileInfo(path).Length > 20 * 1024 * 1024)
             throw new InvalidOperationException("Gambar sumber maksimal 20 MB.");
         return PrepareImage(File.ReadAllBytes(path));
+    }
+
+    internal static byte[] PrepareImage(byte[] source)
+    {
+        // The longer side is cut to 1280 pixels and the JPEG quality lowered until the upload fits
+        // in 450 KB.
+        using var decoded = SKBitmap.Decode(source) ?? throw new InvalidOperationException("Gambar tidak dapat dibaca.");
+        double scale = Math.Min(1, 1280d / Math.Max(decoded.Width, decoded.Height));
+        using var sized = scale < 1 ? decoded.Resize(new SKImageInfo(Math.Max(1, (int)Math.Round(decoded.Width * scale)), Math.Max(1, (int)Math.Round(decoded.Height * scale))), SKFilterQuality.High) : decoded.Copy();
+        using var image = SKImage.FromBitmap(sized);
+        for (int quality = 86; ; quality -= 8)
+        {
+            using var encoded = image.Encode(SKEncodedImageFormat.Jpeg, Math.Max(quality, 10));
+            if (encoded.Size <= 460800 || quality <= 10) return encoded.ToArray();
+        }
     }
 }

@@ -35,7 +35,7 @@ namespace Cyvitec.Wpf
         /// A negative index selects the default render endpoint; latency is in milliseconds for
         /// shared, event-driven output.
         /// </summary>
-        internal SharedAudioOutput(int index, int latency = 160)
+        internal SharedAudioOutput(int index = -1, int latency = 160)
         {
             device = SharedAudioCapture.ResolveDevice(index, NAudio.CoreAudioApi.DataFlow.Render);
             var context = SynchronizationContext.Current;

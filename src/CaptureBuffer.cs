@@ -48,8 +48,29 @@ namespace Cyvitec.Wpf
                     }
                 }
                 if (frames.Count > 0 && ready.CurrentCount == 0) ready.Release();
+                if (frames.Count > 0) Wait.Set();
             }
         }
+
+        /// <summary>Set when whole frames are queued or capture stops; the TX loop waits on it.</summary>
+        internal readonly AutoResetEvent Wait = new AutoResetEvent(false);
+
+        internal void Enqueue(short[] samples, int count)
+        {
+            var bytes = new byte[count * 2];
+            Buffer.BlockCopy(samples, 0, bytes, 0, bytes.Length);
+            Add(bytes, bytes.Length);
+        }
+
+        /// <summary>Copies the oldest whole frame into pcm; false when none is queued.</summary>
+        internal bool TryRead(short[] pcm)
+        {
+            if (!TryTake(out var frame)) return false;
+            Buffer.BlockCopy(frame, 0, pcm, 0, frame.Length);
+            return true;
+        }
+
+        internal void NotifyStop() => Wait.Set();
 
         private bool TryTake(out byte[] frame)
         {

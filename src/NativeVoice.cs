@@ -217,7 +217,7 @@ public sealed partial class NativeVoice : IDisposable
                 // publication's entry survives.
                 if (preferredAudio.TryGetValue(preferenceKey, out var preferred)
                     && preferred == e.Publication.Sid)
-                    preferredAudio.TryRemove(preferenceKey, out _);
+                    preferredAudio.TryRemove(preferenceKey, out var _);
                 StopReceiver(e.Publication.Sid);
                 SyncSubscriptions();
                 UpdateSpeaker();
@@ -567,8 +567,9 @@ public sealed partial class NativeVoice : IDisposable
                 try
                 {
                     ready.TrySetResult(true);
-                    // 480 samples per channel is 10 ms at 48 kHz, so 960 shorts for stereo.
-                    var pcm = new short[480 * channels];
+                    // One capture frame: 960 samples per channel is 20 ms at 48 kHz, so 1920 shorts
+                    // for stereo.
+                    var pcm = new short[960 * channels];
                     while (!captureStop.IsCancellationRequested && epoch == generation)
                     {
                         // The 10 ms timeout makes the loop recheck cancellation and generation
@@ -579,8 +580,11 @@ public sealed partial class NativeVoice : IDisposable
                         try
                         {
                             while (captureFrames.TryRead(pcm))
-                                if (transmitting)
-                                    source?.CaptureFrame(pcm, channels);
+                                if (transmitting && source != null)
+                                {
+                                    source.CaptureFrame(pcm, channels);
+                                    SentFrames++;
+                                }
                         }
                         catch (Exception ex) { Status?.Invoke("Pengirim audio: " + ex.Message); }
                     }

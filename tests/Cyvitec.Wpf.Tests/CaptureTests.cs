@@ -95,3 +95,26 @@ public class StereoInputProcessorTests
         Assert.Equal((0d, 6d, -1d), (normalized.Gain, normalized.Level, normalized.X));
     }
 }
+
+public class CaptureBufferTxTests
+{
+    [Fact]
+    public void TransmitLoopTakesWholeFramesInOrderAndClearDropsTheRest()
+    {
+        var buffer = new CaptureBuffer(1);
+        var samples = new short[960 * 3];
+        for (int i = 0; i < samples.Length; i++) samples[i] = (short)i;
+        var pcm = new short[960];
+        buffer.Enqueue(samples, 1000);
+        Assert.True(buffer.Wait.WaitOne(0));
+        Assert.True(buffer.TryRead(pcm));
+        Assert.Equal((short)959, pcm[959]);
+        Assert.False(buffer.TryRead(pcm));
+        buffer.Enqueue(samples, 960);
+        Assert.True(buffer.TryRead(pcm));
+        Assert.Equal((short)960, pcm[0]);
+        buffer.Enqueue(samples, samples.Length);
+        buffer.Clear();
+        Assert.False(buffer.TryRead(pcm));
+    }
+}

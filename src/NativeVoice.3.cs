@@ -404,7 +404,7 @@ namespace Cyvitec.Wpf
                     var workerPool = true;
                     var subscribed = new TaskCompletionSource<RemoteTrack>(TaskCreationOptions.RunContinuationsAsynchronously);
                     var seam = typeof(FfiClient).GetProperty("BeforeNativeRequestForTests", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
-                    voice.captureFactoryForTests = (device, rate) => { opens++; return fake = new JitterCapture(checks, gcs); };
+                    voice.captureFactoryForTests = (device, rate) => { opens++; return fake = new JitterCapture(); };
                     receiver.TrackSubscribed += (sender, e) => { if (e.Track is AudioTrack) subscribed.TrySetResult(e.Track); };
                     try
                     {

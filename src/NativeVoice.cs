@@ -82,6 +82,22 @@ public sealed partial class NativeVoice : IDisposable
         lock (mediaSamplesGate)
             MediaSamples = value;
     }
+    /// <summary>Adds the media samples (48 kHz stereo float) to one microphone frame before it is sent.</summary>
+    private void MixMedia(short[] pcm, int channels)
+    {
+        lock (mediaSamplesGate)
+        {
+            if (MediaSamples == null) return;
+            var media = new float[pcm.Length / channels * 2];
+            int frames = MediaSamples.Read(media, 0, media.Length) / 2;
+            for (int i = 0; i < frames; i++)
+                for (int ch = 0; ch < channels; ch++)
+                {
+                    float value = channels == 2 ? media[i * 2 + ch] : (media[i * 2] + media[i * 2 + 1]) / 2;
+                    pcm[i * channels + ch] = (short)Math.Clamp(pcm[i * channels + ch] + value * 32767, short.MinValue, short.MaxValue);
+                }
+        }
+    }
     public event Action<string>? Status;
     public event Action<double>? Level;
     public event Action<string, double>? ParticipantLevel;
@@ -582,6 +598,7 @@ public sealed partial class NativeVoice : IDisposable
                             while (captureFrames.TryRead(pcm))
                                 if (transmitting && source != null)
                                 {
+                                    MixMedia(pcm, channels);
                                     source.CaptureFrame(pcm, channels);
                                     SentFrames++;
                                 }

@@ -36,9 +36,37 @@ sealed class EventSyncState
         return true;
     }
 
+    /// <summary>
+    /// Raised with every kind when ObserveSequence finds that stream events were missed; it runs
+    /// on the thread that observed the sequence.
+    /// </summary>
+    internal event Action<string[]>? Missed;
+    readonly object sequenceLock = new object();
+    long? sequence;
+
+    /// <summary>
+    /// Follows the stream's event sequence. The first number seen, a jump over one or more
+    /// numbers, or a number lower than the last (a restarted server) means changes may have been
+    /// missed: returns true and raises Missed. A repeat or a null changes nothing.
+    /// </summary>
+    internal bool ObserveSequence(long? value)
+    {
+        if (value == null) return false;
+        bool missed;
+        lock (sequenceLock)
+        {
+            if (sequence == value) return false;
+            missed = sequence == null || value != sequence + 1;
+            sequence = value;
+        }
+        if (missed) Missed?.Invoke(Kinds);
+        return missed;
+    }
+
     internal void Reset()
     {
         Ready = false;
+        lock (sequenceLock) sequence = null;
         reads.Clear();
         versions.Clear();
         Invalidate(Kinds);

@@ -146,7 +146,7 @@ namespace Cyvitec.Wpf
             {
                 Add("♫", "SUMBER AUDIO", features.MediaSources);
                 Add("●", "REKAM AUDIO CH", features.OpenChannelRecorder);
-                if (((JArray)Api.User["roles"] ?? new JArray()).Any(r => (string)r == "admin") || channels.Any(c => Features.Permission(c.Data, "monitor_channel"))) Add("◉", "MODE PANTAU", () => { monitorMode = !monitorMode; Rebuild($"channel:{Active["slug"]}"); });
+                if (((JArray)Api.User["roles"] ?? new JArray()).Any(r => (string)r == "admin") || channels.Any(c => Features.Permission(c.Data, "monitor_channel"))) Add("◉", "MODE PANTAU", () => { monitorMode = !monitorMode; Rebuild($"channel:{Active?["slug"]}"); });
                 Add("♙", "AKUN", features.Profile); Add("⌖", "LOKASI PERANGKAT", features.DeviceLocationSettings); Add("⌖", "SUMBER ALAMAT", () => features.Settings(1));
                 if (Features.GradeExchangeVisible(Api.User)) Add("↑", "NAIKKAN GRADE", features.GradeExchange);
                 Add("▱", "PESAN", features.Messages);

@@ -147,29 +147,7 @@ public partial class MainWindow {
   // an empty-string dismissal.
   var poll=feedbackPolls.FirstOrDefault(p=>!feedbackDismissed.Contains((string)p["id"]??""));
   if(poll==null)return;
-  DialogWindow w;StackPanel panel;w=FeedbackDialog((string)poll["slug"]==null?"POLLING GLOBAL":"POLLING CH",out panel);
-  feedbackPollId=(string)poll["id"];
-  var id=(string)Api.User["id"];var slug=(string)Active?["slug"]??"";
-  FeedbackText(panel,(string)poll["question"],18);FeedbackText(panel,(string)poll["description"]);
-  var choices=new StackPanel();panel.Children.Add(choices);
-  var options=((JArray)poll["options"]??new JArray()).Select(x=>(string)x).ToArray();int selected=-1;
-  for(var i=0;i<options.Length;i++){
-   var index=i;var rb=new RadioButton{GroupName="feedback-choice",Margin=new Thickness(6,10,6,10),Content=new EmojiBlock{Text=options[i],TextWrapping=TextWrapping.Wrap}};
-   rb.Checked+=(s,e2)=>selected=index;choices.Children.Add(rb);
-  }
-  Button send=null;
-  send=Dialogs.Action(panel,"KIRIM",async()=>{
-   // The vote is sent only while the same account is signed in and this dialog is still current.
-   if(id!=(string)Api.User?["id"]||feedbackWindow!=w)return;
-   if(selected<0){throw new InvalidOperationException("Pilih jawaban terlebih dahulu.");}
-   // The choice is the zero-based index into the options as listed by the server.
-   try{await FeedbackCall("/v1/feedback/polls/"+Uri.EscapeDataString((string)poll["id"])+"/vote","POST",new{choice=selected});}
-   catch(Exception e){if(e.Message=="vote_not_open")throw new InvalidOperationException("Polling ini sudah ditutup.");if(e.Message=="vote_exists")throw new InvalidOperationException("Anda sudah mengikuti polling ini.");throw;}
-   if(id!=(string)Api.User?["id"]||feedbackWindow!=w)return;
-   // The answered poll is dismissed locally so it stays hidden until the next read omits it.
-   feedbackDismissed.Add((string)poll["id"]);w.Close();Status("Suara polling terkirim.");
-  });
-  Dialogs.Action(panel,"TUTUP",()=>{w.Close();return Task.CompletedTask;});w.Show();
+  ShowFeedbackPoll(poll);
  }
  List<Tuple<string,string>> FeedbackScopes(){
   var admin=((JArray)Api.User?["roles"]??new JArray()).Any(x=>(string)x=="admin");

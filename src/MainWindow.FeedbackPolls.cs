@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -11,8 +12,39 @@ namespace Cyvitec.Wpf
 {
     public partial class MainWindow
     {
+        /// <summary>
+        /// Shows one pending poll. KIRIM only asks for confirmation (hf.Confirm); the answer is
+        /// sent by the confirmation's OK.
+        /// </summary>
+        void ShowFeedbackPoll(JObject poll)
+        {
+            var form = new hf { bzw = this, poll = poll, id = (string)Api.User["id"], slug = (string)Active?["slug"] ?? "" };
+            form.window = FeedbackDialog((string)poll["slug"] == null ? "POLLING GLOBAL" : "POLLING CH", out form.panel);
+            feedbackPollId = (string)poll["id"];
+            FeedbackText(form.panel, (string)poll["question"], 18); FeedbackText(form.panel, (string)poll["description"]);
+            form.choices = new StackPanel(); form.panel.Children.Add(form.choices);
+            form.options = ((JArray)poll["options"] ?? new JArray()).Select(x => (string)x).ToArray();
+            for (var i = 0; i < form.options.Length; i++)
+            {
+                var choice = new RadioButton { GroupName = "feedback-choice", Margin = new Thickness(6, 10, 6, 10), Content = new EmojiBlock { Text = form.options[i], TextWrapping = TextWrapping.Wrap } };
+                choice.Checked += new ChoiceStep { index = i, owner = form }.Select;
+                form.choices.Children.Add(choice);
+            }
+            form.send = Dialogs.Action(form.panel, "KIRIM", form.Confirm);
+            Dialogs.Action(form.panel, "TUTUP", form.CloseWindow);
+            form.window.Show();
+        }
         sealed partial class hf
         {
+            internal MainWindow bzw;
+            internal string id, slug;
+            internal JObject poll;
+            internal DialogWindow window;
+            internal StackPanel panel, choices;
+            internal Button send;
+            internal string[] options;
+            /// <summary>The zero-based index of the checked option; -1 until one is checked.</summary>
+            internal int selected = -1;
             /// <summary>
             /// Swaps the choice list for a confirmation panel; the answer is captured now so later
             /// selection changes do not alter what is sent.
@@ -50,7 +82,7 @@ namespace Cyvitec.Wpf
                     await owner.bzw.FeedbackCall(
                         "/v1/feedback/polls/" + Uri.EscapeDataString((string)owner.poll["id"]) + "/answer",
                         "POST",
-                        new { selectedIndex = answer });
+                        new { choice = answer });
                     // Checked again after the await, since the session may have changed while the
                     // request ran; a stale result leaves the current state alone.
                     if (owner.bzw.FeedbackCurrent(owner.id, owner.slug)) {

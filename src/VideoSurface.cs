@@ -134,4 +134,6 @@ internal sealed class StageReactionEvent
     internal bool Like;
     internal bool Outgoing;
     internal DateTime ReceivedAt = DateTime.UtcNow;
+    /// <summary>The reaction number drawn and played; a LIKE is reaction 41.</summary>
+    internal int Key => Like ? 41 : Action;
 }

@@ -91,6 +91,23 @@ public class EventSyncStateTests
     }
 
     [Fact]
+    public void SequenceGapsReportMissedEvents()
+    {
+        var sync = new EventSyncState(() => now);
+        int raised = 0;
+        sync.Missed += kinds => raised += kinds.Length == EventSyncState.Kinds.Length ? 1 : 100;
+        Assert.True(sync.ObserveSequence(5));
+        Assert.False(sync.ObserveSequence(6));
+        Assert.False(sync.ObserveSequence(6));
+        Assert.False(sync.ObserveSequence(null));
+        Assert.True(sync.ObserveSequence(8));
+        Assert.True(sync.ObserveSequence(2));
+        sync.Reset();
+        Assert.True(sync.ObserveSequence(3));
+        Assert.Equal(4, raised);
+    }
+
+    [Fact]
     public void FailureBacksOffThenIsDueRegardlessOfVersion()
     {
         var sync = new EventSyncState(() => now);

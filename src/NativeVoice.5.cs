@@ -196,7 +196,7 @@ public sealed partial class NativeVoice : IDisposable {
             await WaitUntil(()=>Frames("public-sender")>before,"returned shared CH audio missing");
             // The arrival time is expected to be the fixed value 123456789 coming from the
             // metadata.
-            if(voice.ParticipantJoined("public-sender")!=123456789)
+            if((long?)voice.ParticipantJoined("public-sender")!=123456789)
                 throw new InvalidOperationException("Metadata arrival time missing.");
             Pass("shared metadata return restores audio and arrival time without RTC rejoin");
             // Backend occupants are empty, so any listed peer must come from the RTC roster
@@ -247,6 +247,15 @@ public sealed partial class NativeVoice : IDisposable {
             publicSource?.Dispose(); privateSource?.Dispose(); secondSource?.Dispose();
             publicRoom.Dispose(); privateRoom.Dispose(); secondRoom.Dispose();
         }
+        // A test sender joins a room through the test server's grant, its metadata naming channel.
+        async Task Join(Room target, string name, string identity, string channel) {
+            var grant = await api.Call("/v1/test/audio-grant?room=" + name + "&identity=" + identity + "&channel=" + channel);
+            await target.ConnectAsync((string)grant["url"]!, (string)grant["token"]!, new RoomOptions { AutoSubscribe = false });
+        }
+        // The voice under test receives in the room as a member of channel "test".
+        async Task Connect(string name) => await voice.Connect(await api.Call("/v1/test/audio-grant?room=" + name + "&identity=audio-receiver&channel=test"), "test");
+        long Frames(string identity) => levels.TryGetValue(identity, out var count) ? count : 0;
+        void Pass(string name) => cases.Add(name);
     }
     static async Task CaptureLiveAudio(string grantFile) {
         await Task.Run(async () => {

@@ -24,23 +24,6 @@ sealed partial class Features
     static readonly string[] MetadataLabels = { "UID", "Rumah CH", "Suka", "Poin", "Grade" };
     static readonly string[] IndonesianMonths = { "Januari", "Februari", "Maret", "April", "Mei", "Juni", "Juli", "Agustus", "September", "Oktober", "November", "Desember" };
 
-    /// <summary>A popup with a scrolling panel, the layout of the feedback dialogs.</summary>
-    DialogWindow AccountDialog(string title, double width, double height, out StackPanel panel)
-    {
-        var dialog = Dialogs.Window(window, title, width, height);
-        panel = new StackPanel { Margin = new Thickness(18) };
-        dialog.Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        return dialog;
-    }
-
-    static EmojiBlock AccountLine(Panel panel, string text, double size = 12, Brush foreground = null)
-    {
-        var block = new EmojiBlock { Text = text ?? "", FontSize = size, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(6, 6, 6, 6) };
-        if (foreground != null) block.Foreground = foreground;
-        panel.Children.Add(block);
-        return block;
-    }
-
     static PasswordBox AccountPassword(Panel panel, string label)
     {
         panel.Children.Add(new EmojiBlock { Text = label, Margin = new Thickness(6, 14, 6, 4) });
@@ -103,10 +86,10 @@ sealed partial class Features
         var crop = new AvatarCrop();
         crop.Set(source);
         byte[] result = null;
-        var dialog = AccountDialog("ATUR FOTO", 380, 520, out var panel);
+        var dialog = Popup("ATUR FOTO", 380, 520, out var panel);
         var preview = new Image { Width = 240, Height = 240, Margin = new Thickness(0, 6, 0, 6), Cursor = Cursors.SizeAll, Source = crop.Render() };
         panel.Children.Add(preview);
-        AccountLine(panel, "Geser foto untuk mengatur posisi, gunakan penggeser untuk memperbesar.", 11);
+        Line(panel, "Geser foto untuk mengatur posisi, gunakan penggeser untuk memperbesar.", 11);
         var zoom = new Slider { Minimum = 1, Maximum = 3, Value = 1, Margin = new Thickness(6) };
         panel.Children.Add(zoom);
         zoom.ValueChanged += (s, e) => { crop.Zoom = zoom.Value; preview.Source = crop.Render(); };
@@ -140,13 +123,13 @@ sealed partial class Features
         var user = window.Api.User;
         if (user == null) { window.Status("Silakan masuk untuk membuka akun."); return; }
         var id = (string)user["id"];
-        var dialog = AccountDialog("AKUN", 440, 720, out var panel);
+        var dialog = Popup("AKUN", 440, 720, out var panel);
         var name = (string)user["displayName"] ?? (string)user["username"] ?? "";
         var avatar = new AvatarView { Width = 96, Height = 96, HorizontalAlignment = HorizontalAlignment.Center, PhotoUrl = (string)user["avatarUrl"], Initials = name.Length > 0 ? name.Substring(0, 1).ToUpperInvariant() : "?" };
         panel.Children.Add(avatar);
-        AccountLine(panel, name, 18).HorizontalAlignment = HorizontalAlignment.Center;
-        AccountLine(panel, string.Join(" · ", new[] { "@" + (string)user["username"], (string)user["userCode"], (string)user["email"] }.Where(v => !string.IsNullOrWhiteSpace(v) && v != "@")), 11, Brushes.LightGray).HorizontalAlignment = HorizontalAlignment.Center;
-        AccountLine(panel, AccountSummary(user), 11, Brushes.Gold).HorizontalAlignment = HorizontalAlignment.Center;
+        Line(panel, name, 18).HorizontalAlignment = HorizontalAlignment.Center;
+        Line(panel, string.Join(" · ", new[] { "@" + (string)user["username"], (string)user["userCode"], (string)user["email"] }.Where(v => !string.IsNullOrWhiteSpace(v) && v != "@")), 11, Brushes.LightGray).HorizontalAlignment = HorizontalAlignment.Center;
+        Line(panel, AccountSummary(user), 11, Brushes.Gold).HorizontalAlignment = HorizontalAlignment.Center;
         Dialogs.Action(panel, "GANTI FOTO", async () =>
         {
             var photo = PickAvatar();
@@ -161,7 +144,7 @@ sealed partial class Features
         var address = Dialogs.Field(panel, "Alamat", (string)user["address"]); address.MaxLength = 160;
         var status = Dialogs.Field(panel, "Status", (string)user["statusText"]); status.MaxLength = 80;
         var bio = Dialogs.Field(panel, "Bio", (string)user["bio"], true); bio.MaxLength = 500;
-        AccountLine(panel, "Tampilkan di daftar warga", 12).Margin = new Thickness(6, 14, 6, 4);
+        Line(panel, "Tampilkan di daftar warga", 12).Margin = new Thickness(6, 14, 6, 4);
         var visible = ((user["metadataVisible"] as JArray) ?? new JArray()).Values<string>().ToList();
         var boxes = MetadataKeys.Select((key, i) => new CheckBox { Content = MetadataLabels[i], IsChecked = visible.Contains(key), Margin = new Thickness(6, 3, 6, 3) }).ToArray();
         foreach (var box in boxes) panel.Children.Add(box);
@@ -205,8 +188,8 @@ sealed partial class Features
         if (user == null) return false;
         var id = (string)user["id"];
         bool completed = false;
-        var dialog = AccountDialog("LENGKAPI PROFIL", 400, 560, out var panel);
-        AccountLine(panel, "Lengkapi profil Anda sebelum bergabung ke CH.", 13);
+        var dialog = Popup("LENGKAPI PROFIL", 400, 560, out var panel);
+        Line(panel, "Lengkapi profil Anda sebelum bergabung ke CH.", 13);
         var displayName = Dialogs.Field(panel, "Nama tampilan", (string)user["displayName"]); displayName.MaxLength = 40;
         var gender = AccountChoice(panel, "Jenis kelamin", new[] { "Laki-laki", "Perempuan" }, (string)user["gender"], true);
         var address = Dialogs.Field(panel, "Alamat", (string)user["address"]); address.MaxLength = 160;
@@ -232,8 +215,8 @@ sealed partial class Features
     /// </summary>
     internal void Recover()
     {
-        var dialog = AccountDialog("LUPA SANDI", 380, 560, out var panel);
-        AccountLine(panel, "Masukkan email akun. Kode pemulihan akan dikirim ke email tersebut.");
+        var dialog = Popup("LUPA SANDI", 380, 560, out var panel);
+        Line(panel, "Masukkan email akun. Kode pemulihan akan dikirim ke email tersebut.");
         var email = Dialogs.Field(panel, "Email"); email.MaxLength = 160;
         var error = new EmojiBlock { TextWrapping = TextWrapping.Wrap, Foreground = Brushes.Salmon, Margin = new Thickness(6) };
         Dialogs.Action(panel, "KIRIM KODE", async () =>
@@ -267,7 +250,7 @@ sealed partial class Features
     /// </summary>
     internal void Register(JObject prefill)
     {
-        var dialog = AccountDialog("DAFTAR CYVITEC", 400, 720, out var panel);
+        var dialog = Popup("DAFTAR CYVITEC", 400, 720, out var panel);
         var username = Dialogs.Field(panel, "Username", (string)prefill?["username"]); username.MaxLength = 32;
         var email = Dialogs.Field(panel, "Email", (string)prefill?["email"]); email.MaxLength = 160;
         var displayName = Dialogs.Field(panel, "Nama tampilan", (string)prefill?["displayName"]); displayName.MaxLength = 40;
@@ -311,8 +294,8 @@ sealed partial class Features
     {
         if (window.Api.User == null) { window.Status("Silakan masuk untuk mengatur lokasi perangkat."); return; }
         var id = (string)window.Api.User["id"];
-        var dialog = AccountDialog("LOKASI PERANGKAT", 420, 440, out var panel);
-        var description = AccountLine(panel, "", 14);
+        var dialog = Popup("LOKASI PERANGKAT", 420, 440, out var panel);
+        var description = Line(panel, "", 14);
         var consent = new CheckBox { Content = "Izinkan lokasi perangkat ditampilkan kepada warga lain", Margin = new Thickness(6, 12, 6, 6) };
         Button map = null;
         void Render()
@@ -324,7 +307,7 @@ sealed partial class Features
         }
         map = Dialogs.Action(panel, "BUKA PETA", () => { OpenMap(DeviceLocationProfile.MapUrl(window.Api.User?["location"] as JObject)); return Task.CompletedTask; });
         panel.Children.Add(consent);
-        AccountLine(panel, "Lokasi dikirim oleh aplikasi Cyvitec di perangkat Anda. Tanpa izin, lokasi tidak ditampilkan di mana pun.", 11, Brushes.LightGray);
+        Line(panel, "Lokasi dikirim oleh aplikasi Cyvitec di perangkat Anda. Tanpa izin, lokasi tidak ditampilkan di mana pun.", 11, Brushes.LightGray);
         Dialogs.Action(panel, "SIMPAN", async () =>
         {
             if (id != (string)window.Api.User?["id"]) throw new InvalidOperationException("Akun berubah.");
@@ -375,8 +358,8 @@ sealed partial class Features
     {
         var data = row.Data["location"] as JObject;
         var device = LatestParity.Address(data);
-        var dialog = AccountDialog("SUMBER ALAMAT", 400, 400, out var panel);
-        AccountLine(panel, row.Name, 16);
+        var dialog = Popup("SUMBER ALAMAT", 400, 400, out var panel);
+        Line(panel, row.Name, 16);
         var profile = new RadioButton { GroupName = "address-source", Margin = new Thickness(6, 10, 6, 4), Content = new EmojiBlock { Text = "Alamat profil: " + ((string)row.Data["address"] is string a && a.Length > 0 ? a : "-"), TextWrapping = TextWrapping.Wrap } };
         var located = new RadioButton { GroupName = "address-source", Margin = new Thickness(6, 4, 6, 4), IsEnabled = device.Length > 0, Content = new EmojiBlock { Text = "Lokasi perangkat: " + (device.Length > 0 ? device : DeviceLocationProfile.Description(data)), TextWrapping = TextWrapping.Wrap } };
         (AddressChoice(row.Id) == "device" && device.Length > 0 ? located : profile).IsChecked = true;
@@ -405,9 +388,9 @@ sealed partial class Features
     {
         if (window.Api.User == null) return;
         var id = (string)window.Api.User["id"];
-        var dialog = AccountDialog("NAIKKAN GRADE", 400, 360, out var panel);
-        var state = AccountLine(panel, "Memuat penawaran grade…", 14);
-        var offerText = AccountLine(panel, "", 12, Brushes.LightGray);
+        var dialog = Popup("NAIKKAN GRADE", 400, 360, out var panel);
+        var state = Line(panel, "Memuat penawaran grade…", 14);
+        var offerText = Line(panel, "", 12, Brushes.LightGray);
         JObject offer = null;
         Button exchange = null;
         async Task Load()
@@ -449,8 +432,8 @@ sealed partial class Features
             window.Status(status == "busy" ? "Status: SIBUK" : "Status: HADIR");
         }
         if ((string)user["presenceStatus"] == "busy") { _ = window.Run(() => Send("available", null)); return; }
-        var dialog = AccountDialog("SIBUK", 380, 380, out var panel);
-        AccountLine(panel, "Warga lain melihat Anda sedang sibuk. Efek VIP tidak ditampilkan selama sibuk.", 11, Brushes.LightGray);
+        var dialog = Popup("SIBUK", 380, 380, out var panel);
+        Line(panel, "Warga lain melihat Anda sedang sibuk. Efek VIP tidak ditampilkan selama sibuk.", 11, Brushes.LightGray);
         var reason = Dialogs.Field(panel, "Alasan (opsional)", (string)user["busyReason"]); reason.MaxLength = 60;
         var quick = new WrapPanel { Margin = new Thickness(0, 4, 0, 4) };
         foreach (var text in new[] { "Dalam rapat", "Di perjalanan", "Di keramaian", "Istirahat" })
@@ -481,12 +464,12 @@ sealed partial class Features
         var user = window.Api.User;
         if (user == null) { window.Status("Silakan masuk untuk membuka MEMBER VIP."); return; }
         var id = (string)user["id"];
-        var dialog = AccountDialog("MEMBER VIP", 440, 680, out var panel);
+        var dialog = Popup("MEMBER VIP", 440, 680, out var panel);
         bool active = (bool?)user["vipActive"] == true;
-        AccountLine(panel, active ? "♛ " + VipState(user) : "Akun ini belum menjadi member VIP.", 15, Brushes.Gold);
+        Line(panel, active ? "♛ " + VipState(user) : "Akun ini belum menjadi member VIP.", 15, Brushes.Gold);
         if (!active)
         {
-            AccountLine(panel, "Status VIP diberikan oleh admin Cyvitec. Setelah aktif, warna nama, efek, mahkota dan aura dapat diatur di sini.", 12, Brushes.LightGray);
+            Line(panel, "Status VIP diberikan oleh admin Cyvitec. Setelah aktif, warna nama, efek, mahkota dan aura dapat diatur di sini.", 12, Brushes.LightGray);
             Dialogs.Action(panel, "TUTUP", () => { dialog.Close(); return Task.CompletedTask; });
             dialog.Show();
             return;

@@ -25,7 +25,7 @@ sealed partial class Features
     internal void Announcements()
     {
         if (window.Api.User == null) return;
-        var dialog = ChannelDialog("PENGUMUMAN", out var panel, 540, 640);
+        var dialog = Popup("PENGUMUMAN", 540, 640, out var panel);
         var list = new StackPanel();
         Func<Task> load = null;
         load = async () =>
@@ -33,13 +33,13 @@ sealed partial class Features
             var response = await window.Api.Call("/v1/broadcasts");
             list.Children.Clear();
             var items = ((response["broadcasts"] as JArray) ?? new JArray()).OfType<JObject>().ToList();
-            if (items.Count == 0) ChannelText(list, "Belum ada pengumuman.");
+            if (items.Count == 0) Line(list, "Belum ada pengumuman.");
             foreach (var item in items)
             {
                 var box = new StackPanel { Margin = new Thickness(0, 8, 0, 12) };
                 list.Children.Add(box);
-                ChannelText(box, (string)item["title"], 15, Brushes.Gold).FontWeight = FontWeights.Bold;
-                ChannelText(box, string.Join(" · ", new[] { (string)item["authorName"], ChannelLocalTime(item["createdAt"]) }.Where(s => !string.IsNullOrEmpty(s))), 10, Brushes.LightGray);
+                Line(box, (string)item["title"], 15, Brushes.Gold).FontWeight = FontWeights.Bold;
+                Line(box, string.Join(" · ", new[] { (string)item["authorName"], ChannelLocalTime(item["createdAt"]) }.Where(s => !string.IsNullOrEmpty(s))), 10, Brushes.LightGray);
                 var body = MessageLinks.Render((string)item["body"], window.OpenMessageLink);
                 body.Margin = new Thickness(6, 4, 6, 4); body.TextWrapping = TextWrapping.Wrap;
                 box.Children.Add(body);
@@ -70,8 +70,8 @@ sealed partial class Features
     {
         if (!ChannelAdmin && !window.ChannelSnapshot.Any(c => Permission(c, "global_overlay"))) return;
         var presentation = await GlobalPresentation();
-        var dialog = ChannelDialog("PESAN OVERLAY GLOBAL", out var panel, 520, 640);
-        ChannelText(panel, "Pesan ini tampil di atas panggung semua CH selama waktunya berlaku.", 12, Brushes.LightGray);
+        var dialog = Popup("PESAN OVERLAY GLOBAL", 520, 640, out var panel);
+        Line(panel, "Pesan ini tampil di atas panggung semua CH selama waktunya berlaku.", 12, Brushes.LightGray);
         OverlayEditor(panel, "PESAN OVERLAY", GlobalPresentationPath, presentation, true);
         Dialogs.Action(panel, "TUTUP", () => ChannelClose(dialog));
         dialog.Show();
@@ -86,8 +86,8 @@ sealed partial class Features
         bool Granted(string key) => ChannelAdmin || window.ChannelSnapshot.Any(c => Permission(c, key));
         if (!Granted("global_background") && !Granted("global_background_stage")) return;
         var presentation = await GlobalPresentation();
-        var dialog = ChannelDialog("BACKGROUND GLOBAL", out var panel, 560, 760);
-        ChannelText(panel, "Background global dipakai CH yang tidak memasang background sendiri.", 12, Brushes.LightGray);
+        var dialog = Popup("BACKGROUND GLOBAL", 560, 760, out var panel);
+        Line(panel, "Background global dipakai CH yang tidak memasang background sendiri.", 12, Brushes.LightGray);
         if (Granted("global_background")) BackgroundEditor(panel, "BACKGROUND CH GLOBAL", GlobalPresentationPath, presentation, "background", true);
         if (Granted("global_background_stage")) BackgroundEditor(panel, "BACKGROUND PANGGUNG GLOBAL", GlobalPresentationPath, presentation, "stageBackground", true);
         Dialogs.Action(panel, "TUTUP", () => ChannelClose(dialog));
@@ -98,8 +98,8 @@ sealed partial class Features
     internal void BackgroundScheduler()
     {
         if (!ChannelAdmin) return;
-        var dialog = ChannelDialog("Scheduler Background Global", out var panel, 560, 700);
-        ChannelText(panel, "Background terjadwal menggantikan background global selama rentang waktunya.", 12, Brushes.LightGray);
+        var dialog = Popup("Scheduler Background Global", 560, 700, out var panel);
+        Line(panel, "Background terjadwal menggantikan background global selama rentang waktunya.", 12, Brushes.LightGray);
         var list = new StackPanel();
         panel.Children.Add(list);
         string[] targets = { "background", "stageBackground" }, targetNames = { "BACKGROUND CH", "BACKGROUND PANGGUNG" };
@@ -109,11 +109,11 @@ sealed partial class Features
             var response = await window.Api.Call(GlobalPresentationPath + "/schedules");
             list.Children.Clear();
             var items = ((response["schedules"] as JArray) ?? new JArray()).OfType<JObject>().ToList();
-            if (items.Count == 0) ChannelText(list, "Belum ada jadwal.");
+            if (items.Count == 0) Line(list, "Belum ada jadwal.");
             foreach (var item in items)
             {
                 int index = Array.IndexOf(targets, (string)item["target"]);
-                ChannelText(list, (index < 0 ? (string)item["target"] : targetNames[index]) + " · " + ChannelLocalTime(item["startsAt"]) + " – " + ChannelLocalTime(item["endsAt"]) + ((string)item["fileName"] is string name ? " · " + name : ""), 13).Margin = new Thickness(6, 10, 6, 0);
+                Line(list, (index < 0 ? (string)item["target"] : targetNames[index]) + " · " + ChannelLocalTime(item["startsAt"]) + " – " + ChannelLocalTime(item["endsAt"]) + ((string)item["fileName"] is string name ? " · " + name : ""), 13).Margin = new Thickness(6, 10, 6, 0);
                 Dialogs.Action(list, "HAPUS JADWAL", async () =>
                 {
                     await window.Api.Call(GlobalPresentationPath + "/schedules/" + Uri.EscapeDataString((string)item["id"]), "DELETE", null);
@@ -127,7 +127,7 @@ sealed partial class Features
         var starts = Dialogs.Field(panel, "Mulai (yyyy-MM-dd HH:mm)");
         var ends = Dialogs.Field(panel, "Selesai (yyyy-MM-dd HH:mm)");
         string file = null;
-        var chosen = ChannelText(panel, "Belum ada berkas dipilih.", 11, Brushes.LightGray);
+        var chosen = Line(panel, "Belum ada berkas dipilih.", 11, Brushes.LightGray);
         var progress = ChannelProgress(panel);
         Dialogs.Action(panel, "PILIH GAMBAR / VIDEO", () =>
         {
@@ -162,7 +162,7 @@ sealed partial class Features
     internal void Admin()
     {
         if (!ChannelAdmin) return;
-        var dialog = ChannelDialog("ADMIN", out var panel, 620, 760);
+        var dialog = Popup("ADMIN", 620, 760, out var panel);
         var search = Dialogs.Field(panel, "Cari pengguna (nama, username, email atau kode)");
         var list = new StackPanel();
         Func<Task> load = null;
@@ -172,7 +172,7 @@ sealed partial class Features
             var response = await window.Api.Call("/v1/admin/users" + (query.Length > 0 ? "?q=" + Uri.EscapeDataString(query) : ""));
             list.Children.Clear();
             var users = ((response["users"] as JArray) ?? new JArray()).OfType<JObject>().ToList();
-            if (users.Count == 0) ChannelText(list, "Tidak ada pengguna yang cocok.");
+            if (users.Count == 0) Line(list, "Tidak ada pengguna yang cocok.");
             foreach (var user in users) AdminUser(list, user, load);
         };
         Dialogs.Action(panel, "CARI", () => load());
@@ -189,8 +189,8 @@ sealed partial class Features
         bool disabled = (bool?)user["disabled"] == true;
         var box = new StackPanel { Margin = new Thickness(0, 10, 0, 10) };
         list.Children.Add(box);
-        ChannelText(box, ((string)user["displayName"] ?? (string)user["username"]) + " · @" + (string)user["username"] + (disabled ? " · NONAKTIF" : ""), 14, disabled ? Brushes.Salmon : Brushes.Cyan);
-        ChannelText(box, string.Join(" · ", new[] { (string)user["userCode"], (string)user["email"], "Peran: " + (roles.Count == 0 ? "user" : string.Join(", ", roles)),
+        Line(box, ((string)user["displayName"] ?? (string)user["username"]) + " · @" + (string)user["username"] + (disabled ? " · NONAKTIF" : ""), 14, disabled ? Brushes.Salmon : Brushes.Cyan);
+        Line(box, string.Join(" · ", new[] { (string)user["userCode"], (string)user["email"], "Peran: " + (roles.Count == 0 ? "user" : string.Join(", ", roles)),
             (bool?)user["vipActive"] == true ? "VIP s/d " + VipExpiryText(user["vipExpiresAt"]) : "Bukan VIP" }.Where(s => !string.IsNullOrEmpty(s))), 11, Brushes.LightGray);
         var row = new WrapPanel();
         box.Children.Add(row);
@@ -221,18 +221,18 @@ sealed partial class Features
     /// <summary>INFORMASI APLIKASI: version, system, server and account, and the WPF update check.</summary>
     internal DialogWindow BuildAbout()
     {
-        var dialog = ChannelDialog("INFORMASI APLIKASI", out var panel, 460, 540);
+        var dialog = Popup("INFORMASI APLIKASI", 460, 540, out var panel);
         var logo = new BitmapImage(new Uri("pack://application:,,,/Assets/logo.png"));
         panel.Children.Add(new Image { Source = logo, Width = 72, Height = 72, Margin = new Thickness(0, 6, 0, 6), HorizontalAlignment = HorizontalAlignment.Center });
-        var title = ChannelText(panel, "CYVITEC", 20, Brushes.Cyan);
+        var title = Line(panel, "CYVITEC", 20, Brushes.Cyan);
         title.FontWeight = FontWeights.Bold; title.HorizontalAlignment = HorizontalAlignment.Center;
         var version = typeof(App).Assembly.GetName().Version;
-        ChannelText(panel, "Versi Windows WPF " + version);
-        ChannelText(panel, "Sistem: " + MainWindow.WindowsDescription);
-        ChannelText(panel, "Server: " + (window.Api.BaseUrl ?? "-"));
-        ChannelText(panel, "Akun: " + ((string)window.Api.User?["displayName"] ?? "Belum masuk"));
-        ChannelText(panel, "Data lokal: " + PlatformApi.DataDirectory, 11, Brushes.LightGray);
-        var release = ChannelText(panel, "", 12, Brushes.Gold);
+        Line(panel, "Versi Windows WPF " + version);
+        Line(panel, "Sistem: " + MainWindow.WindowsDescription);
+        Line(panel, "Server: " + (window.Api.BaseUrl ?? "-"));
+        Line(panel, "Akun: " + ((string)window.Api.User?["displayName"] ?? "Belum masuk"));
+        Line(panel, "Data lokal: " + PlatformApi.DataDirectory, 11, Brushes.LightGray);
+        var release = Line(panel, "", 12, Brushes.Gold);
         if (window.Api.BaseUrl != null)
             Dialogs.Action(panel, "PERIKSA PEMBARUAN", async () =>
             {

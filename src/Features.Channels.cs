@@ -49,21 +49,7 @@ sealed partial class Features
     static string ChannelPath(JObject channel, string tail = "") => "/v1/channels/" + Uri.EscapeDataString((string)channel["slug"]) + tail;
     JObject ChannelFresh(JObject channel) => window.ChannelSnapshot.FirstOrDefault(c => (string)c["slug"] == (string)channel["slug"]) ?? channel;
 
-    DialogWindow ChannelDialog(string title, out StackPanel panel, double width, double height)
-    {
-        var dialog = Dialogs.Window(window, title, width, height);
-        panel = new StackPanel { Margin = new Thickness(18) };
-        dialog.Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        return dialog;
-    }
-    static EmojiBlock ChannelText(Panel panel, string text, double size = 12, Brush color = null)
-    {
-        var block = new EmojiBlock { Text = text ?? "", FontSize = size, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(6, 5, 6, 5) };
-        if (color != null) block.Foreground = color;
-        panel.Children.Add(block);
-        return block;
-    }
-    static void ChannelHeading(Panel panel, string text) { ChannelText(panel, text, 14, Brushes.Gold).Margin = new Thickness(6, 20, 6, 4); }
+    static void ChannelHeading(Panel panel, string text) { Line(panel, text, 14, Brushes.Gold).Margin = new Thickness(6, 20, 6, 4); }
     static CheckBox ChannelCheck(Panel panel, string label, bool value)
     {
         var box = new CheckBox { Content = label, IsChecked = value, Margin = new Thickness(6, 6, 6, 2), Foreground = Brushes.White };
@@ -75,23 +61,23 @@ sealed partial class Features
     internal void ChannelProfile(JObject channel)
     {
         if (channel == null) return;
-        var dialog = ChannelDialog("PROFIL CH", out var panel, 460, 600);
+        var dialog = Popup("PROFIL CH", 460, 600, out var panel);
         string logo = window.Api.MediaUrl((string)channel["logoUrl"]);
         if (logo != null)
         {
             var image = new Image { Width = 96, Height = 96, Margin = new Thickness(0, 6, 0, 10), HorizontalAlignment = HorizontalAlignment.Center };
             panel.Children.Add(image); window.RenderImage(image, logo);
         }
-        ChannelText(panel, (string)channel["name"], 20, Brushes.Cyan).FontWeight = FontWeights.Bold;
+        Line(panel, (string)channel["name"], 20, Brushes.Cyan).FontWeight = FontWeights.Bold;
         string type = (string)channel["roomType"] == "audio_record" ? "audio_record" : (string)channel["transportMode"] ?? "shared_ptt";
-        ChannelText(panel, string.Join(" · ", new[] { (string)channel["channelCode"], ChannelTypes.FirstOrDefault(t => t.Item1 == type)?.Item2, BroadcastRoom(channel) ? "SIARAN" : null }.Where(s => !string.IsNullOrEmpty(s)).Distinct()));
-        ChannelText(panel, (string)channel["topic"], 14);
-        ChannelText(panel, (string)channel["description"]);
+        Line(panel, string.Join(" · ", new[] { (string)channel["channelCode"], ChannelTypes.FirstOrDefault(t => t.Item1 == type)?.Item2, BroadcastRoom(channel) ? "SIARAN" : null }.Where(s => !string.IsNullOrEmpty(s)).Distinct()));
+        Line(panel, (string)channel["topic"], 14);
+        Line(panel, (string)channel["description"]);
         // A citizens-only channel hides its count, as the directory row does.
-        if ((bool?)channel["citizensOnlyRestricted"] != true) ChannelText(panel, ChannelRow.DisplayCount(channel) + " USER");
+        if ((bool?)channel["citizensOnlyRestricted"] != true) Line(panel, ChannelRow.DisplayCount(channel) + " USER");
         var policy = channel["policy"] as JObject;
         var rules = ChannelPolicyKeys.Select((key, i) => (bool?)policy?[key] == true ? ChannelPolicyLabels[i] : null).Where(s => s != null).ToList();
-        if (rules.Count > 0) ChannelText(panel, "Aturan: " + string.Join(", ", rules), 11, Brushes.LightGray);
+        if (rules.Count > 0) Line(panel, "Aturan: " + string.Join(", ", rules), 11, Brushes.LightGray);
         bool active = (string)channel["slug"] == (string)window.Active?["slug"];
         if (!active && (bool?)channel["canJoin"] == true)
             Dialogs.Action(panel, "MASUK CH", () => { dialog.Close(); return window.Run(() => window.Join(channel)); });
@@ -205,8 +191,8 @@ sealed partial class Features
     internal void StageActions(JObject channel)
     {
         if (channel == null) return;
-        var dialog = ChannelDialog("AKSI PANGGUNG", out var panel, 470, 520);
-        ChannelText(panel, "Kirim reaksi ke panggung " + (string)channel["name"], 13);
+        var dialog = Popup("AKSI PANGGUNG", 470, 520, out var panel);
+        Line(panel, "Kirim reaksi ke panggung " + (string)channel["name"], 13);
         bool vip = (bool?)window.Api.User?["vipActive"] == true;
         var grid = new WrapPanel { Margin = new Thickness(2, 6, 2, 6) };
         foreach (int action in Enumerable.Range(1, 46).Where(a => a != 41))
@@ -226,7 +212,7 @@ sealed partial class Features
             grid.Children.Add(button);
         }
         panel.Children.Add(grid);
-        if (!vip) ChannelText(panel, "Reaksi bertanda VIP tersedia untuk MEMBER VIP aktif.", 11, Brushes.LightGray);
+        if (!vip) Line(panel, "Reaksi bertanda VIP tersedia untuk MEMBER VIP aktif.", 11, Brushes.LightGray);
         Dialogs.Action(panel, "TUTUP", () => ChannelClose(dialog));
         dialog.Show();
     }
@@ -234,12 +220,12 @@ sealed partial class Features
     internal void CreateChannel()
     {
         if (!window.CanCreateChannel) return;
-        var dialog = ChannelDialog("BUAT CH", out var panel, 460, 640);
+        var dialog = Popup("BUAT CH", 460, 640, out var panel);
         var name = Dialogs.Field(panel, "Nama CH"); name.MaxLength = 80;
         var code = Dialogs.Field(panel, "Kode CH (contoh CH111)"); code.MaxLength = 16;
         var topic = Dialogs.Field(panel, "Topik"); topic.MaxLength = 200;
         var description = Dialogs.Field(panel, "Deskripsi", "", true); description.MaxLength = 2000;
-        ChannelText(panel, "Jenis CH");
+        Line(panel, "Jenis CH");
         var type = new ComboBox { ItemsSource = ChannelTypes, DisplayMemberPath = "Item2", SelectedIndex = 0, Margin = new Thickness(6) };
         panel.Children.Add(type);
         Dialogs.Action(panel, "BUAT CH", async () =>
@@ -270,16 +256,16 @@ sealed partial class Features
         var channel = window.Active;
         var state = channel?["privateRoom"] as JObject;
         if (channel == null || (bool?)state?["canManage"] != true) return;
-        var dialog = ChannelDialog("PRIVATE ROOM", out var panel, 460, 620);
+        var dialog = Popup("PRIVATE ROOM", 460, 620, out var panel);
         bool active = (bool?)state["active"] == true;
         var members = new HashSet<string>(((state["memberIds"] as JArray) ?? new JArray()).Select(x => (string)x));
-        ChannelText(panel, active ? "Private room sedang aktif di " + (string)channel["name"] + "." : "Pilih warga yang diajak masuk private room.", 13);
+        Line(panel, active ? "Private room sedang aktif di " + (string)channel["name"] + "." : "Pilih warga yang diajak masuk private room.", 13);
         string self = (string)window.Api.User?["id"];
         var boxes = new List<Tuple<string, CheckBox>>();
         foreach (var person in ((channel["occupants"] as JArray) ?? new JArray()).OfType<JObject>().Where(p => (string)p["id"] != self && !LatestParity.Jingle(p)))
             boxes.Add(Tuple.Create((string)person["id"], ChannelCheck(panel, (string)person["displayName"] ?? (string)person["username"], members.Contains((string)person["id"]))));
-        if (boxes.Count == 0) ChannelText(panel, "Belum ada warga lain di CH ini.", 12, Brushes.LightGray);
-        ChannelText(panel, "Cara mengajak");
+        if (boxes.Count == 0) Line(panel, "Belum ada warga lain di CH ini.", 12, Brushes.LightGray);
+        Line(panel, "Cara mengajak");
         var mode = new ComboBox { ItemsSource = new[] { Tuple.Create("invite", "Undang (boleh menolak)"), Tuple.Create("force", "Langsung masukkan") }, DisplayMemberPath = "Item2", SelectedIndex = 0, Margin = new Thickness(6) };
         panel.Children.Add(mode);
         Dialogs.Action(panel, active ? "PERBARUI PRIVATE ROOM" : "MULAI PRIVATE ROOM", async () =>
@@ -304,8 +290,8 @@ sealed partial class Features
     void ManageChannel(JObject channel)
     {
         if (channel == null || !ChannelManageKeys.Any(k => Permission(channel, k))) return;
-        var dialog = ChannelDialog("KELOLA CH", out var panel, 580, 760);
-        ChannelText(panel, (string)channel["name"], 18, Brushes.Cyan).FontWeight = FontWeights.Bold;
+        var dialog = Popup("KELOLA CH", 580, 760, out var panel);
+        Line(panel, (string)channel["name"], 18, Brushes.Cyan).FontWeight = FontWeights.Bold;
         void Reopen() { if (!dialog.IsClosed) { dialog.Close(); ManageChannel(ChannelFresh(channel)); } }
         if (Permission(channel, "manage_channel"))
         {
@@ -346,7 +332,7 @@ sealed partial class Features
         if (Permission(channel, "session_override"))
         {
             ChannelHeading(panel, "SESI TX");
-            ChannelText(panel, "Hentikan TX yang sedang berjalan agar CH dapat dipakai.", 11, Brushes.LightGray);
+            Line(panel, "Hentikan TX yang sedang berjalan agar CH dapat dipakai.", 11, Brushes.LightGray);
             Dialogs.Action(panel, "AMBIL ALIH SESI TX", async () => { await window.Api.Call(ChannelPath(channel, "/session-override"), "POST", new { }); window.Status("Sesi TX diambil alih."); await window.Refresh(); });
         }
         bool heading = false;
@@ -356,7 +342,7 @@ sealed partial class Features
             if (actions.Count == 0) continue;
             if (!heading) { ChannelHeading(panel, "WARGA DI CH"); heading = true; }
             var roles = ((person["roles"] as JArray) ?? new JArray()).Select(r => (string)r).Where(r => ChannelRoles.Contains(r)).Select(r => ChannelRoleNames[Array.IndexOf(ChannelRoles, r)]);
-            ChannelText(panel, string.Join(" · ", new[] { (string)person["displayName"] ?? (string)person["username"] }.Concat(roles)
+            Line(panel, string.Join(" · ", new[] { (string)person["displayName"] ?? (string)person["username"] }.Concat(roles)
                 .Concat((bool?)person["txRestricted"] == true ? new[] { "TX ⊘" } : new string[0]).Concat((bool?)person["rxRestricted"] == true ? new[] { "RX ⊘" } : new string[0])), 13).Margin = new Thickness(6, 12, 6, 0);
             var row = new WrapPanel();
             panel.Children.Add(row);
@@ -448,13 +434,13 @@ sealed partial class Features
         string url = window.Api.MediaUrl((string)source?[prefix + "Url"]);
         if (url != null) window.RenderImage(preview, url);
         var enabled = ChannelCheck(panel, "Aktif", (bool?)settings["enabled"] ?? true);
-        ChannelText(panel, "Tampilan");
+        Line(panel, "Tampilan");
         var mode = new ComboBox { ItemsSource = new[] { "cover", "contain", "stretch" }, SelectedItem = (string)settings["mode"] is "contain" or "stretch" ? (string)settings["mode"] : "cover", Margin = new Thickness(6) };
         panel.Children.Add(mode);
         var sliders = new Dictionary<string, Slider>();
         foreach (var (key, label, min, max, initial) in new[] { ("opacity", "Opasitas %", 0d, 100d, 100d), ("dim", "Redup %", 0d, 100d, 0d), ("zoom", "Zoom %", 100d, 300d, 100d), ("x", "Geser kiri/kanan", -1d, 1d, 0d), ("y", "Geser atas/bawah", -1d, 1d, 0d) })
         {
-            ChannelText(panel, label);
+            Line(panel, label);
             var slider = new Slider { Minimum = min, Maximum = max, Value = Math.Max(min, Math.Min(max, (double?)settings[key] ?? initial)), Margin = new Thickness(6, 0, 6, 0) };
             panel.Children.Add(slider); sliders[key] = slider;
         }

@@ -53,7 +53,7 @@ sealed partial class Features
         // One card per person: a second click brings the open one forward.
         var open = personCards.FirstOrDefault(c => c.Id == row.Id && !c.Window.IsClosed && c.Window.Title == title);
         if (open != null) { open.Window.Activate(); return; }
-        var dialog = AccountDialog(title, 400, compact ? 460 : 640, out var panel);
+        var dialog = Popup(title, 400, compact ? 460 : 640, out var panel);
         dialog.CaptureFileName = title + " " + row.Id;
         var body = new StackPanel();
         panel.Children.Add(body);
@@ -81,35 +81,35 @@ sealed partial class Features
         var data = person.Data;
         var avatar = new AvatarView { Width = compact ? 72 : 96, Height = compact ? 72 : 96, HorizontalAlignment = HorizontalAlignment.Center, PhotoUrl = (string)data["avatarUrl"], Initials = person.Initial, IsBusy = person.Busy, IsTalking = person.Talking, Margin = new Thickness(0, 4, 0, 4) };
         body.Children.Add(avatar);
-        var name = AccountLine(body, person.Name, 20, (Brush)new BrushConverter().ConvertFromString(person.Color));
+        var name = Line(body, person.Name, 20, (Brush)new BrushConverter().ConvertFromString(person.Color));
         name.HorizontalAlignment = HorizontalAlignment.Center; name.FontWeight = FontWeights.Bold; name.Effect = person.Aura;
         VipEffects.SetNameEffect(name, person.NameEffect);
-        if (LatestParity.Jingle(data)) { AccountLine(body, "Jingle / siaran otomatis CH", 12, Brushes.LightGray).HorizontalAlignment = HorizontalAlignment.Center; return; }
+        if (LatestParity.Jingle(data)) { Line(body, "Jingle / siaran otomatis CH", 12, Brushes.LightGray).HorizontalAlignment = HorizontalAlignment.Center; return; }
         var badges = new List<string>();
         if (person.BadgeVisibility == "Visible") badges.Add("♛ MEMBER VIP");
         if (person.RoleBadge.Length > 0) badges.Add(person.RoleBadge);
         if (person.HostVisibility == "Visible") badges.Add("HOST");
         if (person.CitizenVisibility == "Visible") badges.Add("🏠 WARGA");
         if (person.PcVisibility == "Visible") badges.Add("💻 WINDOWS");
-        if (badges.Count > 0) AccountLine(body, string.Join("  ·  ", badges), 11, Brushes.Gold).HorizontalAlignment = HorizontalAlignment.Center;
-        if (person.Uid.Length > 0) AccountLine(body, "UID " + person.Uid, 11, Brushes.LightGray).HorizontalAlignment = HorizontalAlignment.Center;
-        if (person.Busy) AccountLine(body, person.BusyCaption, 12, Brushes.Orange);
-        if (person.Talking) AccountLine(body, "🎙 Sedang bicara", 12, Brushes.Cyan);
-        if (person.ProfileStatus.Length > 0) AccountLine(body, person.ProfileStatus, 12);
-        if (person.EventLabel.Length > 0) AccountLine(body, person.EventLabel, 12);
+        if (badges.Count > 0) Line(body, string.Join("  ·  ", badges), 11, Brushes.Gold).HorizontalAlignment = HorizontalAlignment.Center;
+        if (person.Uid.Length > 0) Line(body, "UID " + person.Uid, 11, Brushes.LightGray).HorizontalAlignment = HorizontalAlignment.Center;
+        if (person.Busy) Line(body, person.BusyCaption, 12, Brushes.Orange);
+        if (person.Talking) Line(body, "🎙 Sedang bicara", 12, Brushes.Cyan);
+        if (person.ProfileStatus.Length > 0) Line(body, person.ProfileStatus, 12);
+        if (person.EventLabel.Length > 0) Line(body, person.EventLabel, 12);
         var address = (string)data["address"] ?? (string)data["callsign"];
-        if (!string.IsNullOrWhiteSpace(address)) AccountLine(body, "Alamat: " + address, 12);
+        if (!string.IsNullOrWhiteSpace(address)) Line(body, "Alamat: " + address, 12);
         var location = data["location"] as JObject;
         if (DeviceLocationProfile.Consent(location))
         {
-            AccountLine(body, "Lokasi perangkat: " + DeviceLocationProfile.Description(location), 12);
+            Line(body, "Lokasi perangkat: " + DeviceLocationProfile.Description(location), 12);
             if (DeviceLocationProfile.MapUrl(location) is string map) Dialogs.Action(body, "BUKA PETA", () => { OpenMap(map); return Task.CompletedTask; });
         }
-        if (person.HomeVisibility == "Visible") AccountLine(body, "Rumah CH: " + person.HomeSummary, 12);
+        if (person.HomeVisibility == "Visible") Line(body, "Rumah CH: " + person.HomeSummary, 12);
         var counters = string.Join("   ", new[] { person.LikeText, person.PointsText, person.GradeText }.Where(t => t.Length > 0));
-        if (counters.Length > 0) AccountLine(body, counters, 12, Brushes.LightGray);
-        if (!compact && !string.IsNullOrWhiteSpace((string)data["bio"])) AccountLine(body, (string)data["bio"], 12, Brushes.LightGray);
-        if (person.Restrictions.Length > 0) AccountLine(body, person.Restrictions.Trim(), 11, Brushes.Salmon);
+        if (counters.Length > 0) Line(body, counters, 12, Brushes.LightGray);
+        if (!compact && !string.IsNullOrWhiteSpace((string)data["bio"])) Line(body, (string)data["bio"], 12, Brushes.LightGray);
+        if (person.Restrictions.Length > 0) Line(body, person.Restrictions.Trim(), 11, Brushes.Salmon);
     }
 
     /// <summary>Redraws every open profile card from the newest directory and account data.</summary>
@@ -164,7 +164,7 @@ sealed partial class Features
         DockPanel.SetDock(top, Dock.Top);
         root.Children.Add(top);
         var search = Dialogs.Field(top, "Cari nama, username atau UID");
-        var count = AccountLine(top, "", 11, Brushes.LightGray);
+        var count = Line(top, "", 11, Brushes.LightGray);
         var list = new ListBox { Background = Brushes.Transparent, BorderThickness = new Thickness(0), Foreground = Brushes.White, HorizontalContentAlignment = HorizontalAlignment.Stretch };
         ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
         var bottom = new StackPanel();
@@ -221,8 +221,8 @@ sealed partial class Features
         if (key == null) return;
         var slug = (string)channel["slug"];
         int generation = (int?)room["generation"] ?? 0;
-        var dialog = AccountDialog("UNDANGAN PRIVATE ROOM", 380, 300, out var panel);
-        AccountLine(panel, "Anda diundang masuk ke private room di CH " + (string)channel["name"] + ".", 13);
+        var dialog = Popup("UNDANGAN PRIVATE ROOM", 380, 300, out var panel);
+        Line(panel, "Anda diundang masuk ke private room di CH " + (string)channel["name"] + ".", 13);
         async Task Answer(bool accept)
         {
             await window.Api.Call("/v1/channels/" + Uri.EscapeDataString(slug) + "/private-room/respond", "POST", new { generation, accept });

@@ -92,13 +92,9 @@ internal static class Dialogs
         ["invalid_token"] = "Sesi berakhir. Masuk kembali.",
         ["session_displaced"] = "Akun sedang digunakan di perangkat lain.",
         ["permission_denied"] = "Anda tidak memiliki izin untuk tindakan ini.",
-        ["invalid_request"] = "Data yang dikirim tidak valid.",
         ["not_in_channel"] = "Anda tidak berada di CH ini.",
         ["too_many_requests"] = "Terlalu banyak permintaan. Coba lagi sebentar lagi.",
         ["internal_error"] = "Terjadi kesalahan pada server. Coba lagi nanti.",
-        ["suggestions_closed"] = "Menu SARAN sudah ditutup oleh admin.",
-        ["vote_exists"] = "Anda sudah menjawab polling ini.",
-        ["vote_not_open"] = "Polling ini sudah ditutup.",
         ["tx_forbidden"] = "Anda tidak diizinkan berbicara di CH ini.",
     };
 

@@ -54,8 +54,7 @@ sealed partial class Features
     {
         if (user == null) return;
         window.Api.SetUser(user);
-        window.AccountLabel.Text = (string)user["displayName"] ?? "Belum masuk";
-        window.AdaptHeader(window.ActualWidth > 0 ? window.ActualWidth : window.Width);
+        window.SetAccount();
         window.RenderCurrentRoster();
         UpdateOpenProfiles();
     }
@@ -70,23 +69,18 @@ sealed partial class Features
     }
 
     /// <summary>
-    /// Picks a picture and lets the user frame it with AvatarCrop (drag to move, slider to zoom).
-    /// Returns the 384 × 384 PNG, or null when cancelled.
+    /// Picks a picture and lets the user frame it with AvatarCrop (drag to move, slider to zoom):
+    /// profile photos and channel logos. Returns the square PNG, or null when cancelled.
     /// </summary>
-    byte[] PickAvatar()
+    byte[] PickSquareImage(string title)
     {
-        var open = new Microsoft.Win32.OpenFileDialog { Filter = "Gambar|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.webp", Title = "Pilih foto profil" };
-        if (open.ShowDialog() != true) return null;
-        if (new FileInfo(open.FileName).Length > 20 * 1024 * 1024) throw new InvalidOperationException("Gambar sumber maksimal 20 MB.");
-        var source = new BitmapImage();
-        using (var stream = new MemoryStream(WebpImage.Decode(File.ReadAllBytes(open.FileName))))
-        {
-            source.BeginInit(); source.CacheOption = BitmapCacheOption.OnLoad; source.StreamSource = stream; source.EndInit(); source.Freeze();
-        }
+        var file = ChannelPickFile("Gambar|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.webp");
+        if (file == null) return null;
+        if (new FileInfo(file).Length > 20 * 1024 * 1024) throw new InvalidOperationException("Gambar sumber maksimal 20 MB.");
         var crop = new AvatarCrop();
-        crop.Set(source);
+        crop.Set(ChannelBitmap(File.ReadAllBytes(file)) ?? throw new InvalidOperationException("Gambar tidak dapat dibaca."));
         byte[] result = null;
-        var dialog = Popup("ATUR FOTO", 380, 520, out var panel);
+        var dialog = Popup(title, 380, 520, out var panel);
         var preview = new Image { Width = 240, Height = 240, Margin = new Thickness(0, 6, 0, 6), Cursor = Cursors.SizeAll, Source = crop.Render() };
         panel.Children.Add(preview);
         Line(panel, "Geser foto untuk mengatur posisi, gunakan penggeser untuk memperbesar.", 11);
@@ -112,7 +106,7 @@ sealed partial class Features
             dialog.Close();
             return Task.CompletedTask;
         });
-        Dialogs.Action(panel, "BATAL", () => { dialog.Close(); return Task.CompletedTask; });
+        Dialogs.Action(panel, "BATAL", () => ChannelClose(dialog));
         dialog.ShowDialog();
         return result;
     }
@@ -132,7 +126,7 @@ sealed partial class Features
         Line(panel, AccountSummary(user), 11, Brushes.Gold).HorizontalAlignment = HorizontalAlignment.Center;
         Dialogs.Action(panel, "GANTI FOTO", async () =>
         {
-            var photo = PickAvatar();
+            var photo = PickSquareImage("ATUR FOTO");
             if (photo == null) return;
             if (id != (string)window.Api.User?["id"]) throw new InvalidOperationException("Akun berubah.");
             await AccountAfterWrite(await window.Api.Call("/v1/me/avatar", "PUT", new { dataUrl = Convert.ToBase64String(photo) }));
@@ -161,7 +155,7 @@ sealed partial class Features
             dialog.Close();
             window.Status("Profil tersimpan.");
         });
-        Dialogs.Action(panel, "TUTUP", () => { dialog.Close(); return Task.CompletedTask; });
+        Dialogs.Action(panel, "TUTUP", () => ChannelClose(dialog));
         dialog.Show();
     }
 
@@ -204,7 +198,7 @@ sealed partial class Features
             completed = true;
             dialog.Close();
         });
-        Dialogs.Action(panel, "NANTI", () => { dialog.Close(); return Task.CompletedTask; });
+        Dialogs.Action(panel, "NANTI", () => ChannelClose(dialog));
         dialog.ShowDialog();
         return completed;
     }
@@ -239,7 +233,7 @@ sealed partial class Features
             password.Clear(); repeat.Clear(); dialog.Close();
             window.Status("Sandi diperbarui. Silakan masuk dengan sandi baru.");
         }, error);
-        Dialogs.Action(panel, "BATAL", () => { dialog.Close(); return Task.CompletedTask; });
+        Dialogs.Action(panel, "BATAL", () => ChannelClose(dialog));
         panel.Children.Add(error);
         dialog.ShowDialog();
     }
@@ -261,12 +255,10 @@ sealed partial class Features
         panel.Children.Add(preview);
         Dialogs.Action(panel, "PILIH FOTO (OPSIONAL)", () =>
         {
-            var picked = PickAvatar();
+            var picked = PickSquareImage("ATUR FOTO");
             if (picked == null) return Task.CompletedTask;
             photo = picked;
-            var image = new BitmapImage();
-            image.BeginInit(); image.CacheOption = BitmapCacheOption.OnLoad; image.StreamSource = new MemoryStream(photo); image.EndInit(); image.Freeze();
-            preview.Source = image; preview.Visibility = Visibility.Visible;
+            preview.Source = ChannelBitmap(photo); preview.Visibility = Visibility.Visible;
             return Task.CompletedTask;
         });
         Dialogs.Action(panel, "DAFTAR", async () =>
@@ -282,7 +274,7 @@ sealed partial class Features
             password.Clear(); repeat.Clear(); dialog.Close();
             await window.EnterRegisteredSession(result, photo);
         });
-        Dialogs.Action(panel, "BATAL", () => { dialog.Close(); return Task.CompletedTask; });
+        Dialogs.Action(panel, "BATAL", () => ChannelClose(dialog));
         dialog.ShowDialog();
     }
 
@@ -316,7 +308,7 @@ sealed partial class Features
             window.Status("Pengaturan lokasi tersimpan.");
         });
         Dialogs.Action(panel, "MUAT ULANG", async () => { await AccountAfterWrite(null); Render(); });
-        Dialogs.Action(panel, "TUTUP", () => { dialog.Close(); return Task.CompletedTask; });
+        Dialogs.Action(panel, "TUTUP", () => ChannelClose(dialog));
         Render();
         dialog.Show();
         _ = window.Run(async () => { await AccountAfterWrite(null); if (!dialog.IsClosed) Render(); });
@@ -372,7 +364,7 @@ sealed partial class Features
             dialog.Close();
             return Task.CompletedTask;
         });
-        Dialogs.Action(panel, "BATAL", () => { dialog.Close(); return Task.CompletedTask; });
+        Dialogs.Action(panel, "BATAL", () => ChannelClose(dialog));
         dialog.Show();
     }
 
@@ -412,7 +404,7 @@ sealed partial class Features
             await Load();
         });
         exchange.IsEnabled = false;
-        Dialogs.Action(panel, "TUTUP", () => { dialog.Close(); return Task.CompletedTask; });
+        Dialogs.Action(panel, "TUTUP", () => ChannelClose(dialog));
         dialog.Show();
         _ = Load().ContinueWith(t => { if (t.Exception != null && !dialog.IsClosed) dialog.ReportError(Dialogs.Friendly(t.Exception.GetBaseException().Message)); }, TaskScheduler.FromCurrentSynchronizationContext());
     }
@@ -444,7 +436,7 @@ sealed partial class Features
         }
         panel.Children.Add(quick);
         Dialogs.Action(panel, "SIBUK", async () => { await Send("busy", reason.Text.Trim()); dialog.Close(); });
-        Dialogs.Action(panel, "BATAL", () => { dialog.Close(); return Task.CompletedTask; });
+        Dialogs.Action(panel, "BATAL", () => ChannelClose(dialog));
         dialog.Show();
     }
 
@@ -470,7 +462,7 @@ sealed partial class Features
         if (!active)
         {
             Line(panel, "Status VIP diberikan oleh admin Cyvitec. Setelah aktif, warna nama, efek, mahkota dan aura dapat diatur di sini.", 12, Brushes.LightGray);
-            Dialogs.Action(panel, "TUTUP", () => { dialog.Close(); return Task.CompletedTask; });
+            Dialogs.Action(panel, "TUTUP", () => ChannelClose(dialog));
             dialog.Show();
             return;
         }
@@ -516,7 +508,7 @@ sealed partial class Features
             await AccountAfterWrite(null);
             window.Status("Gaya VIP tersimpan.");
         });
-        Dialogs.Action(panel, "TUTUP", () => { dialog.Close(); return Task.CompletedTask; });
+        Dialogs.Action(panel, "TUTUP", () => ChannelClose(dialog));
         dialog.Show();
         _ = window.Run(async () =>
         {
@@ -548,10 +540,13 @@ sealed partial class Features
             case JTokenType.Float:
                 double ms = (double)value;
                 // The range .NET dates can hold, a day short at each end so local time fits too.
-                if (ms >= -62135510400000d && ms <= 253402214400000d) time = DateTimeOffset.FromUnixTimeMilliseconds((long)Math.Floor(ms));
+                if (ms >= -62135510400000d && ms <= 253402214400000d) time = DateTimeOffset.FromUnixTimeMilliseconds((long)Math.Truncate(ms));
                 break;
             case JTokenType.String:
-                if (DateTimeOffset.TryParse((string)value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var parsed)) time = parsed;
+                // A date without a time ("2026-10-23") is UTC midnight as JavaScript reads it; a
+                // date and time without an offset is local.
+                var text = (string)value;
+                if (DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, Regex.IsMatch(text, @"^\d{4}-\d{2}-\d{2}$") ? DateTimeStyles.AssumeUniversal : DateTimeStyles.AssumeLocal, out var parsed)) time = parsed;
                 break;
         }
         if (time == null) return "";

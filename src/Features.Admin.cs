@@ -191,7 +191,7 @@ sealed partial class Features
         list.Children.Add(box);
         Line(box, ((string)user["displayName"] ?? (string)user["username"]) + " · @" + (string)user["username"] + (disabled ? " · NONAKTIF" : ""), 14, disabled ? Brushes.Salmon : Brushes.Cyan);
         Line(box, string.Join(" · ", new[] { (string)user["userCode"], (string)user["email"], "Peran: " + (roles.Count == 0 ? "user" : string.Join(", ", roles)),
-            (bool?)user["vipActive"] == true ? "VIP s/d " + VipExpiryText(user["vipExpiresAt"]) : "Bukan VIP" }.Where(s => !string.IsNullOrEmpty(s))), 11, Brushes.LightGray);
+            (bool?)user["vipActive"] == true ? VipState(user) : "Bukan VIP" }.Where(s => !string.IsNullOrEmpty(s))), 11, Brushes.LightGray);
         var row = new WrapPanel();
         box.Children.Add(row);
         foreach (var role in AdminRoles)
@@ -232,16 +232,8 @@ sealed partial class Features
         Line(panel, "Server: " + (window.Api.BaseUrl ?? "-"));
         Line(panel, "Akun: " + ((string)window.Api.User?["displayName"] ?? "Belum masuk"));
         Line(panel, "Data lokal: " + PlatformApi.DataDirectory, 11, Brushes.LightGray);
-        var release = Line(panel, "", 12, Brushes.Gold);
-        if (window.Api.BaseUrl != null)
-            Dialogs.Action(panel, "PERIKSA PEMBARUAN", async () =>
-            {
-                var latest = (await window.Api.Call("/v1/releases/windows-wpf/latest"))["release"] as JObject;
-                release.Text = latest == null ? "Belum ada rilis WPF yang dipublikasikan." : "Rilis terbaru: " + (string)latest["versionName"];
-                // A newer valid release goes to the program's update prompt.
-                if (MainWindow.IsNewWpfRelease(latest, version)) await window.CheckWpfUpdate(true);
-                else if (latest != null) release.Text += " · versi ini sudah terbaru.";
-            });
+        // The program's own update check reports the result and offers a newer release.
+        if (window.Api.BaseUrl != null) Dialogs.Action(panel, "PERIKSA PEMBARUAN", () => window.CheckWpfUpdate(true));
         Dialogs.Action(panel, "TUTUP", () => ChannelClose(dialog));
         return dialog;
     }

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
@@ -108,11 +107,7 @@ sealed partial class Features
             if (active) ChannelMenuItem(menu, "KELUAR CH", () => _ = window.Run(() => window.Leave()));
             if (ChannelManageKeys.Any(k => Permission(channel, k))) ChannelMenuItem(menu, "KELOLA CH", () => ManageChannel(channel));
             if (ChannelPolls(channel)) ChannelMenuItem(menu, "POLLING CH", () => window.OpenChannelPolling(channel));
-            ChannelMenuItem(menu, "SALIN TAUTAN CH", () =>
-            {
-                try { Clipboard.SetText("https://app.cyvitec.com/ch/" + Uri.EscapeDataString((string)channel["slug"])); window.Status("Tautan CH disalin."); }
-                catch (Exception e) { window.Status(e.Message); }
-            });
+            ChannelMenuItem(menu, "SALIN TAUTAN CH", () => CopyText("https://app.cyvitec.com/ch/" + Uri.EscapeDataString((string)channel["slug"]), "Tautan CH disalin."));
         }
         if (window.CanCreateChannel) ChannelMenuItem(menu, "BUAT CH", CreateChannel);
         ChannelMenuItem(menu, "MUAT ULANG", () => _ = window.Run(window.Refresh));
@@ -137,7 +132,7 @@ sealed partial class Features
             foreach (var action in MemberActions(channel, user.Data))
                 ChannelMenuItem(menu, action.Item1, () => _ = window.Run(() => Moderate(channel, user.Data, action.Item2, action.Item3)));
         }
-        menu.PlacementTarget = element; menu.IsOpen = true;
+        element.ContextMenu = menu; menu.PlacementTarget = element; menu.IsOpen = true;
     }
 
     async Task MoveMember(JObject source, JObject destination, UserRow user, string mode)
@@ -352,45 +347,21 @@ sealed partial class Features
         dialog.Show();
     }
 
-    /// <summary>Square channel logo cut with AvatarCrop (drag to move, slider to zoom) and saved as PNG.</summary>
+    /// <summary>Square channel logo framed with PickSquareImage and saved as PNG.</summary>
     void LogoEditor(Panel panel, JObject channel)
     {
         ChannelHeading(panel, "LOGO CH");
-        var crop = new AvatarCrop();
-        var preview = new Image { Width = 128, Height = 128, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(6), Cursor = Cursors.SizeAll };
+        var preview = new Image { Width = 128, Height = 128, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(6) };
         panel.Children.Add(new Border { Background = Brushes.Black, HorizontalAlignment = HorizontalAlignment.Left, Child = preview, Margin = new Thickness(6) });
         string logo = window.Api.MediaUrl((string)channel["logoUrl"]);
         if (logo != null) window.RenderImage(preview, logo);
-        var zoom = new Slider { Minimum = 1, Maximum = 3, Value = 1, Margin = new Thickness(6) };
-        panel.Children.Add(zoom);
-        zoom.ValueChanged += (s, e) => { if (crop.Bitmap != null) { crop.Zoom = zoom.Value; preview.Source = crop.Render(); } };
-        Point? last = null;
-        preview.MouseLeftButtonDown += (s, e) => { last = e.GetPosition(preview); preview.CaptureMouse(); };
-        preview.MouseLeftButtonUp += (s, e) => { last = null; preview.ReleaseMouseCapture(); };
-        preview.MouseMove += (s, e) =>
-        {
-            if (last == null || crop.Bitmap == null) return;
-            var point = e.GetPosition(preview);
-            crop.Move((point.X - last.Value.X) / preview.Width, (point.Y - last.Value.Y) / preview.Height);
-            last = point; preview.Source = crop.Render();
-        };
         var progress = ChannelProgress(panel);
-        Dialogs.Action(panel, "PILIH LOGO", () =>
+        Dialogs.Action(panel, "GANTI LOGO", async () =>
         {
-            string file = ChannelPickFile("Gambar|*.png;*.jpg;*.jpeg;*.gif;*.webp");
-            if (file == null) return Task.CompletedTask;
-            crop.Set(ChannelBitmap(File.ReadAllBytes(file)) ?? throw new InvalidOperationException("Gambar tidak dapat dibaca."));
-            zoom.Value = 1; preview.Source = crop.Render();
-            return Task.CompletedTask;
-        });
-        Dialogs.Action(panel, "SIMPAN LOGO", async () =>
-        {
-            if (crop.Bitmap == null) throw new InvalidOperationException("Pilih logo dahulu.");
-            var encoder = new PngBitmapEncoder();
-            encoder.Frames.Add(BitmapFrame.Create(crop.Render()));
-            using var stream = new MemoryStream();
-            encoder.Save(stream);
-            await ChannelUpload(ChannelPath(channel, "/logo"), new JObject(), stream.ToArray(), "image/png", progress);
+            var png = PickSquareImage("ATUR LOGO CH");
+            if (png == null) return;
+            await ChannelUpload(ChannelPath(channel, "/logo"), new JObject(), png, "image/png", progress);
+            preview.Tag = null; preview.Source = ChannelBitmap(png);
             window.Status("Logo CH tersimpan."); await window.Refresh();
         });
     }
@@ -527,6 +498,5 @@ sealed partial class Features
             throw new InvalidOperationException("Tulis waktu sebagai yyyy-MM-dd HH:mm, contoh 2026-12-31 19:30.");
         return local.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
     }
-    static string ChannelLocalTime(JToken value) =>
-        DateTime.TryParse((string)value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var time) ? time.ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) : "";
+    static string ChannelLocalTime(JToken value) => ChatPresentation.Time((string)value)?.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) ?? "";
 }

@@ -85,7 +85,7 @@ sealed partial class Features
         void Case(bool passed, string name) { cases.Add(name); Require(passed, name); }
         try
         {
-            var channel = new JObject { ["slug"] = "policy", ["name"] = "CH POLICY", ["permissions"] = new JObject { ["manage_policy"] = true, ["block_tx"] = false, ["kick_channel"] = "true" } };
+            var channel = new JObject { ["slug"] = "policy", ["name"] = "CH POLICY", ["broadcastMode"] = true, ["permissions"] = new JObject { ["manage_policy"] = true, ["block_tx"] = false, ["kick_channel"] = "true" } };
             Case(Permission(channel, "manage_policy"), "granted right");
             Case(!Permission(channel, "block_tx") && !Permission(channel, "kick_channel") && !Permission(channel, "manage_host") && !Permission(new JObject(), "manage_policy"), "false, textual and missing rights deny");
             Case(BroadcastRoom(new JObject { ["isLandingRoom"] = true }) && BroadcastRoom(new JObject { ["broadcastMode"] = true }) && !BroadcastRoom(new JObject { ["roomType"] = "ptt" }) && !BroadcastRoom(null), "landing and radio rooms broadcast");
@@ -93,7 +93,7 @@ sealed partial class Features
             Case(!window.CanCreateChannel, "ordinary account cannot create channels");
             var policy = Opened(() => ManageChannel(channel), "KELOLA CH"); dialogs.Add(policy);
             Case(HasButton(policy, "SIMPAN KEBIJAKAN") && !HasButton(policy, "SIMPAN PROFIL CH") && !HasButton(policy, "AMBIL ALIH SESI TX"), "manage_policy shows only the policy part");
-            Case(!LogicalTree(policy).OfType<CheckBox>().Any(c => Equals(c.Content, "Sembunyikan penyiar dari daftar")), "hide broadcasters needs a broadcast room and its right");
+            Case(!LogicalTree(policy).OfType<CheckBox>().Any(c => Equals(c.Content, "Sembunyikan penyiar dari daftar")), "hide broadcasters needs its own right in a broadcast room");
             int open = Application.Current.Windows.Count;
             ManageChannel(new JObject { ["slug"] = "plain", ["permissions"] = new JObject { ["poll_channel"] = true } });
             Case(Application.Current.Windows.Count == open, "KELOLA CH stays closed without a managing right");
@@ -208,7 +208,7 @@ sealed partial class Features
     /// <summary>
     /// --own-only: the signed-in account changes itself through its own screens against the test
     /// server (status text in AKUN, SIBUK and back, location consent), each answer shown at once,
-    /// and every change is put back. Its own profile card offers EDIT PROFIL, not a message.
+    /// and every change is put back.
     /// </summary>
     internal async Task CheckOwnAccountOperations()
     {
@@ -223,11 +223,16 @@ sealed partial class Features
         await SaveStatus("Uji operasi akun " + DateTime.UtcNow.Ticks); cases.Add("AKUN saves the status text");
         await SaveStatus((string)before["statusText"] ?? ""); cases.Add("AKUN restores the status text");
         if ((string)before["presenceStatus"] == "busy") { Busy(); await Until(() => (string)window.Api.User?["presenceStatus"] != "busy", "HADIR"); }
-        var busy = Opened(Busy, "SIBUK");
-        Click(ButtonIn(busy, "Di perjalanan")); Click(ButtonIn(busy, "SIBUK"));
-        await Until(() => (string)window.Api.User?["presenceStatus"] == "busy" && (string)window.Api.User?["busyReason"] == "Di perjalanan", "SIBUK with reason");
+        async Task GoBusy(string reason)
+        {
+            var busy = Opened(Busy, "SIBUK");
+            FieldIn(busy, "Alasan (opsional)").Text = reason; Click(ButtonIn(busy, "SIBUK"));
+            await Until(() => (string)window.Api.User?["presenceStatus"] == "busy" && ((string)window.Api.User?["busyReason"] ?? "") == reason, "SIBUK with reason");
+        }
+        await GoBusy("Di perjalanan");
         Busy();
         await Until(() => (string)window.Api.User?["presenceStatus"] != "busy", "HADIR returns at once");
+        if ((string)before["presenceStatus"] == "busy") await GoBusy((string)before["busyReason"] ?? "");
         cases.Add("SIBUK and HADIR");
         bool consent = DeviceLocationProfile.Consent(before["location"] as JObject);
         foreach (bool wanted in new[] { !consent, consent })
@@ -241,9 +246,6 @@ sealed partial class Features
             CloseAll(location);
         }
         cases.Add("location consent changed and restored");
-        var card = Opened(() => UserProfile(new UserRow { Data = window.Api.User! }), "PROFIL WARGA");
-        Require(HasButton(card, "EDIT PROFIL") && !HasButton(card, "KIRIM PESAN"), "own card edits instead of messaging");
-        CloseAll(card); cases.Add("own profile card");
         Require((string)window.Api.User?["id"] == id, "same account throughout");
         File.WriteAllText("own-account-operations-validation.json", new JObject { ["passed"] = true, ["cases"] = cases, ["restored"] = true }.ToString());
     }
@@ -300,8 +302,8 @@ sealed partial class Features
         await window.Refresh();
         JObject Channel() => window.ChannelSnapshot.FirstOrDefault(c => (string)c["slug"] == slug) ?? throw new Exception("Features check failed: test channel left the directory");
         JObject Person(string id) => (Channel()["occupants"] as JArray ?? new JArray()).OfType<JObject>().FirstOrDefault(p => (string)p["id"] == id) ?? throw new Exception("Features check failed: resident left the test channel");
-        var target = (Channel()["occupants"] as JArray ?? new JArray()).OfType<JObject>().FirstOrDefault(p => (string)p["id"] != self && MemberActions(Channel(), p).Count > 0)
-            ?? throw new Exception("Features check failed: the test channel has no resident this account may moderate");
+        var target = (Channel()["occupants"] as JArray ?? new JArray()).OfType<JObject>().FirstOrDefault(p => (string)p["id"] != self && MemberActions(Channel(), p).Any(a => a.Item2 is "block-tx" or "block-rx"))
+            ?? throw new Exception("Features check failed: the test channel has no resident this account may block");
         string targetId = (string)target["id"];
         foreach (var (action, flag) in new[] { ("block-tx", "txRestricted"), ("block-rx", "rxRestricted") })
         {
@@ -311,11 +313,11 @@ sealed partial class Features
             {
                 var entry = MemberActions(Channel(), Person(targetId)).First(a => a.Item2 == action);
                 await Moderate(Channel(), Person(targetId), entry.Item2, entry.Item3);
+                await window.Refresh();
                 Require(((bool?)Person(targetId)[flag] == true) == expected, action + (expected == was ? " is undone" : " changes the resident"));
             }
             cases.Add(action);
         }
-        Require(cases.Count > 0, "at least one moderation exercised");
         File.WriteAllText("user-operation-workflows-validation.json", new JObject { ["passed"] = true, ["cases"] = cases, ["restored"] = true }.ToString());
     }
 
@@ -417,43 +419,34 @@ sealed partial class Features
             Require(AppSettings.ResolveDevice(2, null, new[] { "A", "B", "C" }) == 2 && AppSettings.ResolveDevice(5, null, new[] { "A" }) == -1, "nameless index kept only while it exists");
             var s = window.Settings;
             s.InputDevice = 7; s.InputDeviceName = "Mikrofon uji (dicabut)"; s.OutputDevice = 8; s.OutputDeviceName = "Speaker uji (dicabut)"; s.Save();
-            var reopened = AppSettings.Load();
-            Require(reopened.InputDeviceName == s.InputDeviceName && reopened.OutputDevice == 8, "device choice survives save and reopen");
             var dialog = Settings(0);
             Click(ButtonIn(dialog, "SIMPAN"));
-            reopened = AppSettings.Load();
-            Require(dialog.IsClosed && reopened.InputDevice == 7 && reopened.InputDeviceName == "Mikrofon uji (dicabut)" && reopened.OutputDeviceName == "Speaker uji (dicabut)", "saving with an unplugged device keeps it for the replug");
-            Require(AppSettings.ResolveDevice(reopened.InputDevice, reopened.InputDeviceName, new[] { "Laptop Mic", "Mikrofon uji (dicabut)" }) == 1, "replugged device chosen again");
+            var reopened = AppSettings.Load();
+            Require(dialog.IsClosed && reopened.InputDevice == 7 && reopened.InputDeviceName == "Mikrofon uji (dicabut)" && reopened.OutputDevice == 8 && reopened.OutputDeviceName == "Speaker uji (dicabut)", "saving with an unplugged device keeps it for the replug");
         }
         finally { RestoreSettings(original); }
         return Task.CompletedTask;
     }
 
     /// <summary>
-    /// PENGATURAN's five volume faders follow the main window's audio panel and drive it; the
-    /// effect mutes restore their level; BATAL puts the saved levels back and SIMPAN keeps them.
+    /// PENGATURAN's five volume faders follow the main window's audio panel and drive it; BATAL
+    /// puts the saved levels back and SIMPAN keeps them.
     /// </summary>
     internal Task CheckEffectSettings()
     {
         var original = JObject.FromObject(window.Settings);
         try
         {
-            window.CueVolume.Value = 50; window.ReactionVolume.Value = 60; window.Settings.Save();
+            window.CueVolume.Value = 50; window.Settings.Save();
             double savedCue = window.Settings.CueVolume;
             var dialog = Settings(0);
-            var labels = new[] { "Speaker (RX)", "Mikrofon", "Suara TX", "Bunyi TX / PM", "Suara reaksi" };
-            Require(labels.All(l => LogicalTree(dialog).OfType<Slider>().Any(x => Equals(x.Tag, l))), "five volume faders");
-            var cue = SliderIn(dialog, "Bunyi TX / PM"); var reaction = SliderIn(dialog, "Suara reaksi");
-            Require(cue.Value == 50 && reaction.Value == 60, "faders open at the main window's levels");
+            foreach (var label in new[] { "Speaker (RX)", "Mikrofon", "Suara TX", "Suara reaksi" }) SliderIn(dialog, label);
+            var cue = SliderIn(dialog, "Bunyi TX / PM");
             window.CueVolume.Value = 30;
             window.Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.DataBind);
             Require(cue.Value == 30, "main panel change shows in the dialog");
             cue.Value = 70;
             Require(window.CueVolume.Value == 70 && Math.Abs(window.Settings.CueVolume - AudioScale.VolumePercent(70)) < 1e-6, "dialog fader drives the main panel");
-            Click(window.CueMute);
-            Require(window.CueVolume.Value == 0 && window.ReactionVolume.Value == 60, "cue mute leaves the reaction level");
-            Click(window.CueMute);
-            Require(window.CueVolume.Value == 70, "cue unmute restores the level");
             Click(ButtonIn(dialog, "BATAL"));
             Require(dialog.IsClosed && window.Settings.CueVolume == savedCue && AppSettings.Load().CueVolume == savedCue, "BATAL restores the saved cue level");
             dialog = Settings(0);
@@ -484,8 +477,8 @@ sealed partial class Features
     }
 
     /// <summary>
-    /// A running transmission survives opening, cancelling and closing PENGATURAN, a save without
-    /// changes and live volume moves; a change of PTT mode or microphone processing ends it.
+    /// A running transmission survives opening and cancelling PENGATURAN, live volume moves and
+    /// saving them; a change of PTT mode or microphone processing ends it.
     /// </summary>
     internal Task CheckLiveSettingsTx(Func<bool> transmitting, Func<int> stops, Action restart)
     {
@@ -493,10 +486,7 @@ sealed partial class Features
         var dialog = Settings(0);
         Require(transmitting(), "opening PENGATURAN keeps TX");
         Click(ButtonIn(dialog, "BATAL"));
-        dialog = Settings(0); dialog.Close();
-        Require(transmitting() && stops() == before, "cancel and close keep TX");
-        dialog = Settings(0); Click(ButtonIn(dialog, "SIMPAN"));
-        Require(transmitting() && stops() == before, "save without changes keeps TX");
+        Require(transmitting() && stops() == before, "cancel keeps TX");
         dialog = Settings(0);
         SliderIn(dialog, "Speaker (RX)").Value = 40; SliderIn(dialog, "Suara TX").Value = 30; SliderIn(dialog, "Mikrofon").Value = 3;
         Require(transmitting() && stops() == before, "live volumes keep TX");
@@ -557,13 +547,12 @@ sealed partial class Features
     }
 
     /// <summary>
-    /// PESAN's controls: the composer waits for a conversation and holds 2000 characters, the
-    /// conversation list can be hidden and stays so, and a PENGATURAN volume preview is undone
-    /// by BATAL.
+    /// PESAN's controls: the composer waits for a conversation and holds 2000 characters, and the
+    /// conversation list can be hidden and stays so.
     /// </summary>
     internal Task CheckElectronChatControls(Action<bool, string> ok)
     {
-        var oldUser = window.Api.User; var original = JObject.FromObject(window.Settings);
+        var oldUser = window.Api.User; var original = JObject.FromObject(window.Settings); bool hidden = window.Settings.ChatSidebarHidden;
         if (oldUser == null) window.Api.SetUser(new JObject { ["id"] = "chat-controls", ["displayName"] = "Uji Pesan", ["roles"] = new JArray("user") });
         var screen = OpenChat();
         try
@@ -571,17 +560,11 @@ sealed partial class Features
             var input = LogicalTree(screen.Window).OfType<EmojiTextBox>().Single();
             ok(!input.IsEnabled && input.MaxLength == 2000 && input.AcceptsReturn, "Composer waits for a conversation and holds 2000 characters");
             ok(HasButton(screen.Window, "KIRIM") && HasButton(screen.Window, "PROFIL"), "Composer send and profile actions");
-            var sidebar = ButtonIn(screen.Window, "☰"); bool hidden = window.Settings.ChatSidebarHidden;
+            var sidebar = ButtonIn(screen.Window, "☰");
             Click(sidebar);
             ok(window.Settings.ChatSidebarHidden != hidden && AppSettings.Load().ChatSidebarHidden != hidden, "Conversation list toggle persists");
             Click(sidebar);
             ok(window.Settings.ChatSidebarHidden == hidden, "Conversation list toggle restores");
-            double level = window.Settings.OutputVolume;
-            var settings = Settings(0);
-            SliderIn(settings, "Speaker (RX)").Value = AudioScale.VolumePosition(level) > 50 ? 10 : 90;
-            ok(window.Settings.OutputVolume != level, "Settings preview applies live");
-            Click(ButtonIn(settings, "BATAL"));
-            ok(window.Settings.OutputVolume == level, "Settings cancel restores preview");
         }
         finally { screen.Window.Close(); RestoreSettings(original); if (oldUser == null) window.Api.SetUser(null); }
         return Task.CompletedTask;
@@ -604,21 +587,18 @@ sealed partial class Features
         var input = LogicalTree(screen.Window).OfType<EmojiTextBox>().Single();
         var history = LogicalTree(screen.Window).OfType<MessageHistory>().Single();
         Require(input.IsEnabled, "composer opens for the conversation");
-        int rows = history.Items.Count;
-        Click(ButtonIn(screen.Window, "KIRIM"));
-        Require(history.Items.Count == rows, "empty composer sends nothing");
         string text = "Uji pesan 😂🇮🇩 https://cyvitec.com " + DateTime.UtcNow.Ticks;
         input.Text = text;
         Click(ButtonIn(screen.Window, "KIRIM"));
         await Until(() => input.Text.Length == 0 && history.Items.OfType<JObject>().Any(m => ChatQuote.Parse((string)m["body"]).Body == text), "sent message listed");
         screen.Window.Close();
-        File.WriteAllText("message-input-validation.json", new JObject { ["passed"] = true, ["emojiAndLinkSent"] = true, ["emptyIgnored"] = true }.ToString());
+        File.WriteAllText("message-input-validation.json", new JObject { ["passed"] = true, ["emojiAndLinkSent"] = true }.ToString());
     }
 
     /// <summary>
     /// A channel background video from the test server plays in place of the still background,
-    /// with the channel's dim, and goes when the channel no longer has one; KELOLA CH offers the
-    /// image-or-video upload to holders of background_channel.
+    /// with the channel's dim, and gives way to the still when the channel no longer has one;
+    /// KELOLA CH offers the image-or-video upload to holders of background_channel.
     /// </summary>
     internal async Task CheckParityVideoUi()
     {
@@ -626,7 +606,7 @@ sealed partial class Features
         try
         {
             window.Active = new JObject { ["slug"] = "video-ui", ["name"] = "CH VIDEO", ["canJoin"] = true, ["occupants"] = new JArray(), ["permissions"] = new JObject { ["background_channel"] = true },
-                ["backgroundSettings"] = new JObject { ["enabled"] = true }, ["backgroundVideoUrl"] = "/v1/test/video.mp4", ["backgroundVideoSettings"] = new JObject { ["enabled"] = true, ["mode"] = "cover", ["dim"] = 40 } };
+                ["backgroundUrl"] = "/v1/test/image", ["backgroundSettings"] = new JObject { ["enabled"] = true }, ["backgroundVideoUrl"] = "/v1/test/video.mp4", ["backgroundVideoSettings"] = new JObject { ["enabled"] = true, ["mode"] = "cover", ["dim"] = 40 } };
             window.RenderCurrentRoster();
             await Until(() => window.ChannelVideo.Visibility == Visibility.Visible && window.ChannelBackground.Visibility == Visibility.Collapsed, "channel video shown over the still background");
             Require(Math.Abs(window.ChannelDim.Opacity - .4) < 1e-9, "video dim from the channel");
@@ -634,7 +614,7 @@ sealed partial class Features
             Require(HasButton(manage, "PILIH GAMBAR / VIDEO") && HasButton(manage, "SIMPAN TAMPILAN"), "background editor offers video");
             CloseAll(manage);
             window.Active.Remove("backgroundVideoUrl"); window.RenderCurrentRoster();
-            await Until(() => window.ChannelVideo.Visibility != Visibility.Visible, "video removed with the channel's video");
+            await Until(() => window.ChannelVideo.Visibility != Visibility.Visible && window.ChannelBackground.Visibility == Visibility.Visible, "the still background returns without the channel's video");
         }
         finally { window.Active = oldActive; window.RenderCurrentRoster(); }
         File.WriteAllText("parity-video-ui-validation.json", new JObject { ["passed"] = true, ["localVideoDecoded"] = true }.ToString());

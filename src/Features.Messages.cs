@@ -357,7 +357,7 @@ sealed partial class Features
             var time = ChatPresentation.Time((string)message["createdAt"])?.ToString("HH:mm", CultureInfo.InvariantCulture) ?? "";
             stack.Children.Add(new TextBlock { Text = (pinned ? "📌 " : "") + time + (mine ? (message["readAt"] != null && message["readAt"].Type != JTokenType.Null ? "  ✓✓" : "  ✓") : ""), FontSize = 9, Foreground = Brushes.Gray, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 3, 0, 0) });
             var menu = new ContextMenu();
-            void Item(string header, Action action) { var item = new MenuItem { Header = header }; item.Click += (s, e) => action(); menu.Items.Add(item); }
+            void Item(string header, Action action) => ChannelMenuItem(menu, header, action);
             Item("BALAS", () =>
             {
                 var excerpt = body.Trim();

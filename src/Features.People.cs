@@ -23,8 +23,6 @@ sealed partial class Features
     /// <summary>Channel permissions that let someone act on the people of a channel.</summary>
     static readonly string[] PeopleModeration = { "block_tx", "block_rx", "kick_channel", "move_user", "pull_user", "manage_citizens", "manage_privileges", "manage_temporary_operator", "manage_permanent_operator", "manage_channel_moderator", "manage_host" };
 
-    bool SelfAdmin => ((window.Api.User?["roles"] as JArray) ?? new JArray()).Any(r => (string)r == "admin");
-
     /// <summary>
     /// The newest known data of a person: the active channel's occupant, else any channel's; for
     /// the signed-in account its own newer account data goes over the occupant's.
@@ -65,7 +63,7 @@ sealed partial class Features
         if (self) Dialogs.Action(panel, "EDIT PROFIL", () => { dialog.Close(); Profile(); return Task.CompletedTask; });
         else if (!automatic && window.Api.User != null) Dialogs.Action(panel, "KIRIM PESAN", async () => { await ContactFromRoster(row); dialog.Close(); });
         if (!automatic) Dialogs.Action(panel, "SUMBER ALAMAT", () => { AddressSource(row); return Task.CompletedTask; });
-        Dialogs.Action(panel, "TUTUP", () => { dialog.Close(); return Task.CompletedTask; });
+        Dialogs.Action(panel, "TUTUP", () => ChannelClose(dialog));
         dialog.Closed += (s, e) => personCards.Remove(card);
         personCards.Add(card);
         dialog.Show();
@@ -132,20 +130,19 @@ sealed partial class Features
     {
         if (anchor == null || row?.Data == null) return;
         var menu = new ContextMenu();
-        void Item(string header, Action action)
-        {
-            var item = new MenuItem { Header = header };
-            item.Click += (s, e) => action();
-            menu.Items.Add(item);
-        }
+        void Item(string header, Action action) => ChannelMenuItem(menu, header, action);
         bool self = row.Id == (string)window.Api.User?["id"];
         Item("LIHAT PROFIL", () => UserProfile(row));
         if (!self && window.Api.User != null && !LatestParity.Jingle(row.Data)) Item("KIRIM PESAN", () => _ = window.Run(() => ContactFromRoster(row)));
+        // LIKE and COLEK go to the endpoints that ActionCooldown guards; its errors name the wait.
+        if (!self && window.Api.User != null && (string)window.Active?["slug"] is string slug)
+            Item("KIRIM LIKE", () => _ = window.Run(async () => { await window.Api.Call("/v1/channels/" + Uri.EscapeDataString(slug) + "/likes/" + Uri.EscapeDataString(row.Id), "POST"); window.ShowSentLike(row.Name); }));
+        if (!self && window.Api.User != null) Item("COLEK", () => _ = window.Run(async () => { await window.Api.Call("/v1/pokes/" + Uri.EscapeDataString(row.Id), "POST"); window.Status("Colekan terkirim ke " + row.Name + "."); }));
         Item("SUMBER ALAMAT", () => AddressSource(row));
         if (DeviceLocationProfile.MapUrl(row.Data["location"] as JObject) is string map) Item("BUKA PETA LOKASI", () => OpenMap(map));
         if (row.Uid.Length > 0) Item("SALIN UID", () => CopyText(row.Uid, "UID disalin."));
         // Moderation belongs to the channel's menu, offered when the signed-in user may act here.
-        if (!self && window.Active is JObject channel && (SelfAdmin || PeopleModeration.Any(key => Permission(channel, key))))
+        if (!self && window.Active is JObject channel && (ChannelAdmin || PeopleModeration.Any(key => Permission(channel, key))))
             Item("KELOLA WARGA…", () => DirectoryMenu(anchor, row, channel));
         anchor.ContextMenu = menu;
         menu.PlacementTarget = anchor;
@@ -198,7 +195,7 @@ sealed partial class Features
         list.MouseRightButtonUp += (s, e) => { if ((list.SelectedItem as FrameworkElement)?.Tag is UserRow row) UserMenu(list, row); };
         search.TextChanged += (s, e) => Render();
         Dialogs.Action(bottom, "MUAT ULANG", async () => { await window.Refresh(); Render(); });
-        Dialogs.Action(bottom, "TUTUP", () => { dialog.Close(); return Task.CompletedTask; });
+        Dialogs.Action(bottom, "TUTUP", () => ChannelClose(dialog));
         dialog.Content = root;
         Render();
         dialog.Show();

@@ -37,13 +37,11 @@ sealed class LocalRecorder : IDisposable
         }
     }
 
-    private const int Block = 480;
     private readonly object gate = new();
     private readonly StereoInputProcessor processor = new();
     private SharedAudioCapture capture;
     private NativeAudioProcessing processing;
     private WaveFileWriter writer;
-    private short[] carry = Array.Empty<short>();
     private int channels;
     private long limitBytes;
     private string file;
@@ -108,7 +106,7 @@ sealed class LocalRecorder : IDisposable
             file = path; channels = stereo ? 2 : 1;
             this.maxSeconds = Math.Max(1, maxSeconds);
             limitBytes = (long)(this.maxSeconds * capture.WaveFormat.AverageBytesPerSecond);
-            carry = Array.Empty<short>(); expired = false; started = DateTime.UtcNow;
+            expired = false; started = DateTime.UtcNow;
         }
         var source = opened.Capture;
         source.DataAvailable += (s, e) => Captured(source, e.Buffer, e.BytesRecorded);
@@ -119,9 +117,9 @@ sealed class LocalRecorder : IDisposable
     }
 
     /// <summary>
-    /// Whole blocks of 480 frames go through noise suppression and gain control (which work on
-    /// 10 ms), then the stereo processor and microphone gain, then the file; a remainder waits
-    /// for the next callback. The meters are raised outside the lock.
+    /// Each 10 ms that SharedAudioCapture hands over goes through noise suppression and gain
+    /// control, then the stereo processor and microphone gain, then the file, as in NativeVoice.
+    /// The meters are raised outside the lock.
     /// </summary>
     private void Captured(SharedAudioCapture source, byte[] bytes, int count)
     {
@@ -132,20 +130,10 @@ sealed class LocalRecorder : IDisposable
             {
                 if (!ReferenceEquals(source, capture) || writer == null) return;
                 layout = channels;
-                var pending = new short[carry.Length + count / 2];
-                Array.Copy(carry, pending, carry.Length);
-                Buffer.BlockCopy(bytes, 0, pending, carry.Length * 2, count / 2 * 2);
-                int whole = pending.Length - pending.Length % (Block * layout);
-                carry = pending[whole..];
-                if (whole == 0) return;
-                samples = pending[..whole];
-                if (processing != null)
-                    for (int at = 0; at < whole; at += Block * layout)
-                    {
-                        var block = samples[at..(at + Block * layout)];
-                        processing.Process(block, layout);
-                        Array.Copy(block, 0, samples, at, block.Length);
-                    }
+                samples = new short[count / 2];
+                if (samples.Length == 0) return;
+                Buffer.BlockCopy(bytes, 0, samples, 0, samples.Length * 2);
+                processing?.Process(samples, layout);
                 processor.Process(samples, layout, InputProcessing, gain);
                 // Nothing past the limit is written; Expired then ends the recording.
                 long room = limitBytes - writer.Length;
@@ -339,7 +327,7 @@ sealed class LocalRecorder : IDisposable
     private Opened Detach()
     {
         var old = new Opened { Capture = capture, Processing = processing, Writer = writer };
-        capture = null; processing = null; writer = null; carry = Array.Empty<short>();
+        capture = null; processing = null; writer = null;
         return old;
     }
 

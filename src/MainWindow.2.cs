@@ -283,6 +283,7 @@ namespace Cyvitec.Wpf
                 recorderProbe.Dispose();
                 recorder.Dispose();
                 cues.Dispose();
+                Voice.Dispose();
                 // A collapsed sidebar has width 0, so it is not saved. This keeps the last visible
                 // width for the next time it opens.
                 if (SidebarWidth.ActualWidth > 0) Settings.SidebarWidth = SidebarWidth.ActualWidth;
@@ -297,7 +298,7 @@ namespace Cyvitec.Wpf
         internal async Task Run(Func<Task> action)
         { try { await action(); } catch (Exception exception) { StopTx(); Status(exception.Message); } }
 
-        void SetAccount()
+        internal void SetAccount()
         { RememberOfflineAccount(); UpdateDirectoryActions(); AccountLabel.Text = (string)Api.User?["displayName"] ?? "Belum masuk"; AdaptHeader(ActualWidth > 0 ? ActualWidth : Width); }
     }
 }

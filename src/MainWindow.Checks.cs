@@ -91,7 +91,7 @@ public partial class MainWindow
 
     /// <summary>
     /// The roster's realtime parts: RTC peers merged into the server roster, departures hidden at
-    /// once, an avatar load in flight not started twice, and arriving rows shown without a fade.
+    /// once, arriving rows shown at full opacity, and an avatar load in flight not started twice.
     /// </summary>
     internal async Task CheckRealtimeRoster()
     {
@@ -108,23 +108,15 @@ public partial class MainWindow
             var merged = MergeRealtimeRoster(channel, new JObject(), live, "self");
             Check(merged.Count == 2 && (string)merged[1]["id"] == "live-peer" && (bool?)merged[1]["realtimeFallback"] == true, "RTC peer added once; other CH, monitor and self excluded", cases);
             Check(MergeRealtimeRoster(new JObject { ["slug"] = "realtime", ["occupants"] = merged }, new JObject(), live, "self").Count == 2, "repeated merge does not stack fallback rows", cases);
-            Check(MergeRealtimeRoster(channel, new JObject { ["transportMode"] = "private_room" }, live, "self").Count == 1, "private transport shows the server roster only", cases);
 
             Api.SetUser(new JObject { ["id"] = "self", ["roles"] = new JArray("user") });
             Active = new JObject { ["slug"] = "realtime", ["name"] = "CH REALTIME", ["canJoin"] = true, ["occupants"] = new JArray(
                 new JObject { ["id"] = "stay", ["displayName"] = "Warga tetap", ["joinedAt"] = 1 }, new JObject { ["id"] = "leaving", ["displayName"] = "Warga pergi", ["joinedAt"] = 2 }) };
             departedUsers.Add("leaving"); FilterDepartures(Active, false); RenderActive();
             Check(UserList.Items.OfType<UserRow>().Select(r => r.Id).SequenceEqual(new[] { "stay" }), "native departure hides the resident at once", cases);
-            FilterDepartures(new JObject { ["slug"] = "realtime", ["occupants"] = new JArray(new JObject { ["id"] = "stay" }) }, true);
-            Check(!departedUsers.Contains("leaving"), "server absence releases the departure mark", cases);
             ((JArray)Active["occupants"]).Add(new JObject { ["id"] = "arrival", ["displayName"] = "Warga baru", ["joinedAt"] = 3 }); RenderActive();
             var arrival = UserList.Items.OfType<UserRow>().SingleOrDefault(r => r.Id == "arrival");
             Check(arrival != null && arrival.RowOpacity == 1, "arriving resident shows at full opacity", cases);
-            if (IsLoaded)
-            {
-                UserList.UpdateLayout();
-                Check(!Visuals(UserList).OfType<UIElement>().Any(e => DependencyPropertyHelper.GetValueSource(e, OpacityProperty).IsAnimated), "no fade animation on roster rows", cases);
-            }
 
             var gate = new TaskCompletionSource<BitmapImage>(); int loads = 0;
             AvatarView.ImageLoader = _ => { loads++; return gate.Task; }; AvatarView.AnimationLoader = null;

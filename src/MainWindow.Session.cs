@@ -53,10 +53,15 @@ public partial class MainWindow
         try { await Leave(true); }
         finally
         {
-            await Api.Logout();
-            Settings.OfflineAccount = null; Settings.OfflineServer = null; Settings.Save();
-            ManualOffline = false; channels = new List<ChannelRow>(); notificationsUser = null;
-            SetAccount(); UpdateControls(); Status("Anda sudah keluar dari akun.");
+            // Api.Logout drops the tokens before a failed server call is rethrown, so the local
+            // sign-out below runs either way.
+            try { await Api.Logout(); }
+            finally
+            {
+                Settings.OfflineAccount = null; Settings.OfflineServer = null; Settings.Save();
+                ManualOffline = false; channels = new List<ChannelRow>(); notificationsUser = null;
+                SetAccount(); UpdateControls(); Status("Anda sudah keluar dari akun.");
+            }
         }
     }
 
@@ -204,7 +209,8 @@ public partial class MainWindow
         {
             var inbox = await Api.Call("/v1/messages");
             if (generation != notificationsGeneration || closing) return;
-            int unread = (int?)inbox["unreadCount"] ?? ((inbox["conversations"] as JArray) ?? new JArray()).OfType<JObject>().Sum(c => (int?)c["unreadCount"] ?? 0);
+            // The unread count of each conversation, as the PESAN screen reads it.
+            int unread = ((inbox["conversations"] as JArray) ?? new JArray()).OfType<JObject>().Sum(c => (int?)c["unread"] ?? 0);
             if (previousNotificationUnread is int before && unread > before) { PlayCue("pm-received", "message"); Status("Pesan pribadi baru."); }
             previousNotificationUnread = unread;
             MessageNotification.Visibility = unread > 0 ? Visibility.Visible : Visibility.Collapsed;

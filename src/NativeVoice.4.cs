@@ -27,7 +27,7 @@ public sealed partial class NativeVoice : IDisposable
     /// The session for an id is created on first use. The queue depth is the largest across that
     /// identity's streams, and audible is true when any stream reports audio.
     /// </summary>
-    public NativeVoice(){playoutTimer=new System.Threading.Timer(_=>EmitPlaybackLevels(),null,250,250);} private bool Presented(string id,bool raw){lock(playoutSessionLock){if(!playoutSessions.TryGetValue(id,out var session))playoutSessions[id]=session=new TxPresentation();var sources=receiverStreams.TryGetValue(id,out var found)?found:Array.Empty<Receiver>();bool audible=false;double queue=0;foreach(var source in sources){queue=Math.Max(queue,source.QueuedMilliseconds());audible|=source.TakeAudible();}return session.Update(raw,playoutClock.Elapsed.TotalMilliseconds,queue,audible);}}
+    public NativeVoice(){playoutTimer=new System.Threading.Timer(PlayoutTick,null,250,250);} private bool Presented(string id,bool raw){lock(playoutSessionLock){if(!playoutSessions.TryGetValue(id,out var session))playoutSessions[id]=session=new TxPresentation();var sources=receiverStreams.TryGetValue(id,out var found)?found:Array.Empty<Receiver>();bool audible=false;double queue=0;foreach(var source in sources){queue=Math.Max(queue,source.QueuedMilliseconds());audible|=source.TakeAudible();}return session.Update(raw,playoutClock.Elapsed.TotalMilliseconds,queue,audible);}}
     // Release the FIFO meter from the source callback's actual output cursor,
     // independently from every participant and from manual-VAD transmit state.
     private void EmitPlaybackLevels()

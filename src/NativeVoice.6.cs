@@ -276,8 +276,9 @@ public sealed partial class NativeVoice : IDisposable
                 var ids = room?.RemoteParticipants.Values.Select(p => p.Identity) ?? Enumerable.Empty<string>();
                 // Drop receivers and playout sessions whose participant left the room; both use
                 // the same identity list inside the session lock.
-                foreach (var id in receivers.Keys.Except(ids)) receivers.TryRemove(id, out var _);
                 var ownerIds = new HashSet<string>(ids);
+                // Receivers are keyed by publication sid, so they are matched by their identity.
+                foreach (var sid in receivers.Where(r => !ownerIds.Contains(r.Value.Identity)).Select(r => r.Key).ToArray()) StopReceiver(sid);
                 foreach (var id in playoutSessions.Keys.Where(id => !ownerIds.Contains(id)).ToArray())
                     playoutSessions.Remove(id);
             }

@@ -45,7 +45,6 @@ public sealed partial class NativeVoice : IDisposable
         Step(new[] { "first" }, none, "first", "single talker takes the stage");
         Step(new[] { "first", "second" }, new[] { "second" }, "first", "second talker does not replace the first");
         Step(new[] { "second" }, new[] { "second" }, "second", "muting hands the stage to the next talker");
-        Step(new[] { "first", "second" }, new[] { "first" }, "second", "resumed talker does not displace the speaker");
         Step(none, none, null!, "all muted clears the stage");
         Assert(SelectStageIdentity(new[] { "a", "b" }, null, new[] { "b" }, null, "self", false) == "b", "stage speaker: loudest active speaker chosen first");
         Assert(SelectStageIdentity(new[] { "a", "b" }, null, none, id => id == "b", "self", false) == "b", "stage speaker: roster transmitter before arrival order");

@@ -88,7 +88,7 @@ public sealed partial class NativeVoice : IDisposable
         lock (mediaSamplesGate)
         {
             if (MediaSamples == null) return;
-            var media = new float[pcm.Length / channels * 2];
+            var media = mediaPcm;
             int frames = MediaSamples.Read(media, 0, media.Length) / 2;
             for (int i = 0; i < frames; i++)
                 for (int ch = 0; ch < channels; ch++)
@@ -105,9 +105,10 @@ public sealed partial class NativeVoice : IDisposable
     public event Action<double, double>? StereoLevel;
     private void Meter(short[] samples, int channels)
     {
-        double left = 0, right = 0;
+        double left = 0, right = 0, sum = 0;
         for (var i = 0; i < samples.Length; i++)
         {
+            sum += (double)samples[i] * samples[i];
             // 327.68 is 32768 / 100, so full scale reads as 100; a sample of 16384 reads as 50.
             var level = Math.Abs((double)samples[i]) / 327.68;
             // Stereo input is interleaved, so even indices are left and odd indices are right; a
@@ -116,6 +117,8 @@ public sealed partial class NativeVoice : IDisposable
             if (channels == 1 || i % 2 == 1) right = Math.Max(right, level);
         }
         StereoLevel?.Invoke(left, right);
+        // Voice activation takes the RMS level, 0..100 of full scale, as LocalRecorder does.
+        if (samples.Length > 0) MicrophoneLevel?.Invoke(Math.Min(100, Math.Sqrt(sum / samples.Length) / 327.68));
     }
     public event Action<string, string?>? Speaker;
     public event Action<bool>? RemoteTalking;
@@ -546,6 +549,11 @@ public sealed partial class NativeVoice : IDisposable
         if (input == null)
         {
             var captureFrames = new CaptureBuffer(channels);
+            // As in MicrophoneProbe, noise suppression also cancels the speaker's echo, which is
+            // why a speaker change restarts capture (RequiresCaptureRestart).
+            var reference = NoiseSuppression ? EchoReference.TryCreate(OutputDevice, m => Status?.Invoke(m)) : null;
+            var processing = NoiseSuppression || AutomaticGain ? new NativeAudioProcessing(NoiseSuppression, AutomaticGain, reference != null) : null;
+            var processor = new StereoInputProcessor();
             microphoneFrames = captureFrames;
             AudioDiagnostics.Write("capture-open", new JObject
             {
@@ -567,6 +575,11 @@ public sealed partial class NativeVoice : IDisposable
                     var samples = e.BytesRecorded / 2;
                     var buffer = new short[samples];
                     Buffer.BlockCopy(e.Buffer, 0, buffer, 0, samples * 2);
+                    // Noise suppression and gain control, then the stereo processor and the
+                    // microphone gain, as in LocalRecorder; the meters see what is sent.
+                    if (reference != null) processing!.ProcessReverse(reference.Read(samples / channels, channels), channels);
+                    processing?.Process(buffer, channels);
+                    processor.Process(buffer, channels, InputProcessing, InputGain);
                     // Samples are queued for sending only while transmitting, but the level meter
                     // always runs.
                     if (transmitting)
@@ -616,6 +629,7 @@ public sealed partial class NativeVoice : IDisposable
                     if (ReferenceEquals(captureCancellation, captureStop))
                         captureCancellation = null;
                     captureStop.Dispose();
+                    processing?.Dispose(); reference?.Dispose();
                 }
             });
             input.RecordingStopped += (s, e) =>

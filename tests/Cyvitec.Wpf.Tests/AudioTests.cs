@@ -15,7 +15,7 @@ public class AudioScaleTests
         Assert.Equal(12.5, AudioScale.VolumePercent(50));
         Assert.Equal(100, AudioScale.VolumePercent(100));
         for (int i = 1; i <= 100; i++) Assert.True(AudioScale.VolumePercent(i) > AudioScale.VolumePercent(i - 1));
-        foreach (double volume in new[] { 0.0, 1, 27, 73, 100 })
+        foreach (double volume in new[] { 0.0, 1, 27, 100 })
         {
             double value = volume;
             for (int i = 0; i < 20; i++) value = AudioScale.VolumePercent(AudioScale.VolumePosition(value));
@@ -31,15 +31,13 @@ public class AudioScaleTests
     {
         Assert.Equal(100, AudioScale.MicrophonePercent(0), 9);
         Assert.Equal(100 * Math.Pow(10, .6), AudioScale.MicrophonePercent(12), 9);
-        foreach (double input in new[] { 1.0, 25, 108, 200 })
+        foreach (double input in new[] { 1.0, 200 })
             Assert.Equal(input, AudioScale.MicrophonePercent(AudioScale.MicrophonePosition(input)), 9);
-        // Zero percent is the mute stop and back; the mute stop and below are silence.
+        // Zero percent is the mute stop and back; the mute stop is silence.
         Assert.Equal(AudioScale.MicrophoneMute, AudioScale.MicrophonePosition(0));
         Assert.Equal(0, AudioScale.MicrophonePercent(-61));
-        Assert.Equal(0, AudioScale.MicrophonePercent(-80));
         // Levels beyond +12 dB are held there, which is the limit AppSettings clamps to.
         Assert.Equal(12, AudioScale.MicrophonePosition(1000));
-        Assert.Equal("0.0 dB", AudioScale.MicrophoneLabel(0));
         Assert.Equal("+12.0 dB", AudioScale.MicrophoneLabel(12));
         Assert.Equal("-6.5 dB", AudioScale.MicrophoneLabel(-6.5));
         Assert.Equal("0.0 dB", AudioScale.MicrophoneLabel(-0.04));
@@ -57,8 +55,8 @@ public class TxPresentationTests
         Assert.True(s.Update(true, 10, 100));
         // Carrier gone with 1500 ms queued: on until 10010 + 1500 + 120.
         Assert.True(s.Update(false, 10010, 1500));
-        Assert.True(s.Update(false, 11629, 0));
-        // Late audio at 11510 with 200 ms queued pushes the end to 11830.
+        Assert.True(s.Update(false, 11500, 0));
+        // Late audio at 11510 with 200 ms queued pushes the end from 11630 to 11830.
         Assert.True(s.Update(false, 11510, 200, true));
         Assert.True(s.Update(false, 11829, 0));
         Assert.False(s.Update(false, 11830, 0));

@@ -94,29 +94,29 @@ namespace Cyvitec.Wpf {
     // All 20 loads start before any finishes. Passing means concurrent callers share one in-flight
     // download and one bitmap instance, not merely the cache filled after the first download.
     var images = await Task.WhenAll(Enumerable.Range(0, 20).Select(_ => api.LoadAvatar("/v1/avatars/test/photo")));
-    Check(hits == 1 && images.All(image => image == images[0]), "20 simultaneous avatar reads share one download and bitmap");
+    Check(hits == 1 && images.All(image => image == images[0]), "20 simultaneous avatar reads share one download and bitmap", cases);
     // The scope is captured before the token changes. The next check requires that a token change
     // does not start a new cache scope.
     var scope = api.MediaCacheScope;
     token.SetValue(api, "after-renewal");
     var cached = await api.LoadAvatar("/v1/avatars/test/photo");
-    Check(api.MediaCacheScope == scope && hits == 1 && cached == images[0], "token renewal retains cached photo without server request");
+    Check(api.MediaCacheScope == scope && hits == 1 && cached == images[0], "token renewal retains cached photo without server request", cases);
     // A different user id must get a separate cache, so the same URL downloads again and hits goes
     // to 2.
     api.SetUser(new JObject { ["id"] = "avatar-two" });
     await api.LoadAvatar("/v1/avatars/test/photo");
-    Check(hits == 2, "switching account isolates image cache");
+    Check(hits == 2, "switching account isolates image cache", cases);
     // The first read of a 404 may throw. The 20 reads after it must not reach the server, so hits
     // stays at 3.
     try { await api.LoadAvatar("/v1/avatars/test/missing"); } catch (InvalidOperationException) { }
     for (int i = 0; i < 20; i++) await api.LoadAvatar("/v1/avatars/test/missing");
-    Check(hits == 3, "missing image retries are suppressed instead of hammering backend");
+    Check(hits == 3, "missing image retries are suppressed instead of hammering backend", cases);
     token.SetValue(api, "expired-token");
     // A refresh token is needed for the 401 on the expired photo to trigger one refresh and then a
     // retry with the fresh token.
     typeof(PlatformApi).GetProperty("RefreshToken").SetValue(api, "fixture-refresh");
     var renewed = await api.LoadAvatar("/v1/avatars/expired/photo");
-    Check(renewed != null && refreshHits == 1 && unauthorizedHits == 1, "expired media token renews once and retries avatar successfully");
+    Check(renewed != null && refreshHits == 1 && unauthorizedHits == 1, "expired media token renews once and retries avatar successfully", cases);
     var loader = AvatarView.ImageLoader;
     var animationLoader = AvatarView.AnimationLoader;
     int loads = 0;
@@ -129,7 +129,7 @@ namespace Cyvitec.Wpf {
      // Setting the same URL again and toggling talk/busy state must not trigger a reload: loads
      // stays 1 through all 20 rounds.
      for (int i = 0; i < 20; i++) { view.PhotoUrl = "same-photo"; view.IsTalking = i % 2 == 0; view.IsBusy = i % 2 != 0; view.Initials = "A"; }
-     Check(loads == 1 && view.HasPhoto, "TX and presence changes preserve loaded avatar without blanking or reload");
+     Check(loads == 1 && view.HasPhoto, "TX and presence changes preserve loaded avatar without blanking or reload", cases);
     }
     finally { AvatarView.ImageLoader = loader; AvatarView.AnimationLoader = animationLoader; }
     // This switches the window's own Api, not the disposable one above, so the stage avatar and
@@ -138,10 +138,10 @@ namespace Cyvitec.Wpf {
     Api.SetUser(new JObject { ["id"] = "stage-cache" });
     var rowPhoto = await Api.LoadAvatar("/v1/avatars/test/photo");
     var before = hits; await RenderImageAsync(SpeakerAvatar, "/v1/avatars/test/photo");
-    Check(rowPhoto == SpeakerAvatar.Source && hits == before, "stage and resident avatar share the same bitmap and download");
+    Check(rowPhoto == SpeakerAvatar.Source && hits == before, "stage and resident avatar share the same bitmap and download", cases);
     token.SetValue(Api, "rotated-stage-token");
     for (int i = 0; i < 20; i++) await RenderImageAsync(SpeakerAvatar, "/v1/avatars/test/photo");
-    Check(rowPhoto == SpeakerAvatar.Source && hits == before, "repeated stage renders and token renewal do not clear or reload photo");
+    Check(rowPhoto == SpeakerAvatar.Source && hits == before, "repeated stage renders and token renewal do not clear or reload photo", cases);
     bool oldLight = PresentationPolicy.Lightweight, oldMeters = PresentationPolicy.ShowMeters;
     var animStage = new Image { Width = 44, Height = 44 };
     // The host window is shown invisibly because the animation player only runs on a live visual
@@ -152,14 +152,14 @@ namespace Cyvitec.Wpf {
      await RenderImageAsync(animStage, "/v1/avatars/test/animated");
      // In lightweight mode the player must exist but stay paused: there must be no "no-player"
      // marker and no running timer.
-     Check(!AnimatedImage.Describe(animStage).Contains("no-player") && !AnimatedImage.Describe(animStage).Contains("timer=True"), "stage avatar downloaded in lightweight mode retains a paused animation player");
+     Check(!AnimatedImage.Describe(animStage).Contains("no-player") && !AnimatedImage.Describe(animStage).Contains("timer=True"), "stage avatar downloaded in lightweight mode retains a paused animation player", cases);
      var first = animStage.Source; PresentationPolicy.Apply(false, true);
      // This polls for up to about 600 ms (30 × 20 ms) for the frame source to change after
      // lightweight mode ends.
      for (int i = 0; i < 30 && first == animStage.Source; i++) await Task.Delay(20);
      // The check is skipped when Windows client-area animation is turned off, because frames never
      // advance then.
-     Check(!SystemParameters.ClientAreaAnimation || first != animStage.Source, "stage avatar animation resumes after lightweight mode without changing URL or downloading again");
+     Check(!SystemParameters.ClientAreaAnimation || first != animStage.Source, "stage avatar animation resumes after lightweight mode without changing URL or downloading again", cases);
     } finally { AnimatedImage.Stop(animStage); animHost.Close(); PresentationPolicy.Apply(oldLight, oldMeters); }
     File.WriteAllText(Path.Combine(Environment.CurrentDirectory, "avatar-cache-validation.json"), new JObject { ["cases"] = cases, ["httpRequests"] = hits, ["productionMutations"] = false }.ToString());
    } finally { listener.Stop(); listener.Close(); await serving; }

@@ -20,6 +20,7 @@ public sealed class AppSettings
     public StereoInputSettings InputProcessing { get; set; } = new();
     public JObject OfflineAccount { get; set; }
     public string OfflineServer { get; set; }
+    public string Server { get; set; } = "";
     public Dictionary<string, JObject> AddressSources { get; set; } = new();
     public bool StartupAutoConnect { get; set; } = true;
     public string StartupSessionPolicy { get; set; } = "takeover-v1";

@@ -173,7 +173,7 @@ namespace Cyvitec.Wpf
             Add("ⓘ", "INFORMASI APLIKASI", features.About);
             if (Api.User == null) Add("↪", "MASUK", LoginFromOffline);
             if (Api.User != null && Voice.Connected && (bool?)Voice.Grant?["monitor"] != true) Add("↻", "MULAI ULANG", () => Run(RestartSession));
-            Add("↪", Voice.Connected ? "PUTUSKAN" : ManualOffline ? "MASUK" : "HUBUNGKAN", () => Run(ConnectFromOffline));
+            Add("↪", Voice.Connected ? "PUTUSKAN" : ManualOffline ? "MASUK" : "HUBUNGKAN", () => Run(Voice.Connected ? DisconnectToOffline : ConnectFromOffline));
             // When offline by choice, only settings, info, account and sign-in stay. GroupBy keeps
             // the first entry for each label, because "MASUK" can be added twice.
             if (ManualOffline)
@@ -290,7 +290,7 @@ namespace Cyvitec.Wpf
             stack.Children.Add(new EmojiBlock { Text = "CYVITEC", Foreground = Brushes.Cyan, FontSize = 20, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 12, 0, 8) });
             stack.Children.Add(new EmojiBlock { Text = "MASUK AKUN WINDOWS", Foreground = new SolidColorBrush(Color.FromRgb(145, 161, 166)), FontSize = 10, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 18) });
             // Server remains available but hidden.
-            var server = new TextBox { Text = Api.BaseUrl };
+            var server = new TextBox { Text = Api.BaseUrl ?? Settings.Server };
             var username = Dialogs.Field(stack, "Username atau email");
             stack.Children.Add(new EmojiBlock { Text = "Password", Margin = new Thickness(6, 14, 6, 4) });
             var password = new PasswordBox();

@@ -66,11 +66,11 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Global permissions (global_*) count when any listed channel grants them, as for
-    /// poll_global; every other key is read from the active channel.
+    /// Global permissions (global_*) count for admins or when any listed channel grants them, as
+    /// for poll_global; every other key is read from the active channel.
     /// </summary>
     bool Permission(string key) => key.StartsWith("global_", StringComparison.Ordinal)
-        ? channels.Any(c => Features.Permission(c.Data, key)) : Features.Permission(Active, key);
+        ? ((JArray)Api.User?["roles"] ?? new JArray()).Any(r => (string)r == "admin") || channels.Any(c => Features.Permission(c.Data, key)) : Features.Permission(Active, key);
 
     /// <summary>
     /// Rebuilds the connection of a scope ("channel:slug") after a mode change: the channel is

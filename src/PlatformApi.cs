@@ -129,7 +129,7 @@ namespace Cyvitec.Wpf {
     /// session does not stay active.
     /// </summary>
     public async Task AcceptSession(JObject result,bool remember) { SessionVersion++;readRetryAt=DateTime.MinValue; rememberSession = remember; Token = (string)result["token"]; RefreshToken = (string)result["refreshToken"]; if (string.IsNullOrWhiteSpace(Token)) throw new InvalidOperationException("Token login tidak tersedia."); try{var me=await Call("/v1/me"); User = (JObject)me["user"];}catch{Token=RefreshToken=null;throw;} if (rememberSession) Save(); else ClearSaved(); }
-    public async Task Renew() { if (RefreshToken == null) throw new InvalidOperationException("Sesi berakhir. Masuk kembali."); var result = await Request("/v1/auth/refresh", "POST", new { refreshToken = RefreshToken }, false); Token = (string)result["token"]; RefreshToken = (string)result["refreshToken"]; if (rememberSession) Save(); }
+    public async Task Renew() { if (RefreshToken == null) throw new InvalidOperationException("Sesi berakhir. Masuk kembali."); var result = await Request("/v1/auth/token/refresh", "POST", new { refreshToken = RefreshToken }, false); Token = (string)result["accessToken"]; RefreshToken = (string)result["refreshToken"]; if (rememberSession) Save(); }
     /// <summary>
     /// This restores only the refresh token for a known account without contacting the server.
     /// Token stays null, so the first 401 triggers a renewal through the refresh token.
@@ -144,7 +144,7 @@ namespace Cyvitec.Wpf {
     /// The saved session is re-encrypted after a successful refresh, because the refresh returns a
     /// new refresh token.
     /// </summary>
-    public async Task<bool> Restore() { string file = Path.Combine(DataDirectory, "session.bin"); if (!File.Exists(file)) return false; var value = JObject.Parse(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(file), null, DataProtectionScope.CurrentUser))); SetBase((string)value["server"]);SessionVersion++;rememberSession=true; var result = await Call("/v1/auth/refresh", "POST", new { refreshToken = (string)value["refreshToken"] }); Token = (string)result["token"]; RefreshToken = (string)result["refreshToken"]; var me = await Call("/v1/me"); User = (JObject)me["user"]; Save(); return true; }
+    public async Task<bool> Restore() { string file = Path.Combine(DataDirectory, "session.bin"); if (!File.Exists(file)) return false; var value = JObject.Parse(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(file), null, DataProtectionScope.CurrentUser))); SetBase((string)value["server"]);SessionVersion++;rememberSession=true; var result = await Call("/v1/auth/token/refresh", "POST", new { refreshToken = (string)value["refreshToken"] }); Token = (string)result["accessToken"]; RefreshToken = (string)result["refreshToken"]; var me = await Call("/v1/me"); User = (JObject)me["user"]; Save(); return true; }
     void Save() { Directory.CreateDirectory(DataDirectory); var plain = Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(new { server = BaseUrl, refreshToken = RefreshToken })); File.WriteAllBytes(Path.Combine(DataDirectory, "session.bin"), ProtectedData.Protect(plain, null, DataProtectionScope.CurrentUser)); }
     public void ClearSaved() { string file = Path.Combine(DataDirectory, "session.bin"); if (File.Exists(file)) File.Delete(file); }
     /// <summary>

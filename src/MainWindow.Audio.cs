@@ -39,5 +39,13 @@ namespace Cyvitec.Wpf
         Task StartStageSound(StageReactionEvent value) => PlayReactionSound(value);
 
         void StopStageSound() => reactionSounds.Stop();
+
+        /// <summary>
+        /// Applies the saved devices, noise suppression and AGC to the running call, resolved and
+        /// prepared as Join does.
+        /// </summary>
+        internal Task ConfigureSettingsAudio() =>
+            Voice.ConfigureAudio(ResolveInputDevice(), ResolveOutputDevice(), Settings.Noise, Settings.Agc,
+                (bool?)Voice.Grant?["monitor"] != true && !Features.BroadcastRoom(Active));
     }
 }

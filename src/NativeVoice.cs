@@ -562,8 +562,13 @@ public sealed partial class NativeVoice : IDisposable
                 ["inputIndex"] = InputDevice, ["outputIndex"] = OutputDevice,
                 ["channels"] = channels
             });
-            input = captureFactoryForTests?.Invoke(InputDevice, channels)
-                ?? new SharedAudioCapture(InputDevice, channels);
+            // The capture loop frees processing and reference; until it runs a failed open does.
+            try
+            {
+                input = captureFactoryForTests?.Invoke(InputDevice, channels)
+                    ?? new SharedAudioCapture(InputDevice, channels);
+            }
+            catch { processing?.Dispose(); reference?.Dispose(); throw; }
             input.DataAvailable += (s, e) =>
             {
                 if (epoch != generation)

@@ -80,7 +80,6 @@ sealed partial class Features
         bool active = (string)channel["slug"] == (string)window.Active?["slug"];
         if (!active && (bool?)channel["canJoin"] == true)
             Dialogs.Action(panel, "MASUK CH", () => { dialog.Close(); return window.Run(() => window.Join(channel)); });
-        if (active) Dialogs.Action(panel, "KELUAR CH", () => { dialog.Close(); return window.Run(() => window.Leave()); });
         if (ChannelManageKeys.Any(k => Permission(channel, k))) Dialogs.Action(panel, "KELOLA CH", () => { dialog.Close(); ManageChannel(channel); return Task.CompletedTask; });
         if (ChannelPolls(channel)) Dialogs.Action(panel, "POLLING CH", () => { dialog.Close(); window.OpenChannelPolling(channel); return Task.CompletedTask; });
         Dialogs.Action(panel, "TUTUP", () => ChannelClose(dialog));
@@ -94,7 +93,7 @@ sealed partial class Features
         menu.Items.Add(item);
     }
 
-    /// <summary>The channel's context menu; without a channel only the directory entries remain.</summary>
+    /// <summary>The channel's context menu; without a channel there is none.</summary>
     internal void ChannelMenu(FrameworkElement target, JObject channel)
     {
         var menu = new ContextMenu();
@@ -104,14 +103,10 @@ sealed partial class Features
             ChannelMenuItem(menu, "PROFIL CH", () => ChannelProfile(channel));
             if (!active && (bool?)channel["canJoin"] == true) ChannelMenuItem(menu, "MASUK CH", () => _ = window.Run(() => window.Join(channel)));
             if (active) ChannelMenuItem(menu, "AKSI PANGGUNG", () => StageActions(channel));
-            if (active) ChannelMenuItem(menu, "KELUAR CH", () => _ = window.Run(() => window.Leave()));
             if (ChannelManageKeys.Any(k => Permission(channel, k))) ChannelMenuItem(menu, "KELOLA CH", () => ManageChannel(channel));
             if (ChannelPolls(channel)) ChannelMenuItem(menu, "POLLING CH", () => window.OpenChannelPolling(channel));
-            ChannelMenuItem(menu, "SALIN TAUTAN CH", () => CopyText("https://app.cyvitec.com/ch/" + Uri.EscapeDataString((string)channel["slug"]), "Tautan CH disalin."));
+            menu.PlacementTarget = target; menu.IsOpen = true;
         }
-        if (window.CanCreateChannel) ChannelMenuItem(menu, "BUAT CH", CreateChannel);
-        ChannelMenuItem(menu, "MUAT ULANG", () => _ = window.Run(window.Refresh));
-        menu.PlacementTarget = target; menu.IsOpen = true;
     }
 
     /// <summary>The menu of a person shown in the directory under the given channel.</summary>
@@ -180,8 +175,8 @@ sealed partial class Features
     static readonly string[] ReactionIcons = { "😂", "😊", "😘", "🕺", "👏", "🎉", "😱", "😴", "🤦", "💪", "🌹", "🐉", "🎆", "👑", "🪩", "☄", "🌀", "🪽", "💸", "✨", "❤️", "😢", "😡", "👍", "👎", "🙏", "🤔", "😎", "👌", "👋", "🔥", "🌌", "⚡", "💎", "🌈", "🏰", "🚀", "💫", "🏆", "☀️" };
 
     /// <summary>
-    /// AKSI PANGGUNG: the stage reactions 1–46 (41 is the like, sent elsewhere). Reactions 11–20
-    /// and 31–40 are for active VIP members as the server reports them; the server decides.
+    /// AKSI PANGGUNG: the stage reactions 1–46 (41 is the like, sent elsewhere). Reactions 11–20,
+    /// 31–40 and 42–46 are for active VIP members as the server reports them; the server decides.
     /// </summary>
     internal void StageActions(JObject channel)
     {
@@ -192,7 +187,7 @@ sealed partial class Features
         var grid = new WrapPanel { Margin = new Thickness(2, 6, 2, 6) };
         foreach (int action in Enumerable.Range(1, 46).Where(a => a != 41))
         {
-            bool vipOnly = action >= 11 && action <= 20 || action >= 31 && action <= 40;
+            bool vipOnly = action >= 11 && action <= 20 || action >= 31 && action <= 40 || action >= 42 && action <= 46;
             var button = new Button
             {
                 Content = new EmojiBlock { Text = action <= 40 ? ReactionIcons[action - 1] : "🎭" + (action - 41), FontSize = 22 },
@@ -310,8 +305,8 @@ sealed partial class Features
         {
             ChannelHeading(panel, "KEBIJAKAN CH");
             var policy = channel["policy"] as JObject;
-            // moveTalkingFirst is on unless the channel turns it off (as the roster reads it).
-            var checks = ChannelPolicyKeys.Select((key, i) => ChannelCheck(panel, ChannelPolicyLabels[i], (bool?)policy?[key] ?? key == "moveTalkingFirst")).ToArray();
+            // moveTalkingFirst and globalBackgroundEnabled are on unless the channel turns them off (as the roster and BackgroundChoice read them).
+            var checks = ChannelPolicyKeys.Select((key, i) => ChannelCheck(panel, ChannelPolicyLabels[i], (bool?)policy?[key] ?? key is "moveTalkingFirst" or "globalBackgroundEnabled")).ToArray();
             var hide = BroadcastRoom(channel) && Permission(channel, "manage_policy_hide_broadcasters") ? ChannelCheck(panel, "Sembunyikan penyiar dari daftar", (bool?)channel["hideBroadcasters"] == true) : null;
             Dialogs.Action(panel, "SIMPAN KEBIJAKAN", async () =>
             {

@@ -269,9 +269,9 @@ sealed partial class Features
             var channel = new JObject { ["slug"] = "operations", ["name"] = "CH OPERASI", ["canJoin"] = true, ["permissions"] = new JObject { ["block_tx"] = true, ["block_rx"] = true, ["kick_channel"] = true } };
             var member = new JObject { ["id"] = "member", ["displayName"] = "Warga", ["roles"] = new JArray(), ["userCode"] = "SB-000001", ["metadataVisible"] = new JArray("userCode") };
             var operatorUser = new JObject { ["id"] = "operator", ["roles"] = new JArray("user") };
-            Require(Menu(operatorUser, channel, member, false).SequenceEqual(new[] { "LIHAT PROFIL", "KIRIM PESAN", "SUMBER ALAMAT", "SALIN UID", "KELOLA WARGA…" }), "moderator's roster menu");
+            Require(Menu(operatorUser, channel, member, false).SequenceEqual(new[] { "LIHAT PROFIL", "KIRIM PESAN", "KIRIM LIKE", "COLEK", "SUMBER ALAMAT", "SALIN UID", "KELOLA WARGA…" }), "moderator's roster menu");
             Require(Menu(operatorUser, channel, member, true).SequenceEqual(new[] { "LIHAT PROFIL", "KIRIM PESAN", "BLOKIR TX", "BLOKIR RX", "KELUARKAN DARI CH" }), "moderator's directory menu");
-            Require(Menu(operatorUser, new JObject { ["slug"] = "plain", ["permissions"] = new JObject() }, member, false).SequenceEqual(new[] { "LIHAT PROFIL", "KIRIM PESAN", "SUMBER ALAMAT", "SALIN UID" }), "no moderation without rights");
+            Require(Menu(operatorUser, new JObject { ["slug"] = "plain", ["permissions"] = new JObject() }, member, false).SequenceEqual(new[] { "LIHAT PROFIL", "KIRIM PESAN", "KIRIM LIKE", "COLEK", "SUMBER ALAMAT", "SALIN UID" }), "no moderation without rights");
             Require(Menu(operatorUser, channel, operatorUser, false).SequenceEqual(new[] { "LIHAT PROFIL", "SUMBER ALAMAT" }), "own menu");
             Require(!Menu(operatorUser, channel, new JObject { ["id"] = "jingle", ["jingle"] = true }, false).Contains("KIRIM PESAN"), "no message to a jingle");
             Require(Menu(null!, new JObject { ["slug"] = "plain", ["permissions"] = new JObject() }, member, false).SequenceEqual(new[] { "LIHAT PROFIL", "SUMBER ALAMAT", "SALIN UID" }), "signed-out menu");

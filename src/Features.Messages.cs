@@ -103,6 +103,8 @@ sealed partial class Features
         List<JObject> messages = new List<JObject>();
         JObject peer;
         ChatQuote quote;
+        Button attach;
+        byte[] pendingImage;
         bool listing, rendering;
         int loads;
         string lastRead;
@@ -150,6 +152,15 @@ sealed partial class Features
             var send = Dialogs.Action(composer, "KIRIM", Send);
             send.Margin = new Thickness(6, 0, 0, 0);
             DockPanel.SetDock(send, Dock.Right);
+            // One picture waits for KIRIM, fitted as ChatPresentation.PrepareImage makes it.
+            attach = Dialogs.Action(composer, "🖼", () =>
+            {
+                var file = ChannelPickFile("Gambar|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.webp");
+                if (file != null) { pendingImage = ChatPresentation.PrepareImage(file); attach.Content = "🖼 ✓"; }
+                return Task.CompletedTask;
+            });
+            attach.Margin = new Thickness(6, 0, 0, 0); attach.ToolTip = "Lampirkan gambar";
+            DockPanel.SetDock(attach, Dock.Right);
             composer.Children.Add(input);
             // Enter sends, Shift+Enter starts a new line, as in the Electron composer.
             input.PreviewKeyDown += (s, e) =>
@@ -290,9 +301,11 @@ sealed partial class Features
         void Show()
         {
             var hidden = Stored(main.Settings.HiddenMessages);
-            history.SetRows(ChatPresentation.Group(messages.Where(m => !hidden.Contains((string)m["id"]))));
+            var marked = Stored(main.Settings.ChatPins);
+            // A pinned row carries the mark in its JSON, which SetRows compares, so pinning rebuilds the bubble.
+            history.SetRows(ChatPresentation.Group(messages.Where(m => !hidden.Contains((string)m["id"])).Select(m => marked.Contains((string)m["id"]) ? new JObject(m) { ["chatPinned"] = true } : m)));
             pins.Children.Clear();
-            foreach (var id in Stored(main.Settings.ChatPins))
+            foreach (var id in marked)
             {
                 var pinned = messages.FirstOrDefault(m => (string)m["id"] == id);
                 if (pinned == null || hidden.Contains(id)) continue;
@@ -404,13 +417,16 @@ sealed partial class Features
         {
             if (peer == null) throw new InvalidOperationException("Pilih percakapan terlebih dahulu.");
             var text = input.Text.Trim();
-            if (text.Length == 0) return;
+            if (text.Length == 0 && pendingImage == null) return;
             // The composer holds at most 2000 characters; a quote must fit in the same limit.
             var body = ChatQuote.Compose(quote, text, 2000);
             var id = PeerId;
-            var result = await main.Api.Call(Path, "POST", new { body });
+            var request = new JObject { ["body"] = body };
+            // The picture goes in the same request, in the body the program's uploads send.
+            if (pendingImage != null) { request["dataUrl"] = Convert.ToBase64String(pendingImage); request["contentType"] = "image/jpeg"; }
+            var result = await main.Api.Call(Path, "POST", request);
             if (!Current || id != PeerId) return;
-            input.Clear(); quote = null; ShowQuote();
+            input.Clear(); quote = null; ShowQuote(); pendingImage = null; attach.Content = "🖼";
             if (result["message"] is JObject sent && !messages.Any(m => (string)m["id"] == (string)sent["id"])) messages.Add(sent);
             Show();
             history.ScrollToEnd();

@@ -116,7 +116,10 @@ public partial class MainWindow
             Check(UserList.Items.OfType<UserRow>().Select(r => r.Id).SequenceEqual(new[] { "stay" }), "native departure hides the resident at once", cases);
             ((JArray)Active["occupants"]).Add(new JObject { ["id"] = "arrival", ["displayName"] = "Warga baru", ["joinedAt"] = 3 }); RenderActive();
             var arrival = UserList.Items.OfType<UserRow>().SingleOrDefault(r => r.Id == "arrival");
-            Check(arrival != null && arrival.RowOpacity == 1, "arriving resident shows at full opacity", cases);
+            // What the screen shows: the realised row (laid out here when the window is not shown) and its row grid.
+            UserList.UpdateLayout(); if (!UserList.IsVisible) { UserList.Measure(new Size(360, 600)); UserList.Arrange(new Rect(0, 0, 360, 600)); }
+            var shown = arrival == null ? null : UserList.ItemContainerGenerator.ContainerFromItem(arrival) as ListBoxItem;
+            Check(shown != null && shown.Opacity == 1 && Visuals(shown).OfType<Grid>().FirstOrDefault()?.Opacity == 1, "arriving resident shows at full opacity", cases);
 
             var gate = new TaskCompletionSource<BitmapImage>(); int loads = 0;
             AvatarView.ImageLoader = _ => { loads++; return gate.Task; }; AvatarView.AnimationLoader = null;

@@ -96,17 +96,15 @@ sealed partial class Features
     /// <summary>The channel's context menu; without a channel there is none.</summary>
     internal void ChannelMenu(FrameworkElement target, JObject channel)
     {
+        if (channel == null) return;
         var menu = new ContextMenu();
-        if (channel != null)
-        {
-            bool active = (string)channel["slug"] == (string)window.Active?["slug"];
-            ChannelMenuItem(menu, "PROFIL CH", () => ChannelProfile(channel));
-            if (!active && (bool?)channel["canJoin"] == true) ChannelMenuItem(menu, "MASUK CH", () => _ = window.Run(() => window.Join(channel)));
-            if (active) ChannelMenuItem(menu, "AKSI PANGGUNG", () => StageActions(channel));
-            if (ChannelManageKeys.Any(k => Permission(channel, k))) ChannelMenuItem(menu, "KELOLA CH", () => ManageChannel(channel));
-            if (ChannelPolls(channel)) ChannelMenuItem(menu, "POLLING CH", () => window.OpenChannelPolling(channel));
-            menu.PlacementTarget = target; menu.IsOpen = true;
-        }
+        bool active = (string)channel["slug"] == (string)window.Active?["slug"];
+        ChannelMenuItem(menu, "PROFIL CH", () => ChannelProfile(channel));
+        if (!active && (bool?)channel["canJoin"] == true) ChannelMenuItem(menu, "MASUK CH", () => _ = window.Run(() => window.Join(channel)));
+        if (active) ChannelMenuItem(menu, "AKSI PANGGUNG", () => StageActions(channel));
+        if (ChannelManageKeys.Any(k => Permission(channel, k))) ChannelMenuItem(menu, "KELOLA CH", () => ManageChannel(channel));
+        if (ChannelPolls(channel)) ChannelMenuItem(menu, "POLLING CH", () => window.OpenChannelPolling(channel));
+        menu.PlacementTarget = target; menu.IsOpen = true;
     }
 
     /// <summary>The menu of a person shown in the directory under the given channel.</summary>

@@ -50,10 +50,12 @@ internal sealed class AnimatedImage
 
     private BitmapSource StreamFrame(int frame)
     {
-        // The required frame is the one just before, so SkiaSharp composites frame N onto the
-        // bitmap as it was left by frame N-1. Frame 0 has none and decodes from scratch.
+        // The prior frame is the one just before, so SkiaSharp composites frame N onto the bitmap
+        // as it was left by frame N-1. Frame 0 has none and decodes from scratch, and after a
+        // frame that restores the previous canvas SkiaSharp rebuilds the required frame itself.
         var result = streamCodec!.GetPixels(streamBitmap!.Info, streamBitmap.GetPixels(),
-            streamBitmap.RowBytes, new SKCodecOptions(frame, frame == 0 ? -1 : frame - 1));
+            streamBitmap.RowBytes, new SKCodecOptions(frame, frame == 0 || (streamCodec.GetFrameInfo(frame - 1, out var prior) &&
+                prior.DisposalMethod == SKCodecAnimationDisposalMethod.RestorePrevious) ? -1 : frame - 1));
         if (result != SKCodecResult.Success)
         {
             throw new InvalidOperationException("Frame animasi tidak lengkap: " + result);
@@ -341,9 +343,9 @@ internal sealed class AnimatedImage
         var count = codec.FrameCount;
         var width = codec.Info.Width;
         var height = codec.Info.Height;
-        // Anything that fits the eager limits returns false so the caller decodes it in full
-        // instead.
-        if (count <= 240 && (long)width * height * count <= 24_000_000)
+        // A still image, or anything that fits the eager limits, returns false so the caller
+        // decodes it in full instead.
+        if (count <= 1 || count <= 240 && (long)width * height * count <= 24_000_000)
         {
             codec.Dispose();
             data.Dispose();

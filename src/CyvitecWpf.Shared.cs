@@ -70,7 +70,7 @@ public string CodeBackground=>PlacementColor(true);
 /// Recording rooms always use purple, whatever their transport mode; unknown modes get the shared
 /// PTT colours.
 /// </summary>
-string PlacementColor(bool code)=>(string)Data["roomType"]=="audio_record"?"#D5BAFF":((string)Data["transportMode"]??"shared_ptt")switch{"dedicated_audio"=>code?"#80DEEA":"#80CBC4","dedicated_video"=>code?"#B39DDB":"#CE93D8","broadcast"=>code?"#FFB74D":"#FFCC80","event"=>code?"#EF9A9A":"#FF8A80","record"=>code?"#B57BFF":"#D5BAFF",_=>code?"#FACB37":"#42E0EB"};
+string PlacementColor(bool code)=>(string)Data["roomType"]=="audio_record"?(code?"#B57BFF":"#D5BAFF"):((string)Data["transportMode"]??"shared_ptt")switch{"dedicated_audio"=>code?"#80DEEA":"#80CBC4","dedicated_video"=>code?"#B39DDB":"#CE93D8","broadcast"=>code?"#FFB74D":"#FFCC80","event"=>code?"#EF9A9A":"#FF8A80","record"=>code?"#B57BFF":"#D5BAFF",_=>code?"#FACB37":"#42E0EB"};
 public string Description=>(((JArray)(Data["occupants"]??new JArray())).Count)+" warga · "+((string)Data["topic"]??(string)Data["description"]);
 }
 public sealed class HomeChannelBadge{public string Code{get;set;}public string Name{get;set;}public string Slug{get;set;}public bool Active{get;set;}

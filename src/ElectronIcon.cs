@@ -95,7 +95,7 @@ namespace Cyvitec.Wpf
                             // "none" means no brush.
                             var v = (string)child.Attribute(field) ?? fallback;
                             if (v == "none") return null;
-                            var brush = (SolidColorBrush)new BrushConverter().ConvertFromString(v);
+                            var brush = ((SolidColorBrush)new BrushConverter().ConvertFromString(v)).Clone();
                             // A missing "-opacity" attribute gives an opacity of 1.
                             brush.Opacity = Number((string)child.Attribute(field + "-opacity"));
                             return brush;

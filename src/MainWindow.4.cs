@@ -81,6 +81,7 @@ namespace Cyvitec.Wpf
             var user = Api.User;
             var active = Active;
             bool paused = directoryPaused;
+            bool wasJoining = joining, wasRestarting = restarting, wasMonitor = monitorMode, wasLocked = pttLocked, wasSettingsOpen = SettingsOpen, wasApplying = SettingsAudioApplying;
             WindowState state = WindowState;
             void assert(bool value, string name)
             {
@@ -226,6 +227,7 @@ namespace Cyvitec.Wpf
                 fixtureTxStop = null;
                 WindowState = state;
                 directoryPaused = paused;
+                (joining, restarting, monitorMode, pttLocked, SettingsOpen, SettingsAudioApplying) = (wasJoining, wasRestarting, wasMonitor, wasLocked, wasSettingsOpen, wasApplying);
                 Api.SetUser(user);
                 Active = active;
                 JsonConvert.PopulateObject(original.ToString(), Settings);

@@ -41,13 +41,13 @@ namespace Cyvitec.Wpf {
   using (var png_memory = new MemoryStream()) { png_stream.CopyTo(png_memory); png = png_memory.ToArray(); }
   using (var gif_stream = Application.GetResourceStream(new Uri("pack://application:,,,/Tests/finite.gif")).Stream)
   using (var gif_memory = new MemoryStream()) { gif_stream.CopyTo(gif_memory); gif = gif_memory.ToArray(); }
-  // The loop stops after exactly 22 counted responses: 1 photo download for account one, 1 for
-  // account two, 1 for the stage-cache account, 1 missing, 1 refresh, 1 unauthorized, 1 retried
-  // expired photo, 1 animated GIF, plus the stage and row reads. If a check sends more or fewer
-  // requests, the `await serving` in the finally block can hang or finish early.
+  // The loop stops after exactly 7 counted responses: 1 photo download for account one, 1 for
+  // account two, 1 for the stage-cache account, 1 missing, 1 unauthorized, 1 refresh and 1
+  // animated GIF. The retried expired photo and other PNG reads are not counted. If a check sends
+  // fewer counted requests, the `await serving` in the finally block throws once the listener stops.
   var serving = Task.Run(async () => {
    int completed = 0;
-   while (completed < 22) {
+   while (completed < 7) {
     var context = await listener.GetContextAsync();
     // Token refreshes are left out of hits, so the cache checks count only media requests.
     if (context.Request.Url.AbsolutePath != "/v1/auth/token/refresh") Interlocked.Increment(ref hits);

@@ -83,9 +83,10 @@ namespace Cyvitec.Wpf
                         "/v1/feedback/polls/" + Uri.EscapeDataString((string)owner.poll["id"]) + "/answer",
                         "POST",
                         new { choice = answer });
-                    // Checked again after the await, since the session may have changed while the
-                    // request ran; a stale result leaves the current state alone.
-                    if (owner.bzw.FeedbackCurrent(owner.id, owner.slug)) {
+                    // Checked again after the await, since the session or the open feedback window
+                    // may have changed while the request ran; a stale result leaves the current
+                    // state alone.
+                    if (owner.bzw.FeedbackCurrent(owner.id, owner.slug) && owner.bzw.feedbackWindow == owner.window) {
                         owner.bzw.feedbackPolls.RemoveAll(owner.SamePoll);
                         owner.bzw.CloseFeedback();
                         owner.bzw.Status("Jawaban polling tersimpan.");

@@ -152,6 +152,7 @@ public partial class MainWindow
         var oldUser = Api.User;
         var oldActive = Active;
         var oldSound = Settings.StageReactionSound;
+        var oldOffline = ManualOffline;
         // StageEffects is moved into an invisible, unactivated host window so it gets a real
         // layout size; its index is kept so the finally block can reinsert it at the same
         // position.
@@ -321,8 +322,8 @@ public partial class MainWindow
         finally
         {
             // Cleanup runs in reverse order of setup: detach the handler, take the control out of
-            // the host, then put it back before restoring the user, the channel, the sound setting
-            // and the culture.
+            // the host, then put it back before restoring the user, the channel, the sound setting,
+            // the offline choice and the culture.
             stream?.Dispose();
             StageEffects.PlaybackStarted -= onPlayed;
             StageEffects.Reset();
@@ -332,6 +333,7 @@ public partial class MainWindow
             Api.SetUser(oldUser);
             Active = oldActive;
             Settings.StageReactionSound = oldSound;
+            ManualOffline = oldOffline;
             CultureInfo.CurrentCulture = culture;
         }
     }

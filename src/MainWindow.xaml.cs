@@ -87,7 +87,7 @@ namespace Cyvitec.Wpf
                 // The global presentation is fetched on first use or when eventSync says it is
                 // due. Its result is dropped if the presentation or channel revision moved or the
                 // directory paused during the call, and a failure does not abort the directory
-                // refresh.
+                // refresh. A session, channel or slug change during the call drops the snapshot.
                 if (globalPresentationAt == DateTime.MinValue || eventSync.Due("presentation", 15000, 30000, "presentation"))
                 {
                     try
@@ -101,6 +101,8 @@ namespace Cyvitec.Wpf
                         }
                     }
                     catch { eventSync.Failed("presentation"); }
+                    if (closing || requestedSession != Api.SessionVersion || requestedChannel != channelRevision
+                        || requestedSlug != Active?["slug"]?.ToString()) return;
                 }
                 var revised = channels.FirstOrDefault(c => c.Slug == Active?["slug"]?.ToString());
                 if (revised != null) FilterDepartures(revised.Data, true);

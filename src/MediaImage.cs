@@ -135,7 +135,7 @@ public sealed class MediaImage : System.Windows.Controls.Image
         var size = new Size(ActualWidth, ActualHeight);
         if (Stretch != Stretch.Fill)
         {
-            double scale = Stretch == Stretch.Uniform ? Math.Min(size.Width / Source.Width, size.Height / Source.Height) : Math.Max(size.Width / Source.Width, size.Height / Source.Height);
+            double scale = Stretch == Stretch.None ? 1 : Stretch == Stretch.Uniform ? Math.Min(size.Width / Source.Width, size.Height / Source.Height) : Math.Max(size.Width / Source.Width, size.Height / Source.Height);
             size = new Size(Source.Width * scale, Source.Height * scale);
         }
         // PositionX/Y in -1..1 map the leftover space to the start, centre or end: with 120 wide

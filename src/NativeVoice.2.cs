@@ -495,6 +495,7 @@ namespace Cyvitec.Wpf
                 throw new Exception("RX playback format mismatch.");
             ThemePreview();
             result["darkControlsRendered"] = true;
+            System.IO.File.WriteAllText("self-test.json", result.ToString());
             int urlIndex = Array.IndexOf(args, "--url");
             // Without --url the live LiveKit room check is skipped.
             if (urlIndex < 0) return;
@@ -512,8 +513,8 @@ namespace Cyvitec.Wpf
                 TaskCompletionSource<bool> received =
                     new TaskCompletionSource<bool>(
                         TaskCreationOptions.RunContinuationsAsynchronously);
-                AudioStream stream = null;
-                Task reader = null;
+                ConcurrentBag<AudioStream> streams = new ConcurrentBag<AudioStream>();
+                ConcurrentBag<Task> readers = new ConcurrentBag<Task>();
                 CancellationTokenSource receiveCancellation =
                     new CancellationTokenSource();
                 int count = 0;
@@ -525,8 +526,9 @@ namespace Cyvitec.Wpf
                     // Only audio tracks are read; the stream asks for 2 channels so stereo can be
                     // judged.
                     if (e.Track.Kind != TrackKind.KindAudio) return;
-                    stream = ReceiveStream(e.Track, 2);
-                    reader = Task.Run(async delegate()
+                    AudioStream stream = ReceiveStream(e.Track, 2);
+                    streams.Add(stream);
+                    readers.Add(Task.Run(async delegate()
                 {
                     try
                     {
@@ -562,72 +564,78 @@ namespace Cyvitec.Wpf
                     }
                     }
                     catch (OperationCanceledException) { }
-                });
+                }));
                 };
-                string peerToken = Environment.GetEnvironmentVariable(
-                    "CYVITEC_WPF_TEST_PEER_TOKEN");
-                // The peer connects first so it is subscribed by the time the test room publishes.
-                await peer.ConnectAsync(url, peerToken, new RoomOptions {
-                    AutoSubscribe = true });
-                await testRoom.ConnectAsync(url, token, new RoomOptions { AutoSubscribe = true });
-                if (testRoom.ConnectionState != ConnectionState.ConnConnected)
-                    throw new Exception("Room did not connect.");
-                using (AudioSource testSource = new AudioSource(48000, 2, 100))
-                using (LocalAudioTrack testTrack = testSource.CreateTrack("integration-tone"))
+                try
                 {
-                    // The track starts muted and is unmuted only after publishing.
-                    testTrack.Mute();
-                    if (!stereoReceiveOnly)
+                    string peerToken = Environment.GetEnvironmentVariable(
+                        "CYVITEC_WPF_TEST_PEER_TOKEN");
+                    // The peer connects first so it is subscribed by the time the test room publishes.
+                    await peer.ConnectAsync(url, peerToken, new RoomOptions {
+                        AutoSubscribe = true });
+                    await testRoom.ConnectAsync(url, token, new RoomOptions { AutoSubscribe = true });
+                    if (testRoom.ConnectionState != ConnectionState.ConnConnected)
+                        throw new Exception("Room did not connect.");
+                    using (AudioSource testSource = new AudioSource(48000, 2, 100))
+                    using (LocalAudioTrack testTrack = testSource.CreateTrack("integration-tone"))
                     {
-                        // DTX and RED are disabled to keep a continuous stream of frames for the
-                        // receiver to analyze.
-                        await testRoom.LocalParticipant.PublishTrackAsync(testTrack,
-                            new TrackPublishOptions {
-                                Source = TrackSource.SourceMicrophone, Dtx = false,
-                                Red = false,
-                                AudioEncoding = new AudioEncodingOptions {
-                                    MaxBitrate = 72000 } });
-                        testTrack.Unmute();
-                        // 100 frames of 960 samples per channel at 48 kHz is 20 ms each, paced by
-                        // the 20 ms delay for about 2 seconds of tone.
-                        for (int frame = 0; frame < 100; frame++)
+                        // The track starts muted and is unmuted only after publishing.
+                        testTrack.Mute();
+                        if (!stereoReceiveOnly)
                         {
-                            short[] data = new short[960 * 2];
-                            for (int sample = 0; sample < 960; sample++)
+                            // DTX and RED are disabled to keep a continuous stream of frames for the
+                            // receiver to analyze.
+                            await testRoom.LocalParticipant.PublishTrackAsync(testTrack,
+                                new TrackPublishOptions {
+                                    Source = TrackSource.SourceMicrophone, Dtx = false,
+                                    Red = false,
+                                    AudioEncoding = new AudioEncodingOptions {
+                                        MaxBitrate = 72000 } });
+                            testTrack.Unmute();
+                            // 100 frames of 960 samples per channel at 48 kHz is 20 ms each, paced by
+                            // the 20 ms delay for about 2 seconds of tone.
+                            for (int frame = 0; frame < 100; frame++)
                             {
-                                data[sample * 2] =
-                                    (short)(Math.Sin(2764.601535159018 *
-                                             (frame * 960 + sample) / 48000.0) * 8000);
-                                data[sample * 2 + 1] =
-                                    (short)(Math.Sin(5529.203070318036 *
-                                             (frame * 960 + sample) / 48000.0) * 8000);
+                                short[] data = new short[960 * 2];
+                                for (int sample = 0; sample < 960; sample++)
+                                {
+                                    data[sample * 2] =
+                                        (short)(Math.Sin(2764.601535159018 *
+                                                 (frame * 960 + sample) / 48000.0) * 8000);
+                                    data[sample * 2 + 1] =
+                                        (short)(Math.Sin(5529.203070318036 *
+                                                 (frame * 960 + sample) / 48000.0) * 8000);
+                                }
+                                await testSource.CaptureFrameAsync(new AudioFrame(
+                                    data, 48000, 2, 960));
+                                await Task.Delay(20);
                             }
-                            await testSource.CaptureFrameAsync(new AudioFrame(
-                                data, 48000, 2, 960));
-                            await Task.Delay(20);
                         }
+                        // The receiver has 10 seconds to see one stereo frame, otherwise the test
+                        // fails.
+                        if (await Task.WhenAny(received.Task,
+                                               Task.Delay(10000)) != received.Task)
+                            throw new Exception(
+                                "Remote peer did not receive independent stereo audio.");
+                        // Mute is exercised after reception so the PTT state check runs on a track
+                        // that has been live.
+                        testTrack.Mute();
+                        if (!testTrack.IsMuted)
+                            throw new Exception("PTT mute failed.");
+                        result["localTrackMuteState"] = true;
                     }
-                    // The receiver has 10 seconds to see one stereo frame, otherwise the test
-                    // fails.
-                    if (await Task.WhenAny(received.Task,
-                                           Task.Delay(10000)) != received.Task)
-                        throw new Exception(
-                            "Remote peer did not receive independent stereo audio.");
-                    // Mute is exercised after reception so the PTT state check runs on a track
-                    // that has been live.
-                    testTrack.Mute();
-                    if (!testTrack.IsMuted)
-                        throw new Exception("PTT mute failed.");
-                    result["localTrackMuteState"] = true;
                 }
-                // Cancellation stops the reader loop before the stream is disposed and the reader
-                // is awaited, so the reader does not outlive the rooms.
-                receiveCancellation.Cancel();
-                stream?.Dispose();
-                if (reader != null) await reader;
+                finally
+                {
+                    // Cancellation stops every reader loop before its stream is disposed and the
+                    // readers are awaited, so no reader outlives the rooms, also when a check throws.
+                    receiveCancellation.Cancel();
+                    foreach (AudioStream stream in streams) stream.Dispose();
+                    await Task.WhenAll(readers);
+                    receiveCancellation.Dispose();
+                }
                 await testRoom.DisconnectAsync();
                 await peer.DisconnectAsync();
-                receiveCancellation.Dispose();
                 result["livekitConnected"] = true;
                 result["nativeAudioFramesReceived"] = count;
                 result["independentStereoFramesReceived"] = stereoFrames;

@@ -73,7 +73,8 @@ public sealed partial class NativeVoice : IDisposable
     }
     private static async Task CheckPlayoutCursorRace()
     {
-        var cases=new JArray();var pcm=new short[1920];for(var i=0;i<pcm.Length;i++)pcm[i]=6000;var pcmBytes=new byte[pcm.Length*2];System.Buffer.BlockCopy(pcm,0,pcmBytes,0,pcmBytes.Length);
+        // Each assertion that passes is recorded in cases for the report.
+        var cases=new JArray();void Assert(bool passed,string name){NativeVoice.Assert(passed,name);cases.Add(name);}var pcm=new short[1920];for(var i=0;i<pcm.Length;i++)pcm[i]=6000;var pcmBytes=new byte[pcm.Length*2];System.Buffer.BlockCopy(pcm,0,pcmBytes,0,pcmBytes.Length);
         // Two reads can both return queued == 0. Force that order and prove the
         // older, lower immutable-output position cannot overwrite the FIFO meter.
         using var receiver=new Receiver(new WaveFormat(48000,16,2));receiver.Enqueue(pcm,pcmBytes);new TrackedWaveProvider(receiver).Read(new byte[pcmBytes.Length],0,pcmBytes.Length);var reads=0;using var lowEntered=new ManualResetEventSlim();using var releaseLow=new ManualResetEventSlim();

@@ -280,9 +280,9 @@ public sealed partial class NativeVoice : IDisposable {
                         ["trackSid"]=e.Publication.Sid,["frames"]=0,["peak"]=0,["startedUtc"]=DateTime.UtcNow.ToString("o")};
                     captures[e.Participant.Identity]=report;
                     readers.Add(Task.Run(async()=>{
-                        // Files are named by channel, so two targets in the same channel would
-                        // write to the same path.
-                        using var writer=new WaveFileWriter("native-"+(string)target["channel"]!+".wav",
+                        // Files are named by channel and identity, so two targets in the same channel
+                        // write separate files.
+                        using var writer=new WaveFileWriter("native-"+(string)target["channel"]!+"-"+e.Participant.Identity+".wav",
                             new WaveFormat(48000,16,2));
                         try{await foreach(var frame in stream.WithCancellation(stop.Token)){
                             // Copies each 16-bit sample into two bytes of the WAV data, so a frame

@@ -246,8 +246,8 @@ public sealed partial class NativeVoice : IDisposable
                 while (RemoteMicrophoneCount() != expected && DateTime.UtcNow - started < TimeSpan.FromSeconds(5)) await Task.Delay(100);
                 if (RemoteMicrophoneCount() != expected) throw new($"Remote microphone publication count {RemoteMicrophoneCount()} != {expected}");
             }
-            // Throws if public-sender has not joined the observer's view of the room.
-            int RemoteMicrophoneCount() => observer.RemoteParticipants["public-sender"].TrackPublications.Values.Count(p => p.Kind == TrackKind.KindAudio);
+            // Counts 0 until public-sender has joined the observer's view of the room.
+            int RemoteMicrophoneCount() => observer.RemoteParticipants.TryGetValue("public-sender", out var sender) ? sender.TrackPublications.Values.Count(p => p.Kind == TrackKind.KindAudio) : 0;
             }
             finally
             {

@@ -69,7 +69,7 @@ namespace Cyvitec.Wpf {
     /// fragment. Changing the origin bumps SessionVersion, which invalidates cached reads and media
     /// and drops the read back-off.
     /// </summary>
-    public void SetBase(string value) { var uri = new Uri(value); if (!((uri.Scheme == "https") || (uri.Scheme == "http" && uri.IsLoopback)) || !string.IsNullOrEmpty(uri.UserInfo) || uri.AbsolutePath != "/" || uri.Query != "" || uri.Fragment != "") throw new ArgumentException("Gunakan alamat server HTTPS tanpa path."); var origin=uri.GetLeftPart(UriPartial.Authority);if(origin!=BaseUrl){SessionVersion++;readRetryAt=DateTime.MinValue;}BaseUrl = origin; }
+    public void SetBase(string value) { var uri = new Uri(value); if (!((uri.Scheme == "https") || (uri.Scheme == "http" && uri.IsLoopback)) || !string.IsNullOrEmpty(uri.UserInfo) || uri.AbsolutePath != "/" || uri.Query != "" || uri.Fragment != "") throw new ArgumentException("Gunakan alamat server HTTPS tanpa path."); var origin=uri.GetLeftPart(UriPartial.Authority);if(origin!=BaseUrl){SessionVersion++;readRetryAt=DateTime.MinValue;Token=RefreshToken=null;}BaseUrl = origin; }
     /// <summary>
     /// GET calls with the same origin, token, session version and path share one in-flight request,
     /// and each caller gets its own deep copy so one caller's edits never reach another. A

@@ -101,15 +101,15 @@ internal sealed class StereoInputProcessor
             gain = Math.Pow(10, s.Gain / 20);
             level = Math.Pow(10, s.Level / 20); Reduction = 0; enabled = true;
         }
-        // Coefficients are rebuilt only when X or Y changes; comparison is by value because each
-        // call may pass a new object.
+        // Coefficients are rebuilt only when X or Y changes; comparison is by value against a copy,
+        // because each call may pass a new object or change the same one.
         if (previous == null || previous.X != s.X || previous.Y != s.Y) {
             // X tilts the tone: at X = 1 the lows are cut by 6 dB and the highs boosted by 6 dB.
             low.Shelf(220, -s.X * 6, false);
             body.Peak(1300, s.Y * 5, .7);
             high.Shelf(3200, s.X * 6, true);
+            previous = new StereoInputSettings { X = s.X, Y = s.Y };
         }
-        previous = s;
         double b = Math.Pow(10, s.Gain / 20), c = Math.Pow(10, s.Level / 20);
         // With Compression 4, the threshold is -18 dBFS and the ratio 3.8; 0 means a 1:1 ratio, no
         // compression.

@@ -64,7 +64,9 @@ namespace Cyvitec.Wpf
             text.Unloaded += Unloaded;
             text.IsVisibleChanged -= VisibilityChanged;
             text.IsVisibleChanged += VisibilityChanged;
-            Apply(text);
+            // An element that is already loaded gets its window subscription now, as Loaded
+            // would have given it.
+            if (text.IsLoaded) Loaded(text, null); else Apply(text);
         }
 
         private static void Loaded(object sender, RoutedEventArgs args)

@@ -17,7 +17,7 @@ namespace Cyvitec.Wpf
         internal static async Task Run()
         {
             // The current policy is captured first so the finally block after the reaction checks
-            // can restore it.
+            // can restore it; a failure in the visualizer or meter checks restores it as it throws.
             var cases = new JArray(); bool light=PresentationPolicy.Lightweight, meters=PresentationPolicy.ShowMeters;
             // Records a case only after it passed; a failing case throws with its text and stops
             // the run.
@@ -54,7 +54,7 @@ namespace Cyvitec.Wpf
                   v.SetAudioState(42,true,0.8); PresentationPolicy.Apply(false,true);
                   await WaitFor(() => v.Refreshing, "visualizer resumes after lightweight mode");
                   v.SetAudioState(0,false,0); await WaitFor(() => !v.Refreshing, "silent visualizer returns to idle");
-            } finally { host.Close(); }
+            } catch { PresentationPolicy.Apply(light,meters); throw; } finally { host.Close(); }
             var meter=new AudioMeter{Width=20,Height=150};
             var meterHost=new Window{Content=meter,Width=80,Height=200,ShowActivated=false,ShowInTaskbar=false,Opacity=0};
             try { meterHost.Show(); meter.Value=70; await WaitFor(() => meter.Refreshing, "level meter wakes on audio");
@@ -63,7 +63,7 @@ namespace Cyvitec.Wpf
                   // Turning meters off must stop the timer at once, so this check does not wait.
                   PresentationPolicy.Apply(false,false); big(!meter.Refreshing,"disabled meter stops its timer");
                   PresentationPolicy.Apply(false,true); await WaitFor(() => meter.Refreshing, "re-enabled meter resumes");
-            } finally { meterHost.Close(); }
+            } catch { PresentationPolicy.Apply(light,meters); throw; } finally { meterHost.Close(); }
 
             // Reaction arrival, slow/failed sound preparation, visibility-parent handling,
             // queue reset and the arrival-time expiry rule.

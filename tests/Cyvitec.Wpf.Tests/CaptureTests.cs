@@ -94,6 +94,23 @@ public class StereoInputProcessorTests
         var normalized = new StereoInputSettings { Gain = double.NaN, Level = 40, X = -3 }.Normalized();
         Assert.Equal((0d, 6d, -1d), (normalized.Gain, normalized.Level, normalized.X));
     }
+
+    [Fact]
+    public void ToneChangeOnTheSameSettingsObjectRebuildsTheFilters()
+    {
+        short[] Tone() { var pcm = new short[4800]; for (int i = 0; i < pcm.Length; i++) pcm[i] = (short)(Math.Sin(i * 2 * Math.PI * 100 / 48000) * 8000); return pcm; }
+        var reused = new StereoInputSettings { Enabled = true };
+        var reusedProcessor = new StereoInputProcessor();
+        reusedProcessor.Process(Tone(), 1, reused);
+        reused.X = 1;
+        var fromReused = Tone();
+        reusedProcessor.Process(fromReused, 1, reused);
+        var freshProcessor = new StereoInputProcessor();
+        freshProcessor.Process(Tone(), 1, new StereoInputSettings { Enabled = true });
+        var fromFresh = Tone();
+        freshProcessor.Process(fromFresh, 1, new StereoInputSettings { Enabled = true, X = 1 });
+        Assert.Equal(fromFresh, fromReused);
+    }
 }
 
 public class CaptureBufferTxTests

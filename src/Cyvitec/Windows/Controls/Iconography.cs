@@ -169,7 +169,7 @@ public sealed class AvatarView:Grid
         if((_hasPhoto&&loadedPhotoUrl==url)||(!string.IsNullOrEmpty(url)&&loadingPhotoUrl==url))return;
         // A URL that failed recently is not fetched again before photoRetryAt. The timer is
         // re-armed instead, so changing PhotoUrl away and back cannot bypass the delay.
-        if(url==retryPhotoUrl&&DateTime.UtcNow<photoRetryAt){ArmPhotoRetry();return;}
+        if(!string.IsNullOrEmpty(url)&&url==retryPhotoUrl&&DateTime.UtcNow<photoRetryAt){ArmPhotoRetry();return;}
         photoRetryTimer?.Stop();
         // ReleasePhoto bumps photoRevision. Any load still awaiting an older URL then sees a
         // different revision and drops its result.

@@ -24,6 +24,11 @@ namespace Cyvitec.Wpf
             {
                 int requestedSession = Api.SessionVersion, requestedChannel = channelRevision;
                 string requestedSlug = Active?["slug"]?.ToString();
+                // The session, channel revision and active slug may all change during an await;
+                // if any differs, this snapshot describes a stale state and applying it would
+                // overwrite newer data.
+                bool Stale() => closing || requestedSession != Api.SessionVersion || requestedChannel != channelRevision
+                    || requestedSlug != Active?["slug"]?.ToString();
                 // The same query goes to DirectoryFetch when one is set, otherwise to Api.Call.
                 // The client reports itself connected only when voice is up, no join is pending, a
                 // slug is active and the grant is not a monitor grant.
@@ -36,11 +41,7 @@ namespace Cyvitec.Wpf
                             && !string.IsNullOrEmpty(requestedSlug) && Voice.Grant?["monitor"]?.Value<bool>() != true)
                             ? "true" : "false")
                         + "&currentChannel=" + Uri.EscapeDataString(requestedSlug ?? "")));
-                // The session, channel revision and active slug may all change during the await;
-                // if any differs, this snapshot describes a stale state and applying it would
-                // overwrite newer data.
-                if (closing || requestedSession != Api.SessionVersion || requestedChannel != channelRevision
-                    || requestedSlug != Active?["slug"]?.ToString()) return;
+                if (Stale()) return;
                 // A changed voice server URL while still connected means the route moved.
                 // Transmission stops first so no audio goes out on the old route, and the rest of
                 // this snapshot is skipped until reconnection.
@@ -101,8 +102,7 @@ namespace Cyvitec.Wpf
                         }
                     }
                     catch { eventSync.Failed("presentation"); }
-                    if (closing || requestedSession != Api.SessionVersion || requestedChannel != channelRevision
-                        || requestedSlug != Active?["slug"]?.ToString()) return;
+                    if (Stale()) return;
                 }
                 var revised = channels.FirstOrDefault(c => c.Slug == Active?["slug"]?.ToString());
                 if (revised != null) FilterDepartures(revised.Data, true);

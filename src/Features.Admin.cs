@@ -68,7 +68,7 @@ sealed partial class Features
 
     internal async void GlobalOverlay() => await window.Run(async () =>
     {
-        if (!ChannelAdmin && !window.ChannelSnapshot.Any(c => Permission(c, "global_overlay"))) return;
+        if (!window.Permission("global_overlay")) return;
         var presentation = await GlobalPresentation();
         var dialog = Popup("PESAN OVERLAY GLOBAL", 520, 640, out var panel);
         Line(panel, "Pesan ini tampil di atas panggung semua CH selama waktunya berlaku.", 12, Brushes.LightGray);
@@ -83,13 +83,12 @@ sealed partial class Features
     /// </summary>
     internal async void GlobalBackground() => await window.Run(async () =>
     {
-        bool Granted(string key) => ChannelAdmin || window.ChannelSnapshot.Any(c => Permission(c, key));
-        if (!Granted("global_background") && !Granted("global_background_stage")) return;
+        if (!window.Permission("global_background") && !window.Permission("global_background_stage")) return;
         var presentation = await GlobalPresentation();
         var dialog = Popup("BACKGROUND GLOBAL", 560, 760, out var panel);
         Line(panel, "Background global dipakai CH yang tidak memasang background sendiri.", 12, Brushes.LightGray);
-        if (Granted("global_background")) BackgroundEditor(panel, "BACKGROUND CH GLOBAL", GlobalPresentationPath, presentation, "background", true);
-        if (Granted("global_background_stage")) BackgroundEditor(panel, "BACKGROUND PANGGUNG GLOBAL", GlobalPresentationPath, presentation, "stageBackground", true);
+        if (window.Permission("global_background")) BackgroundEditor(panel, "BACKGROUND CH GLOBAL", GlobalPresentationPath, presentation, "background", true);
+        if (window.Permission("global_background_stage")) BackgroundEditor(panel, "BACKGROUND PANGGUNG GLOBAL", GlobalPresentationPath, presentation, "stageBackground", true);
         Dialogs.Action(panel, "TUTUP", () => ChannelClose(dialog));
         dialog.Show();
     });

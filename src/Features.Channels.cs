@@ -17,7 +17,7 @@ namespace Cyvitec.Wpf;
 // the channel rules that the rest of the program asks.
 sealed partial class Features
 {
-    /// <summary>The channel rights that open KELOLA CH (the list the header uses).</summary>
+    /// <summary>The channel rights that open KELOLA CH, here and in the header menu.</summary>
     static readonly string[] ChannelManageKeys = { "manage_channel", "manage_policy", "background_channel", "background_stage", "manage_citizens", "manage_privileges", "session_override", "block_tx", "block_rx", "kick_channel", "manage_temporary_operator", "manage_permanent_operator", "manage_channel_moderator", "manage_host" };
     static readonly string[] ChannelPolicyKeys = { "autoTxBlock", "autoRxBlock", "citizensOnly", "moveTalkingFirst", "noInterrupt", "dimBackgroundOnSpeaker", "hideRoomBackground", "globalBackgroundEnabled", "imageAnimationEnabled", "imageMotion", "useMotionAnimation" };
     static readonly string[] ChannelPolicyLabels = { "Blokir TX otomatis", "Blokir RX otomatis", "Khusus warga", "Pembicara di atas", "Dilarang menyela", "Redupkan background saat bicara", "Sembunyikan background CH", "Pakai background global", "Animasi gambar", "Gerak gambar", "Animasi gerak" };
@@ -27,6 +27,9 @@ sealed partial class Features
 
     /// <summary>A channel right is granted only by a boolean true in the channel's permissions ("true" as text is no grant).</summary>
     internal static bool Permission(JObject channel, string key) => (channel?["permissions"] as JObject)?[key] is JValue { Type: JTokenType.Boolean } value && (bool)value;
+
+    /// <summary>Any one of the KELOLA CH rights in the channel opens KELOLA CH.</summary>
+    internal static bool CanManage(JObject channel) => ChannelManageKeys.Any(k => Permission(channel, k));
 
     /// <summary>Radio (broadcast mode) and landing rooms: nobody keys PTT there, the button greets instead.</summary>
     internal static bool BroadcastRoom(JObject channel) => (bool?)channel?["broadcastMode"] == true || (bool?)channel?["isLandingRoom"] == true;
@@ -80,7 +83,7 @@ sealed partial class Features
         bool active = (string)channel["slug"] == (string)window.Active?["slug"];
         if (!active && (bool?)channel["canJoin"] == true)
             Dialogs.Action(panel, "MASUK CH", () => { dialog.Close(); return window.Run(() => window.Join(channel)); });
-        if (ChannelManageKeys.Any(k => Permission(channel, k))) Dialogs.Action(panel, "KELOLA CH", () => { dialog.Close(); ManageChannel(channel); return Task.CompletedTask; });
+        if (CanManage(channel)) Dialogs.Action(panel, "KELOLA CH", () => { dialog.Close(); ManageChannel(channel); return Task.CompletedTask; });
         if (ChannelPolls(channel)) Dialogs.Action(panel, "POLLING CH", () => { dialog.Close(); window.OpenChannelPolling(channel); return Task.CompletedTask; });
         Dialogs.Action(panel, "TUTUP", () => ChannelClose(dialog));
         dialog.Show();
@@ -102,7 +105,7 @@ sealed partial class Features
         ChannelMenuItem(menu, "PROFIL CH", () => ChannelProfile(channel));
         if (!active && (bool?)channel["canJoin"] == true) ChannelMenuItem(menu, "MASUK CH", () => _ = window.Run(() => window.Join(channel)));
         if (active) ChannelMenuItem(menu, "AKSI PANGGUNG", () => StageActions(channel));
-        if (ChannelManageKeys.Any(k => Permission(channel, k))) ChannelMenuItem(menu, "KELOLA CH", () => ManageChannel(channel));
+        if (CanManage(channel)) ChannelMenuItem(menu, "KELOLA CH", () => ManageChannel(channel));
         if (ChannelPolls(channel)) ChannelMenuItem(menu, "POLLING CH", () => window.OpenChannelPolling(channel));
         menu.PlacementTarget = target; menu.IsOpen = true;
     }
@@ -277,7 +280,7 @@ sealed partial class Features
     /// <summary>KELOLA CH: each part is shown only to holders of the channel right that governs it.</summary>
     void ManageChannel(JObject channel)
     {
-        if (channel == null || !ChannelManageKeys.Any(k => Permission(channel, k))) return;
+        if (channel == null || !CanManage(channel)) return;
         var dialog = Popup("KELOLA CH", 580, 760, out var panel);
         Line(panel, (string)channel["name"], 18, Brushes.Cyan).FontWeight = FontWeights.Bold;
         void Reopen() { if (!dialog.IsClosed) { dialog.Close(); ManageChannel(ChannelFresh(channel)); } }

@@ -162,7 +162,7 @@ namespace Cyvitec.Wpf
                 if (Permission("global_overlay")) Add("⚑", "PESAN OVERLAY GLOBAL", features.GlobalOverlay);
                 if (Permission("global_background")) Add("▱", "BACKGROUND CH GLOBAL", features.GlobalBackground);
                 if (Permission("global_background_stage")) Add("▱", "BACKGROUND PANGGUNG GLOBAL", features.GlobalBackground);
-                if (Active != null && new[] { "manage_channel", "manage_policy", "background_channel", "background_stage", "manage_citizens", "manage_privileges", "session_override", "block_tx", "block_rx", "kick_channel", "manage_temporary_operator", "manage_permanent_operator", "manage_channel_moderator", "manage_host" }.Any(Permission))
+                if (Active != null && Features.CanManage(Active))
                     Add("♫", "KELOLA CH", features.ChannelControls);
                 if (((JArray)Api.User["roles"] ?? new JArray()).Any(r => (string)r == "admin"))
                 {

@@ -69,7 +69,7 @@ public partial class MainWindow
     /// Global permissions (global_*) count for admins or when any listed channel grants them, as
     /// for poll_global; every other key is read from the active channel.
     /// </summary>
-    bool Permission(string key) => key.StartsWith("global_", StringComparison.Ordinal)
+    internal bool Permission(string key) => key.StartsWith("global_", StringComparison.Ordinal)
         ? ((JArray)Api.User?["roles"] ?? new JArray()).Any(r => (string)r == "admin") || channels.Any(c => Features.Permission(c.Data, key)) : Features.Permission(Active, key);
 
     /// <summary>

@@ -40,7 +40,7 @@ namespace Cyvitec.Wpf
         {
             SoundMute_Click(control == "microphone" ? MicrophoneMute : control == "speaker" ? SpeakerMute : TxMute, new RoutedEventArgs());
         }
-        private void PersistSettingsAudio()
+        internal void PersistSettingsAudio()
         {
             // Without a snapshot the live settings are saved as they are.
             if (AudioSettingsSnapshot == null) { Settings.Save(); return; }

@@ -19,6 +19,9 @@ namespace Cyvitec.Wpf
         internal bool ReactionSoundEnabled =>
             (bool?)AudioSettingsSnapshot?["StageReactionSound"] ?? Settings.StageReactionSound;
 
+        internal float CuePlaybackVolume =>
+            EffectPlaybackGain(Voice.OutputVolume, Settings.CueVolume, Voice.OutputMuted);
+
         internal float ReactionPlaybackVolume =>
             EffectPlaybackGain(Voice.OutputVolume, Settings.ReactionVolume ?? 100, Voice.OutputMuted);
 
@@ -28,7 +31,7 @@ namespace Cyvitec.Wpf
         /// </summary>
         void SyncEffectPlaybackVolumes()
         {
-            cues.SetVolume(EffectPlaybackGain(Voice.OutputVolume, Settings.CueVolume, Voice.OutputMuted));
+            cues.SetVolume(CuePlaybackVolume);
             reactionSounds.SetVolume(ReactionPlaybackVolume);
         }
 

@@ -413,8 +413,7 @@ public partial class MainWindow
         bool enabled = source == "message" ? true :
             source == "self" ? (bool?)live?["CueSelf"] ?? Settings.CueSelf :
             (bool?)live?["CueRemote"] ?? Settings.CueRemote;
-        float gain = EffectPlaybackGain(Voice.OutputVolume, Settings.CueVolume,
-            Voice.OutputMuted);
+        float gain = CuePlaybackVolume;
         int device = (int?)live?["OutputDevice"] ?? Voice.OutputDevice;
         // A gain of zero or less, from muted or zero output or cue volume, skips playback
         // entirely. Playback errors only show a status message.

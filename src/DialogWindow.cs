@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
@@ -43,12 +42,8 @@ public class DialogWindow : Window
         BorderBrush = new SolidColorBrush(Color.FromRgb(48, 48, 48));
         UseLayoutRounding = true;
         Template = BuildTemplate();
-        SourceInitialized += (s, e) =>
-        {
-            // Dark title bar like the main window: attribute 20, or 19 on older Windows 10 builds.
-            int on = 1; IntPtr handle = new WindowInteropHelper(this).Handle;
-            if (Dialogs.DwmSetWindowAttribute(handle, 20, ref on, sizeof(int)) != 0) Dialogs.DwmSetWindowAttribute(handle, 19, ref on, sizeof(int));
-        };
+        // Dark title bar like the main window.
+        SourceInitialized += (s, e) => Dialogs.DarkTitleBar(this);
         // The normal bounds are followed while the window is in the normal state, so a maximized
         // or minimized popup still remembers where it was.
         LocationChanged += (s, e) => TrackBounds();

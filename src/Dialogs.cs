@@ -19,6 +19,18 @@ internal static class Dialogs
     internal static extern int DwmSetWindowAttribute(IntPtr window, int attribute, ref int value, int size);
 
     /// <summary>
+    /// Dark title bar via DWM: attribute 20 is tried first, and 19 (older Windows 10 builds) only
+    /// when 20 returns a nonzero HRESULT; both take a 4-byte int flag.
+    /// </summary>
+    internal static void DarkTitleBar(Window window)
+    {
+        int on = 1;
+        IntPtr handle = new WindowInteropHelper(window).Handle;
+        if (DwmSetWindowAttribute(handle, 20, ref on, sizeof(int)) != 0)
+            DwmSetWindowAttribute(handle, 19, ref on, sizeof(int));
+    }
+
+    /// <summary>
     /// A popup of the given start size with the Electron minimums of 300 × 260; a smaller start
     /// size is raised by the minimums, a larger one is kept. With a key its bounds are remembered
     /// between runs.

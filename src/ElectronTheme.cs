@@ -25,17 +25,22 @@ static class ElectronTheme
         return brush;
     }
 
+    static readonly Brush Record = Gradient(90, "#2B2140", "#1C1729"), DedicatedVideo = Gradient(90, "#2A2340", "#1B1829"),
+        Broadcast = Gradient(90, "#3A2A14", "#21190F"), Event = Gradient(90, "#3A1C1C", "#231313"),
+        DedicatedAudio = Gradient(90, "#163634", "#10221F"), SharedPtt = Gradient(90, "#17333A", "#101F24");
+
     /// <summary>
     /// The row background for a channel's placement: recording rooms and dedicated video in
-    /// purple, broadcast in amber, event in red, dedicated audio and shared PTT in teal.
+    /// purple, broadcast in amber, event in red, dedicated audio and shared PTT in teal. The six
+    /// frozen brushes are built once and shared by every row.
     /// </summary>
     internal static Brush Channel(string placement) => placement switch
     {
-        "record" => Gradient(90, "#2B2140", "#1C1729"),
-        "dedicated_video" => Gradient(90, "#2A2340", "#1B1829"),
-        "broadcast" => Gradient(90, "#3A2A14", "#21190F"),
-        "event" => Gradient(90, "#3A1C1C", "#231313"),
-        "dedicated_audio" => Gradient(90, "#163634", "#10221F"),
-        _ => Gradient(90, "#17333A", "#101F24"),
+        "record" => Record,
+        "dedicated_video" => DedicatedVideo,
+        "broadcast" => Broadcast,
+        "event" => Event,
+        "dedicated_audio" => DedicatedAudio,
+        _ => SharedPtt,
     };
 }

@@ -102,14 +102,7 @@ namespace Cyvitec.Wpf
                 CaptionHeight = 0, GlassFrameThickness = new Thickness(0), ResizeBorderThickness = new Thickness(5),
                 CornerRadius = new CornerRadius(0), UseAeroCaptionButtons = false
             });
-            SourceInitialized += (_, _) => {
-                int on = 1;
-                IntPtr handle = new WindowInteropHelper(this).Handle;
-                // Dark title bar via DWM: attribute 20 is tried first, and 19 is tried only when
-                // 20 returns a nonzero HRESULT; both take a 4-byte int flag.
-                if (Dialogs.DwmSetWindowAttribute(handle, 20, ref on, sizeof(int)) != 0)
-                    Dialogs.DwmSetWindowAttribute(handle, 19, ref on, sizeof(int));
-            };
+            SourceInitialized += (_, _) => Dialogs.DarkTitleBar(this);
             InitializeStageLayout();
             InitializeDirectorySync();
             InitializeReactions();

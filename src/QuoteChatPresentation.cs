@@ -110,8 +110,8 @@ internal static partial class ChatPresentation
         // in 450 KB.
         using var decoded = SKBitmap.Decode(source) ?? throw new InvalidOperationException("Gambar tidak dapat dibaca.");
         double scale = Math.Min(1, 1280d / Math.Max(decoded.Width, decoded.Height));
-        using var sized = scale < 1 ? decoded.Resize(new SKImageInfo(Math.Max(1, (int)Math.Round(decoded.Width * scale)), Math.Max(1, (int)Math.Round(decoded.Height * scale))), SKFilterQuality.High) : decoded.Copy();
-        using var image = SKImage.FromBitmap(sized);
+        using var resized = scale < 1 ? decoded.Resize(new SKImageInfo(Math.Max(1, (int)Math.Round(decoded.Width * scale)), Math.Max(1, (int)Math.Round(decoded.Height * scale))), SKFilterQuality.High) : null;
+        using var image = SKImage.FromBitmap(resized ?? decoded);
         for (int quality = 86; ; quality -= 8)
         {
             using var encoded = image.Encode(SKEncodedImageFormat.Jpeg, Math.Max(quality, 10));

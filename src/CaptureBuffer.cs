@@ -30,15 +30,26 @@ namespace Cyvitec.Wpf
             partial = new byte[frameBytes];
         }
 
-        internal void Add(byte[] bytes, int count)
+        internal void Add(byte[] bytes, int count) => Append(bytes, count);
+
+        /// <summary>Set when whole frames are queued or capture stops; the TX loop waits on it.</summary>
+        internal readonly AutoResetEvent Wait = new AutoResetEvent(false);
+
+        internal void Enqueue(short[] samples, int count) => Append(samples, count * 2);
+
+        /// <summary>
+        /// Cuts the first byteCount bytes of source, a byte[] or a short[], into frames;
+        /// Buffer.BlockCopy counts both in bytes, so samples need no byte copy first.
+        /// </summary>
+        private void Append(Array source, int byteCount)
         {
             lock (gate)
             {
                 int offset = 0;
-                while (offset < count)
+                while (offset < byteCount)
                 {
-                    int copy = Math.Min(frameBytes - used, count - offset);
-                    Buffer.BlockCopy(bytes, offset, partial, used, copy);
+                    int copy = Math.Min(frameBytes - used, byteCount - offset);
+                    Buffer.BlockCopy(source, offset, partial, used, copy);
                     offset += copy; used += copy;
                     if (used == frameBytes)
                     {
@@ -50,16 +61,6 @@ namespace Cyvitec.Wpf
                 if (frames.Count > 0 && ready.CurrentCount == 0) ready.Release();
                 if (frames.Count > 0) Wait.Set();
             }
-        }
-
-        /// <summary>Set when whole frames are queued or capture stops; the TX loop waits on it.</summary>
-        internal readonly AutoResetEvent Wait = new AutoResetEvent(false);
-
-        internal void Enqueue(short[] samples, int count)
-        {
-            var bytes = new byte[count * 2];
-            Buffer.BlockCopy(samples, 0, bytes, 0, bytes.Length);
-            Add(bytes, bytes.Length);
         }
 
         /// <summary>Copies the oldest whole frame into pcm; false when none is queued.</summary>

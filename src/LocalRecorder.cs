@@ -145,11 +145,9 @@ sealed class LocalRecorder : IDisposable
                     writer.Write(data, 0, keep);
                 }
             }
-            double rms = 0;
-            foreach (var v in samples) rms += (double)v * v;
-            Meter(samples, layout);
+            double rms = Meter(samples, layout);
             // Voice activation takes the RMS level, 0..100 of full scale, as MicrophoneProbe does.
-            MicrophoneLevel?.Invoke(Math.Min(100, Math.Sqrt(rms / samples.Length) / 327.68));
+            MicrophoneLevel?.Invoke(Math.Min(100, rms));
         }
         catch (Exception ex)
         {
@@ -158,19 +156,15 @@ sealed class LocalRecorder : IDisposable
     }
 
     /// <summary>
-    /// Peak levels on the 0..100 scale of NativeVoice's meter; stereo samples are interleaved.
+    /// Raises the peak levels and returns the RMS level, all from NativeVoice.Levels on the
+    /// 0..100 scale of NativeVoice's meter; stereo samples are interleaved.
     /// </summary>
-    private void Meter(short[] samples, int count)
+    private double Meter(short[] samples, int count)
     {
-        double left = 0, right = 0;
-        for (int i = 0; i < samples.Length; i++)
-        {
-            double level = Math.Abs((double)samples[i]) / 327.68;
-            if (count == 1 || i % 2 == 0) left = Math.Max(left, level);
-            if (count == 1 || i % 2 == 1) right = Math.Max(right, level);
-        }
+        var (left, right, rms) = NativeVoice.Levels(samples, count);
         AudioLevel?.Invoke(Math.Min(100, Math.Max(left, right)));
         StereoLevel?.Invoke(Math.Min(100, left), Math.Min(100, right));
+        return rms;
     }
 
     /// <summary>
@@ -305,7 +299,6 @@ sealed class LocalRecorder : IDisposable
         {
             generation++;
             active = writer != null || output != null || Waiting;
-            progress?.Dispose(); progress = null;
             old = Detach();
             StopPlayback();
             Waiting = false;

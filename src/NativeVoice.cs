@@ -105,6 +105,17 @@ public sealed partial class NativeVoice : IDisposable
     public event Action<double, double>? StereoLevel;
     private void Meter(short[] samples, int channels)
     {
+        var (left, right, rms) = Levels(samples, channels);
+        StereoLevel?.Invoke(left, right);
+        // Voice activation takes the RMS level, 0..100 of full scale, as LocalRecorder does.
+        if (samples.Length > 0) MicrophoneLevel?.Invoke(Math.Min(100, rms));
+    }
+    /// <summary>
+    /// Left peak, right peak and RMS level of samples, all 0..100 of full scale; the RMS level
+    /// is NaN when samples is empty. LocalRecorder meters with it too.
+    /// </summary>
+    internal static (double Left, double Right, double Rms) Levels(short[] samples, int channels)
+    {
         double left = 0, right = 0, sum = 0;
         for (var i = 0; i < samples.Length; i++)
         {
@@ -116,9 +127,7 @@ public sealed partial class NativeVoice : IDisposable
             if (channels == 1 || i % 2 == 0) left = Math.Max(left, level);
             if (channels == 1 || i % 2 == 1) right = Math.Max(right, level);
         }
-        StereoLevel?.Invoke(left, right);
-        // Voice activation takes the RMS level, 0..100 of full scale, as LocalRecorder does.
-        if (samples.Length > 0) MicrophoneLevel?.Invoke(Math.Min(100, Math.Sqrt(sum / samples.Length) / 327.68));
+        return (left, right, Math.Sqrt(sum / samples.Length) / 327.68);
     }
     public event Action<string, string?>? Speaker;
     public event Action<bool>? RemoteTalking;

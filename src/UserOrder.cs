@@ -46,8 +46,8 @@ sealed class UserOrder
         var present = new HashSet<string>();
         foreach (var person in people ?? Enumerable.Empty<JObject>())
             if (person != null && present.Add(Id(person))) list.Add(person);
-        // People who left are forgotten, so a rejoin counts as a new arrival.
-        foreach (var id in positions.Keys.Where(id => !present.Contains(id)).ToList()) positions.Remove(id);
+        // People who left lose their hold, so a rejoin counts as a new arrival with a fresh one.
+        // positions needs no pruning: it is rebuilt below from the people present.
         foreach (var id in arrivals.Keys.Where(id => !present.Contains(id)).ToList()) arrivals.Remove(id);
         provisionalHeld.RemoveWhere(id => !present.Contains(id));
         foreach (var person in list)

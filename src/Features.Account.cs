@@ -50,7 +50,7 @@ sealed partial class Features
     /// Takes a user object the server returned as the signed-in account and shows it everywhere it
     /// appears: header, roster and any open profile card.
     /// </summary>
-    void AccountChanged(JObject user)
+    internal void AccountChanged(JObject user)
     {
         if (user == null) return;
         window.Api.SetUser(user);
@@ -66,6 +66,17 @@ sealed partial class Features
     {
         var user = result?["user"] as JObject ?? (await window.Api.Call("/v1/me"))["user"] as JObject;
         AccountChanged(user);
+    }
+
+    /// <summary>
+    /// Sends a write for account id, refusing it when the signed-in account is no longer id (signed
+    /// out or switched), and applies what the write returned (AccountAfterWrite).
+    /// </summary>
+    async Task AccountWrite(string id, string path, string method, object body)
+    {
+        if (id != (string)window.Api.User?["id"]) throw new InvalidOperationException("Akun berubah.");
+        var result = await window.Api.Call(path, method, body);
+        await AccountAfterWrite(result);
     }
 
     /// <summary>
@@ -118,8 +129,9 @@ sealed partial class Features
         if (user == null) { window.Status("Silakan masuk untuk membuka akun."); return; }
         var id = (string)user["id"];
         var dialog = Popup("AKUN", 440, 720, out var panel);
-        var name = (string)user["displayName"] ?? (string)user["username"] ?? "";
-        var avatar = new AvatarView { Width = 96, Height = 96, HorizontalAlignment = HorizontalAlignment.Center, PhotoUrl = (string)user["avatarUrl"], Initials = name.Length > 0 ? name.Substring(0, 1).ToUpperInvariant() : "?" };
+        var row = new UserRow { Data = user };
+        var name = row.Name ?? "";
+        var avatar = new AvatarView { Width = 96, Height = 96, HorizontalAlignment = HorizontalAlignment.Center, PhotoUrl = (string)user["avatarUrl"], Initials = row.Initial };
         panel.Children.Add(avatar);
         Line(panel, name, 18).HorizontalAlignment = HorizontalAlignment.Center;
         Line(panel, string.Join(" · ", new[] { "@" + (string)user["username"], (string)user["userCode"], (string)user["email"] }.Where(v => !string.IsNullOrWhiteSpace(v) && v != "@")), 11, Brushes.LightGray).HorizontalAlignment = HorizontalAlignment.Center;
@@ -128,8 +140,7 @@ sealed partial class Features
         {
             var photo = PickSquareImage("ATUR FOTO");
             if (photo == null) return;
-            if (id != (string)window.Api.User?["id"]) throw new InvalidOperationException("Akun berubah.");
-            await AccountAfterWrite(await window.Api.Call("/v1/me/avatar", "PUT", new { dataUrl = Convert.ToBase64String(photo) }));
+            await AccountWrite(id, "/v1/me/avatar", "PUT", new { dataUrl = Convert.ToBase64String(photo) });
             avatar.PhotoUrl = (string)window.Api.User?["avatarUrl"];
         });
         var displayName = Dialogs.Field(panel, "Nama tampilan", (string)user["displayName"]); displayName.MaxLength = 40;
@@ -145,13 +156,11 @@ sealed partial class Features
         Dialogs.Action(panel, "SIMPAN", async () =>
         {
             if (displayName.Text.Trim().Length == 0) throw new InvalidOperationException("Nama tampilan wajib diisi.");
-            if (id != (string)window.Api.User?["id"]) throw new InvalidOperationException("Akun berubah.");
-            var result = await window.Api.Call("/v1/me/profile", "PUT", new
+            await AccountWrite(id, "/v1/me/profile", "PUT", new
             {
                 displayName = displayName.Text.Trim(), gender = gender.Text.Trim(), callsign = callsign.Text.Trim(), address = address.Text.Trim(),
                 statusText = status.Text.Trim(), bio = bio.Text.Trim(), metadataVisible = MetadataKeys.Where((key, i) => boxes[i].IsChecked == true).ToArray()
             });
-            await AccountAfterWrite(result);
             dialog.Close();
             window.Status("Profil tersimpan.");
         });
@@ -191,9 +200,7 @@ sealed partial class Features
         Dialogs.Action(panel, "SIMPAN", async () =>
         {
             if (displayName.Text.Trim().Length == 0 || gender.Text.Trim().Length == 0) throw new InvalidOperationException("Isi nama tampilan dan jenis kelamin.");
-            if (id != (string)window.Api.User?["id"]) throw new InvalidOperationException("Akun berubah.");
-            var result = await window.Api.Call("/v1/me/profile", "PUT", new { displayName = displayName.Text.Trim(), gender = gender.Text.Trim(), address = address.Text.Trim(), bio = bio.Text.Trim() });
-            await AccountAfterWrite(result);
+            await AccountWrite(id, "/v1/me/profile", "PUT", new { displayName = displayName.Text.Trim(), gender = gender.Text.Trim(), address = address.Text.Trim(), bio = bio.Text.Trim() });
             if ((bool?)window.Api.User?["profileCompleted"] == false) throw new InvalidOperationException("Profil belum lengkap menurut server.");
             completed = true;
             dialog.Close();
@@ -302,8 +309,7 @@ sealed partial class Features
         Line(panel, "Lokasi dikirim oleh aplikasi Cyvitec di perangkat Anda. Tanpa izin, lokasi tidak ditampilkan di mana pun.", 11, Brushes.LightGray);
         Dialogs.Action(panel, "SIMPAN", async () =>
         {
-            if (id != (string)window.Api.User?["id"]) throw new InvalidOperationException("Akun berubah.");
-            await AccountAfterWrite(await window.Api.Call("/v1/me/location", "PUT", new { consent = consent.IsChecked == true }));
+            await AccountWrite(id, "/v1/me/location", "PUT", new { consent = consent.IsChecked == true });
             Render();
             window.Status("Pengaturan lokasi tersimpan.");
         });
@@ -419,8 +425,7 @@ sealed partial class Features
         var id = (string)user["id"];
         async Task Send(string status, string reason)
         {
-            if (id != (string)window.Api.User?["id"]) throw new InvalidOperationException("Akun berubah.");
-            await AccountAfterWrite(await window.Api.Call("/v1/me/status", "PUT", new { presenceStatus = status, busyReason = reason }));
+            await AccountWrite(id, "/v1/me/status", "PUT", new { presenceStatus = status, busyReason = reason });
             window.Status(status == "busy" ? "Status: SIBUK" : "Status: HADIR");
         }
         if ((string)user["presenceStatus"] == "busy") { _ = window.Run(() => Send("available", null)); return; }

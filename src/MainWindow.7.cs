@@ -27,7 +27,7 @@ public partial class MainWindow {
    // A response that arrives after a session or account change is dropped, leaving the claim
    // neither completed nor failed.
    if(session!=Api.SessionVersion||id!=(string)Api.User?["id"]||closing||ManualOffline)return;
-   if(r["user"] is JObject u){Api.SetUser(u);SetAccount();RenderActive();features?.UpdateOpenProfiles();}
+   if(r["user"] is JObject u)features?.AccountChanged(u);
    eventSync.Complete("profile");
   }catch{if(session==Api.SessionVersion)eventSync.Failed("profile");}
   finally{eventProfileBusy=false;}

@@ -38,7 +38,7 @@ sealed partial class Features
     {
         if (window.Api.User == null) throw new InvalidOperationException("Silakan masuk untuk mengirim pesan.");
         if (person.Id == (string)window.Api.User["id"]) throw new InvalidOperationException("Tidak dapat mengirim pesan ke akun sendiri.");
-        if (LatestParity.Jingle(person.Data) || (bool?)person.Data["bot"] == true || (bool?)person.Data["isBot"] == true) throw new InvalidOperationException("Pengguna ini tidak menerima pesan.");
+        if (LatestParity.Automated(person.Data)) throw new InvalidOperationException("Pengguna ini tidak menerima pesan.");
         var screen = OpenChat();
         await screen.Open(person.Data);
         await screen.LoadInbox(false);
@@ -59,7 +59,7 @@ sealed partial class Features
 
     /// <summary>
     /// Text made only of up to three emoji becomes their colour pictures (one picture is an
-    /// Image, as the stage reactions draw it); any other text an EmojiBlock.
+    /// Image, as the stage reactions draw it); any other text gives null.
     /// </summary>
     internal static FrameworkElement EmojiContent(string text)
     {
@@ -75,7 +75,7 @@ sealed partial class Features
                 return row;
             }
         }
-        return new EmojiBlock { Text = text ?? "", TextWrapping = TextWrapping.Wrap };
+        return null;
     }
 
     /// <summary>
@@ -193,17 +193,21 @@ sealed partial class Features
         string Path => "/v1/messages/" + Uri.EscapeDataString(PeerId);
         bool Current => !Window.IsClosed && Account == (string)main.Api.User?["id"] && server == (main.Api.BaseUrl ?? "");
 
-        /// <summary>The person's card remembered in MessageProfiles, so names survive restarts.</summary>
-        JObject Remember(JObject person)
+        /// <summary>
+        /// The person's card remembered in MessageProfiles, so names survive restarts; true when
+        /// the card changed, and the caller then saves the settings.
+        /// </summary>
+        bool Remember(JObject person, out JObject card)
         {
             var key = main.Settings.ChannelKey(server, (string)person["id"]);
             main.Settings.MessageProfiles ??= new Dictionary<string, JObject>();
             main.Settings.MessageProfiles.TryGetValue(key, out var known);
-            var card = new JObject();
+            card = new JObject();
             foreach (var field in new[] { "id", "displayName", "username", "userCode", "avatarUrl" })
                 if ((person[field] ?? known?[field]) is JToken value) card[field] = value.DeepClone();
-            if (known == null || !JToken.DeepEquals(known, card)) { main.Settings.MessageProfiles[key] = card; main.Settings.Save(); }
-            return card;
+            if (known != null && JToken.DeepEquals(known, card)) return false;
+            main.Settings.MessageProfiles[key] = card;
+            return true;
         }
 
         static string Name(JObject person) => (string)person?["displayName"] ?? (string)person?["username"] ?? "Pengguna";
@@ -227,13 +231,14 @@ sealed partial class Features
         void RenderInbox()
         {
             rendering = true;
+            bool remembered = false;
             try
             {
                 inbox.Items.Clear();
                 foreach (var conversation in conversations.OfType<JObject>())
                 {
                     if (conversation["user"] is not JObject person || (string)person["id"] == null) continue;
-                    var card = Remember(person);
+                    remembered |= Remember(person, out var card);
                     int unread = (int?)conversation["unread"] ?? 0;
                     var line = new DockPanel { Margin = new Thickness(0, 3, 0, 3), Tag = card };
                     line.Children.Add(new AvatarView { Width = 30, Height = 30, PhotoUrl = (string)card["avatarUrl"], Initials = (Name(card) + "?").Substring(0, 1).ToUpperInvariant(), Margin = new Thickness(0, 0, 8, 0) });
@@ -252,12 +257,14 @@ sealed partial class Features
                     if ((string)card["id"] == PeerId) inbox.SelectedItem = line;
                 }
             }
-            finally { rendering = false; }
+            // Changed cards are saved once, even when a later row fails.
+            finally { rendering = false; if (remembered) main.Settings.Save(); }
         }
 
         internal async Task Open(JObject person)
         {
-            peer = Remember(person);
+            if (Remember(person, out var card)) main.Settings.Save();
+            peer = card;
             quote = null; ShowQuote();
             messages = new List<JObject>(); lastRead = null;
             history.SetRows(messages);
@@ -358,7 +365,7 @@ sealed partial class Features
             if (body.Length > 0)
             {
                 var content = EmojiContent(body);
-                if (content is EmojiBlock)
+                if (content == null)
                 {
                     var text = MessageLinks.Render(body, main.OpenMessageLink);
                     text.Foreground = Brushes.White;
@@ -366,7 +373,8 @@ sealed partial class Features
                 }
                 stack.Children.Add(content);
             }
-            bool pinned = Stored(main.Settings.ChatPins).Contains(id);
+            // Show() marks every pinned row, so the mark is read from the row itself.
+            bool pinned = (bool?)message["chatPinned"] == true;
             var time = ChatPresentation.Time((string)message["createdAt"])?.ToString("HH:mm", CultureInfo.InvariantCulture) ?? "";
             stack.Children.Add(new TextBlock { Text = (pinned ? "📌 " : "") + time + (mine ? (message["readAt"] != null && message["readAt"].Type != JTokenType.Null ? "  ✓✓" : "  ✓") : ""), FontSize = 9, Foreground = Brushes.Gray, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 3, 0, 0) });
             var menu = new ContextMenu();

@@ -59,7 +59,7 @@ sealed partial class Features
         card.Render = data => PersonCardBody(body, new UserRow { Data = data }, compact);
         card.Render(row.Data);
         bool self = row.Id == (string)window.Api.User?["id"];
-        bool automatic = LatestParity.Jingle(row.Data) || (bool?)row.Data["bot"] == true || (bool?)row.Data["isBot"] == true;
+        bool automatic = LatestParity.Automated(row.Data);
         if (self) Dialogs.Action(panel, "EDIT PROFIL", () => { dialog.Close(); Profile(); return Task.CompletedTask; });
         else if (!automatic && window.Api.User != null) Dialogs.Action(panel, "KIRIM PESAN", async () => { await ContactFromRoster(row); dialog.Close(); });
         if (!automatic) Dialogs.Action(panel, "SUMBER ALAMAT", () => { AddressSource(row); return Task.CompletedTask; });

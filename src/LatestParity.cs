@@ -20,11 +20,14 @@ internal static class LatestParity {
         catch { return false; }
     }
 
+    /// <summary>An automated participant: a jingle, or flagged "bot" or "isBot"; a null person is not.</summary>
+    internal static bool Automated(JObject p) => Jingle(p) || (bool?)p?["bot"] == true || (bool?)p?["isBot"] == true;
+
     /// <summary>
     /// A transmitter is protected if it is a jingle, a broadcaster or a bot, or if its capabilities
     /// list holds "radio_request"; a missing capabilities list counts as empty.
     /// </summary>
-    internal static bool ProtectedTx(JObject p) => Jingle(p) || (bool?)p?["broadcaster"] == true || (bool?)p?["bot"] == true || (bool?)p?["isBot"] == true || ((JArray)(p?["capabilities"] ?? new JArray())).Values<string>().Contains("radio_request");
+    internal static bool ProtectedTx(JObject p) => Automated(p) || (bool?)p?["broadcaster"] == true || ((JArray)(p?["capabilities"] ?? new JArray())).Values<string>().Contains("radio_request");
 
     /// <summary>
     /// Highest rank across both global and channel roles, from 0 (none) to 6 (admin); unknown role

@@ -47,8 +47,7 @@ public partial class MainWindow
     async Task LogoutAccount()
     {
         StopTx(); CloseFeedback();
-        notificationsGeneration++; pokeStream?.Dispose(); pokeStream = null; pokeOnline.Clear(); eventSync.Reset();
-        MessageNotification.Visibility = PokeGreeting.Visibility = Visibility.Collapsed;
+        StopEventStream(); eventSync.Reset();
         foreach (var window in Application.Current.Windows.OfType<DialogWindow>().Where(w => w.Owner == this).ToList()) window.Close();
         try { await Leave(true); }
         finally
@@ -130,13 +129,7 @@ public partial class MainWindow
     }
 
     /// <summary>The first scroll viewer in the visual tree below root (root included), or null.</summary>
-    static ScrollViewer FindRosterScroll(DependencyObject root)
-    {
-        if (root == null || root is ScrollViewer) return root as ScrollViewer;
-        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
-            if (FindRosterScroll(VisualTreeHelper.GetChild(root, i)) is ScrollViewer found) return found;
-        return null;
-    }
+    static ScrollViewer FindRosterScroll(DependencyObject root) => root == null ? null : Visuals(root).OfType<ScrollViewer>().FirstOrDefault();
 
     /// <summary>
     /// Reactions belong to the signed-in account in the active channel, with voice connected to
@@ -166,10 +159,9 @@ public partial class MainWindow
     {
         string user = ManualOffline || closing ? null : (string)Api.User?["id"];
         if (user != notificationsUser) { eventSync.Reset(); seenPokes.Clear(); pokeOrder.Clear(); pokeAfter = "0"; pokesPrimed = false; }
-        notificationsGeneration++; pokeStream?.Dispose(); pokeStream = null; pokeOnline.Clear();
+        StopEventStream();
         notificationsUser = user; notificationFailures = 0; previousNotificationUnread = null;
         nextInbox = nextNotificationAttempt = DateTime.MinValue;
-        MessageNotification.Visibility = PokeGreeting.Visibility = Visibility.Collapsed;
         if (user == null) return;
         int generation = notificationsGeneration;
         void OnUi(Action action) => Dispatcher.BeginInvoke(new Action(() => { if (generation == notificationsGeneration && !closing) action(); }));
@@ -179,6 +171,16 @@ public partial class MainWindow
             ready => OnUi(() => { if (eventSync.SetReady(ready)) ApplyEventKinds(EventSyncState.Kinds); }),
             hint => OnUi(() => ApplyHint(hint)));
         pokeStream.Start();
+    }
+
+    /// <summary>
+    /// Drops the event stream and its online set, and hides the message and poke notices; callbacks
+    /// of the dropped stream are ignored through notificationsGeneration.
+    /// </summary>
+    void StopEventStream()
+    {
+        notificationsGeneration++; pokeStream?.Dispose(); pokeStream = null; pokeOnline.Clear();
+        MessageNotification.Visibility = PokeGreeting.Visibility = Visibility.Collapsed;
     }
 
     /// <summary>

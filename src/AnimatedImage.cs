@@ -436,10 +436,10 @@ internal sealed class AnimatedImage
             {
                 Array.Copy(restore, canvas, canvas.Length);
             }
-            var framePath = source.Metadata as BitmapMetadata;
-            var left = Query(framePath, "/imgdesc/Left", 0);
-            var top = Query(framePath, "/imgdesc/Top", 0);
-            var disposal = Query(framePath, "/grctlext/Disposal", 0);
+            var frameMetadata = source.Metadata as BitmapMetadata;
+            var left = Query(frameMetadata, "/imgdesc/Left", 0);
+            var top = Query(frameMetadata, "/imgdesc/Top", 0);
+            var disposal = Query(frameMetadata, "/grctlext/Disposal", 0);
             restore = disposal == 3 ? (byte[])canvas.Clone() : null;
             var converted = new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0);
             var incoming = new byte[source.PixelWidth * source.PixelHeight * 4];
@@ -470,7 +470,7 @@ internal sealed class AnimatedImage
             player.frames.Add(frame);
             // GIF delays are in hundredths of a second, so 10 becomes 100 ms. Delays under 20 ms
             // are raised to 20.
-            player.delays.Add(Math.Max(20, Query(framePath, "/grctlext/Delay", 10) * 10));
+            player.delays.Add(Math.Max(20, Query(frameMetadata, "/grctlext/Delay", 10) * 10));
             previousDisposal = disposal;
             previous = (copyWidth > 0 && copyHeight > 0)
                 ? new Int32Rect(left, top, copyWidth, copyHeight) : Int32Rect.Empty;

@@ -148,7 +148,7 @@ public sealed class AppSettings
         InputProcessing = (InputProcessing ?? new()).Normalized();
         OutputVolume = Clamp(OutputVolume, 0, 100);
         // The gain limit comes from AudioScale for a 12 microphone setting, not a fixed 100.
-        InputGain = Clamp(InputGain, 0, AudioScale.MicrophonePercent(12));
+        InputGain = Clamp(InputGain, 0, AudioScale.MicrophonePercent(AudioScale.MicrophoneMaximum));
         TxVolume = Clamp(TxVolume, 0, 100);
         VoiceThreshold = Clamp(VoiceThreshold, 0, 100);
         VoiceHoldMs = Clamp(VoiceHoldMs, 0, 2000);

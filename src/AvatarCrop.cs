@@ -63,7 +63,7 @@ namespace Cyvitec.Wpf {
             crop.Move(100, 100); if (crop.Rectangle() != new Rect(0, 0, 6, 6)) throw new Exception("Avatar crop clamp mismatch.");
             var output = crop.Render();
             var sample = new byte[4]; output.CopyPixels(new Int32Rect(192, 192, 1, 1), sample, 4, 0);
-            if (output.PixelWidth != 384 || output.PixelHeight != 384 || sample[2] != 255 || sample[0] != 0 || sample[3] != 255) throw new Exception("Avatar export pixel mismatch.");
+            if (output.PixelWidth != Size || output.PixelHeight != Size || sample[2] != 255 || sample[0] != 0 || sample[3] != 255) throw new Exception("Avatar export pixel mismatch.");
         }
     }
 }

@@ -58,11 +58,11 @@ internal sealed class CapturePcmConverter
         input.AddSamples(bytes, 0, count);
         while (input.BufferedBytes >= quantum)
         {
-            int output = this.output.Read(converted, 0, converted.Length);
-            if (output == 0) break;
+            int read = output.Read(converted, 0, converted.Length);
+            if (read == 0) break;
             // The same buffer is reused on the next read, so deliver must copy it if it keeps the
             // data.
-            deliver(converted, output);
+            deliver(converted, read);
         }
     }
 }

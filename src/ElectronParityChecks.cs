@@ -50,7 +50,7 @@ internal static class ElectronParityChecks
         var initial = history.ItemsSource;
         // Deep clones of the same row must be treated as unchanged, so the list is not rebuilt or
         // rebound.
-        for (int i = 0; i < 20; i++) history.SetRows(new[] { (JObject)((JToken)pending).DeepClone() });
+        for (int i = 0; i < 20; i++) history.SetRows(new[] { (JObject)pending.DeepClone() });
         ok(history.Items.Count == 1 && initial == history.ItemsSource, "History clears/rebinds on unchanged snapshot");
         ok(history.Items[0] == pending, "Unchanged pending row replaced");
 

@@ -37,13 +37,13 @@ namespace Cyvitec.Wpf
                 var colored = 0;
                 for (var i = 0; i < pixels.Length; i += 4)
                     if (pixels[i + 3] > 100 && Math.Max(pixels[i], Math.Max(pixels[i + 1], pixels[i + 2])) - Math.Min(pixels[i], Math.Min(pixels[i + 1], pixels[i + 2])) > 40) colored++;
-                var greyscale = 0;
+                var opaque = 0;
                 // This counts every opaque pixel, whatever its color. It is only used as the
                 // fallback for the family sequence below.
-                for (var i = 3; i < pixels.Length; i += 4) if (pixels[i] > 100) greyscale++;
+                for (var i = 3; i < pixels.Length; i += 4) if (pixels[i] > 100) opaque++;
                 // The family sequence also passes if it draws more than 100 opaque pixels without
                 // enough colored ones.
-                Check(colored > 30 || (text == "👨‍👩‍👧‍👦" && greyscale > 100), "emoji renders visible font artwork: " + text);
+                Check(colored > 30 || (text == "👨‍👩‍👧‍👦" && opaque > 100), "emoji renders visible font artwork: " + text);
             }
 
             var mixed = "V O D K 🅰️ · Cyvitec 👍🏽 🇮🇩 123 # *";

@@ -159,9 +159,9 @@ sealed class LocalRecorder : IDisposable
     /// Raises the peak levels and returns the RMS level, all from NativeVoice.Levels on the
     /// 0..100 scale of NativeVoice's meter; stereo samples are interleaved.
     /// </summary>
-    private double Meter(short[] samples, int count)
+    private double Meter(short[] samples, int channels)
     {
-        var (left, right, rms) = NativeVoice.Levels(samples, count);
+        var (left, right, rms) = NativeVoice.Levels(samples, channels);
         AudioLevel?.Invoke(Math.Min(100, Math.Max(left, right)));
         StereoLevel?.Invoke(Math.Min(100, left), Math.Min(100, right));
         return rms;

@@ -114,8 +114,7 @@ public sealed class MediaImage : System.Windows.Controls.Image
             target.CopyPixels(new System.Windows.Int32Rect(check.Px * dpi / 96, check.Py * dpi / 96, 1, 1), pixel, 4, 0);
             // Channel 3 marks a point that must stay transparent, such as letterbox space under
             // Uniform.
-            bool failed = check.Channel == 3 ? pixel[3] != 0 : pixel[check.Channel] < 250 || pixel[3] < 250;
-            if (failed) throw new InvalidOperationException($"Media geometry pixel mismatch: {check.Mode} DPI {dpi} x/y={check.X}/{check.Y} zoom={check.Zoom} actual={image.ActualWidth}x{image.ActualHeight} pixel={string.Join(",", pixel)}");
+            if (check.Channel == 3 ? pixel[3] != 0 : pixel[check.Channel] < 250 || pixel[3] < 250) throw new InvalidOperationException($"Media geometry pixel mismatch: {check.Mode} DPI {dpi} x/y={check.X}/{check.Y} zoom={check.Zoom} actual={image.ActualWidth}x{image.ActualHeight} pixel={string.Join(",", pixel)}");
         }
         var bounded = new MediaImage();
         Configure(bounded, new JObject { ["zoom"] = 500, ["x"] = -5, ["y"] = 5 });

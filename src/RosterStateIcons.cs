@@ -68,18 +68,18 @@ namespace Cyvitec.Wpf {
         /// </summary>
         internal static void Check() {
             foreach (var auto in new[] { false, true }) {
-                var i = new RosterStateIcons { TxBlocked = true, RxBlocked = true, AutoTx = auto, AutoRx = auto };
-                i.Measure(new System.Windows.Size(100, 22));
-                i.Arrange(new System.Windows.Rect(0, 0, 44, 22));
-                i.UpdateLayout();
+                var icons = new RosterStateIcons { TxBlocked = true, RxBlocked = true, AutoTx = auto, AutoRx = auto };
+                icons.Measure(new System.Windows.Size(100, 22));
+                icons.Arrange(new System.Windows.Rect(0, 0, 44, 22));
+                icons.UpdateLayout();
                 var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(44, 22, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
-                bitmap.Render(i);
+                bitmap.Render(icons);
                 var pixels = new byte[44 * 22 * 4]; bitmap.CopyPixels(pixels, 44 * 4, 0);
                 int red = 0, accent = 0;
                 // Pbgra32 bytes are B, G, R, A, so the automatic case counts blue-dominant pixels
                 // and the admin case counts green-dominant ones.
                 for (int p = 0; p < pixels.Length; p += 4) { if (pixels[p + 2] > 200 && pixels[p + 1] < 80) red++; if (auto ? pixels[p] > 150 && pixels[p + 2] < 80 : pixels[p + 1] > 150 && pixels[p + 2] < 80) accent++; }
-                if (red < 20 || accent < 10 || i.DesiredSize.Width != 44) throw new Exception("Roster restriction SVG colors/slash/layout mismatch.");
+                if (red < 20 || accent < 10 || icons.DesiredSize.Width != 44) throw new Exception("Roster restriction SVG colors/slash/layout mismatch.");
             }
             var idle = new RosterStateIcons(); idle.Measure(new System.Windows.Size(100, 22)); if (idle.DesiredSize.Width != 0) throw new Exception("Idle roster icon occupies space.");
         }

@@ -110,14 +110,14 @@ internal sealed class StereoInputProcessor
             high.Shelf(3200, s.X * 6, true);
             previous = new StereoInputSettings { X = s.X, Y = s.Y };
         }
-        double b = Math.Pow(10, s.Gain / 20), c = Math.Pow(10, s.Level / 20);
+        double targetGain = Math.Pow(10, s.Gain / 20), targetLevel = Math.Pow(10, s.Level / 20);
         // With Compression 4, the threshold is -18 dBFS and the ratio 3.8; 0 means a 1:1 ratio, no
         // compression.
         double threshold = -6 - s.Compression * 3, ratio = s.Compression == 0 ? 1 : 1 + s.Compression * .7;
         for (int i = 0; i < samples.Length; i += channels)
         {
             // About a 15 ms one-pole ramp per frame, so gain changes do not click.
-            gain += (b - gain) * Smooth; level += (c - level) * Smooth;
+            gain += (targetGain - gain) * Smooth; level += (targetLevel - level) * Smooth;
             double left = high.Run(body.Run(low.Run(samples[i] / 32768d * microphoneGain * gain, 0), 0), 0);
             double right = channels == 2 ? high.Run(body.Run(low.Run(samples[i + 1] / 32768d * microphoneGain * gain, 1), 1), 1) : 0;
             // The louder channel drives the detector, so both channels get the same reduction and

@@ -34,13 +34,13 @@ public sealed class AvatarView:Grid
             var render=new RenderTargetBitmap(72,72,96,96,PixelFormats.Pbgra32);render.Render(frame);
             var pixels=new byte[72*72*4];render.CopyPixels(pixels,72*4,0);
             // Ten sector pairs times two samples times three rotations gives 60 checked samples.
-            for(int oldAngle=0;oldAngle<330;oldAngle+=33)
+            for(int sectorStart=0;sectorStart<330;sectorStart+=33)
             {
                 foreach(bool inner in new[]{false,true})
                 {
                     // Samples are taken at the middles of the cyan sector (a+5.5) and the gold one
                     // (a+22), shifted by the frame rotation.
-                    double theta=((oldAngle+(inner?22:5.5)+angle-90)*Math.PI/180);
+                    double theta=((sectorStart+(inner?22:5.5)+angle-90)*Math.PI/180);
                     // Radius 24.5 lies midway between the 23 and 26 ring radii of a 44 px ring.
                     // The ring is centred at 36 in the 72 px frame.
                     int x=(int)Math.Round(36+24.5*Math.Cos(theta)),y=(int)Math.Round(36+24.5*Math.Sin(theta));
@@ -149,12 +149,12 @@ public sealed class AvatarView:Grid
         if(!IsLoaded)return;
         photoRetryTimer??=new System.Windows.Threading.DispatcherTimer();
         // Removing before adding keeps exactly one handler however often the timer is re-armed.
-        photoRetryTimer.Tick-=PhotoRetryTimer;photoRetryTimer.Tick+=PhotoRetryTimer;
+        photoRetryTimer.Tick-=PhotoRetryTick;photoRetryTimer.Tick+=PhotoRetryTick;
         // Interval is the time left until photoRetryAt, at least 1 ms, because a zero or negative
         // interval is not wanted once the deadline has passed.
         photoRetryTimer.Stop();photoRetryTimer.Interval=TimeSpan.FromMilliseconds(Math.Max(1,(photoRetryAt-DateTime.UtcNow).TotalMilliseconds));photoRetryTimer.Start();
     }
-    void PhotoRetryTimer(object?sender,EventArgs args)
+    void PhotoRetryTick(object?sender,EventArgs args)
     {
         photoRetryTimer!.Stop();
         // The view may have been unloaded or pointed elsewhere while the timer ran.
@@ -233,7 +233,7 @@ public sealed class AvatarView:Grid
                 // The grayscale copy is built only the first time busy is shown for this photo,
                 // and it is frozen so the brush can reuse it.
                 if(IsBusy&&_gray==null){_gray=new FormatConvertedBitmap(_bitmap,PixelFormats.Gray8,null,0);_gray.Freeze();}
-                var source=IsBusy?(BitmapSource)_gray!:_bitmap;
+                var source=IsBusy?_gray!:_bitmap;
                 var current=_photo.Fill as ImageBrush;
                 // The brush is replaced only when the source actually switches between colour and
                 // gray, which avoids new brushes on every size or initials change.

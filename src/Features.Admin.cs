@@ -43,10 +43,10 @@ sealed partial class Features
                 var body = MessageLinks.Render((string)item["body"], window.OpenMessageLink);
                 body.Margin = new Thickness(6, 4, 6, 4); body.TextWrapping = TextWrapping.Wrap;
                 box.Children.Add(body);
-                if (ChannelAdmin) Dialogs.Action(box, "HAPUS", async () => { await window.Api.Call("/v1/broadcasts/" + Uri.EscapeDataString((string)item["id"]), "DELETE", null); await load(); });
+                if (PlatformAdmin) Dialogs.Action(box, "HAPUS", async () => { await window.Api.Call("/v1/broadcasts/" + Uri.EscapeDataString((string)item["id"]), "DELETE", null); await load(); });
             }
         };
-        if (ChannelAdmin)
+        if (PlatformAdmin)
         {
             ChannelHeading(panel, "TULIS PENGUMUMAN");
             var title = Dialogs.Field(panel, "Judul"); title.MaxLength = 120;
@@ -96,7 +96,7 @@ sealed partial class Features
     /// <summary>Scheduler Background Global (admins): backgrounds that the server shows in their time range.</summary>
     internal void BackgroundScheduler()
     {
-        if (!ChannelAdmin) return;
+        if (!PlatformAdmin) return;
         var dialog = Popup("Scheduler Background Global", 560, 700, out var panel);
         Line(panel, "Background terjadwal menggantikan background global selama rentang waktunya.", 12, Brushes.LightGray);
         var list = new StackPanel();
@@ -160,7 +160,7 @@ sealed partial class Features
     /// </summary>
     internal void Admin()
     {
-        if (!ChannelAdmin) return;
+        if (!PlatformAdmin) return;
         var dialog = Popup("ADMIN", 620, 760, out var panel);
         var search = Dialogs.Field(panel, "Cari pengguna (nama, username, email atau kode)");
         var list = new StackPanel();

@@ -45,9 +45,9 @@ sealed partial class Features
         return mode == "move" ? Permission(source, "move_user") : mode == "pull" && Permission(destination, "pull_user");
     }
 
-    bool ChannelAdmin => ((window.Api.User?["roles"] as JArray) ?? new JArray()).Any(r => (string)r == "admin");
+    bool PlatformAdmin => ((window.Api.User?["roles"] as JArray) ?? new JArray()).Any(r => (string)r == "admin");
     // The channels whose polls one may manage, as MainWindow.FeedbackScopes lists them.
-    bool ChannelPolls(JObject channel) => (bool?)channel["canJoin"] == true && (ChannelAdmin || Permission(channel, "poll_channel"));
+    bool ChannelPolls(JObject channel) => (bool?)channel["canJoin"] == true && (PlatformAdmin || Permission(channel, "poll_channel"));
     static string ChannelPath(JObject channel, string tail = "") => "/v1/channels/" + Uri.EscapeDataString((string)channel["slug"]) + tail;
     JObject ChannelFresh(JObject channel) => window.ChannelSnapshot.FirstOrDefault(c => (string)c["slug"] == (string)channel["slug"]) ?? channel;
 

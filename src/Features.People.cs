@@ -142,7 +142,7 @@ sealed partial class Features
         if (DeviceLocationProfile.MapUrl(row.Data["location"] as JObject) is string map) Item("BUKA PETA LOKASI", () => OpenMap(map));
         if (row.Uid.Length > 0) Item("SALIN UID", () => CopyText(row.Uid, "UID disalin."));
         // Moderation belongs to the channel's menu, offered when the signed-in user may act here.
-        if (!self && window.Active is JObject channel && (ChannelAdmin || PeopleModeration.Any(key => Permission(channel, key))))
+        if (!self && window.Active is JObject channel && (PlatformAdmin || PeopleModeration.Any(key => Permission(channel, key))))
             Item("KELOLA WARGA…", () => DirectoryMenu(anchor, row, channel));
         anchor.ContextMenu = menu;
         menu.PlacementTarget = anchor;

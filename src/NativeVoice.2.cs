@@ -204,15 +204,15 @@ namespace Cyvitec.Wpf
                 return;
             }
             if (Array.IndexOf(args, "--reaction-audit") >= 0)
-            { await ReactionAudioAudit53.Run(); return; }
+            { await ReactionAudioAudit.Run(); return; }
             if (Array.IndexOf(args, "--parity-only") >= 0)
             {
                 await WpfParityChecks.Run();
-                int apiIndex2 = Array.IndexOf(args, "--api-url");
-                if (apiIndex2 >= 0)
+                int apiIndex = Array.IndexOf(args, "--api-url");
+                if (apiIndex >= 0)
                 {
                     MainWindow window = new MainWindow();
-                    window.Api.SetBase(args[apiIndex2 + 1]);
+                    window.Api.SetBase(args[apiIndex + 1]);
                     window.Opacity = 0; window.ShowActivated = false; window.Show();
                     try { await new Features(window).CheckParityVideoUi(); }
                     finally { window.Close(); }

@@ -356,9 +356,9 @@ namespace Cyvitec.Wpf
                     diff += Math.Abs(l - r);
                     for (int bin = 0; bin < 4; bin++)
                     {
-                        var sample = 2 * Math.PI * (bin % 2 == 0 ? 440 : 880) * frame / 48000d;
+                        var phase = 2 * Math.PI * (bin % 2 == 0 ? 440 : 880) * frame / 48000d;
                         var value = bin < 2 ? l : r;
-                        inPhase[bin] += value * Math.Cos(sample); quadrature[bin] += value * Math.Sin(sample);
+                        inPhase[bin] += value * Math.Cos(phase); quadrature[bin] += value * Math.Sin(phase);
                     }
                 }
                 leftNative = inPhase[0] * inPhase[0] + quadrature[0] * quadrature[0];

@@ -27,7 +27,7 @@ public sealed partial class NativeVoice : IDisposable
     /// The session for an id is created on first use. The queue depth is the largest across that
     /// identity's streams, and audible is true when any stream reports audio.
     /// </summary>
-    public NativeVoice(){playoutTimer=new System.Threading.Timer(PlayoutTick,null,250,250);} private bool Presented(string id,bool raw){lock(playoutSessionLock){if(!playoutSessions.TryGetValue(id,out var session))playoutSessions[id]=session=new TxPresentation();var sources=receiverStreams.TryGetValue(id,out var found)?found:Array.Empty<Receiver>();bool audible=false;double queue=0;foreach(var source in sources){queue=Math.Max(queue,source.QueuedMilliseconds());audible|=source.TakeAudible();}return session.Update(raw,playoutClock.Elapsed.TotalMilliseconds,queue,audible);}}
+    public NativeVoice(){playoutTimer=new System.Threading.Timer(PlayoutTick,null,250,250);} private bool Presented(string id,bool raw){lock(playoutSessionLock){if(!playoutSessions.TryGetValue(id,out var session))playoutSessions[id]=session=new TxPresentation();var streams=receiverStreams.TryGetValue(id,out var found)?found:Array.Empty<Receiver>();bool audible=false;double queue=0;foreach(var stream in streams){queue=Math.Max(queue,stream.QueuedMilliseconds());audible|=stream.TakeAudible();}return session.Update(raw,playoutClock.Elapsed.TotalMilliseconds,queue,audible);}}
     // Release the FIFO meter from the source callback's actual output cursor,
     // independently from every participant and from manual-VAD transmit state.
     private void EmitPlaybackLevels()
@@ -102,10 +102,10 @@ public sealed partial class NativeVoice : IDisposable
     }
 
     /// <summary>
-    /// Applies only when sid and track are both non-empty, the type is tx_ended for this channel
-    /// and participant, and the track is in trackSids; a missing trackSids counts as empty.
+    /// Applies only when sid and trackSid are both non-empty, the type is tx_ended for this channel
+    /// and participant, and trackSid is in trackSids; a missing trackSids counts as empty.
     /// </summary>
-    internal static bool EndTxApplies(JObject m, string slug, string sid, string track) => !string.IsNullOrEmpty(sid) && !string.IsNullOrEmpty(track) && (string)m?["type"] == "tx_ended" && (string)m["channelSlug"] == slug && ((string)m["participantSid"] == sid && ((JArray)m["trackSids"] ?? new JArray()).Values<string>().Contains(track));
+    internal static bool EndTxApplies(JObject m, string slug, string sid, string trackSid) => !string.IsNullOrEmpty(sid) && !string.IsNullOrEmpty(trackSid) && (string)m?["type"] == "tx_ended" && (string)m["channelSlug"] == slug && ((string)m["participantSid"] == sid && ((JArray)m["trackSids"] ?? new JArray()).Values<string>().Contains(trackSid));
     // The channelJoinedAt from the participant's metadata, or null when the
     // participant is unknown or in another channel.
     internal JToken ParticipantJoined(string identity)

@@ -222,7 +222,7 @@ public sealed partial class NativeVoice : IDisposable
             await voice.VerifyMicrophone(new JObject { ["sid"] = lostSid, ["state"] = "unknown" }, lostSid);
             // An unknown server state must leave the current publication and TX untouched.
             if (voice.microphonePublicationSid != lostSid || !voice.Transmitting) throw new("Unknown server state interrupted TX");
-            await ((LocalParticipant)voice.room.LocalParticipant).UnpublishTrackAsync(lostSid);
+            await voice.room.LocalParticipant.UnpublishTrackAsync(lostSid);
             await VerifyRemote(0);
             await voice.VerifyMicrophone(new JObject { ["sid"] = lostSid, ["state"] = "missing" }, lostSid);
             await VerifyRemote(1);

@@ -84,7 +84,7 @@ public sealed partial class NativeVoice : IDisposable
     /// The --reaction-audit mode: every stage reaction sound decodes to 48 kHz stereo 16-bit PCM of
     /// at most four seconds, and only action 41 of the 46 has none. Nothing is played.
     /// </summary>
-    static class ReactionAudioAudit53
+    static class ReactionAudioAudit
     {
         internal static Task Run()
         {

@@ -284,11 +284,9 @@ public sealed partial class NativeVoice : IDisposable
         current.DataReceived += (_, data) =>
         {
             if (epoch != generation || !ReferenceEquals(room, current)) return;
-            var payload = data.Data; var topic = data.Topic;
-            var channel = slug; var local = data.Participant == null;
             var remote = data.Participant as RemoteParticipant;
             if (MainWindow.AcceptUiHint(
-                    payload, topic, channel, local, remote != null && Eligible(remote)))
+                    data.Data, data.Topic, slug, data.Participant == null, remote != null && Eligible(remote)))
                 RosterInvalidated?.Invoke(slug);
             // Moderation notices are accepted only from the server, with no sender participant,
             // and under 4096 bytes; a parse failure is ignored and the message never falls through
@@ -299,9 +297,7 @@ public sealed partial class NativeVoice : IDisposable
                 try
                 {
                     var message = JObject.Parse(Encoding.UTF8.GetString(data.Data));
-                    var localSid = current.LocalParticipant?.Sid;
-                    var publicationSid = microphonePublicationSid;
-                    if (EndTxApplies(message, ChannelSlug, localSid, publicationSid))
+                    if (EndTxApplies(message, ChannelSlug, current.LocalParticipant?.Sid, microphonePublicationSid))
                     {
                         StopTransmit();
                         TransmitEnded?.Invoke();
@@ -349,52 +345,52 @@ public sealed partial class NativeVoice : IDisposable
         var active = room;
         if (active == null) return;
         foreach (var participant in active.RemoteParticipants.Values.ToArray())
-            foreach (var pair in participant.TrackPublications.Values.ToArray())
-                if (pair is RemoteTrackPublication publication)
+            foreach (var trackPublication in participant.TrackPublications.Values.ToArray())
+                if (trackPublication is RemoteTrackPublication publication)
                 {
                     var allow = Eligible(participant);
-                    if (pair.Kind == TrackKind.KindAudio)
+                    if (trackPublication.Kind == TrackKind.KindAudio)
                     {
                         var preferenceKey = participant.Identity + "|"
-                            + pair.Source.ToString();
+                            + trackPublication.Source.ToString();
                         // The first audio publication seen for a key becomes preferred; a stored
                         // sid that the participant no longer publishes is replaced below.
                         var preferredSid = preferredAudio.GetOrAdd(
-                            preferenceKey, pair.Sid);
+                            preferenceKey, trackPublication.Sid);
                         if (!participant.TrackPublications.ContainsKey(preferredSid))
                         {
-                            preferredAudio[preferenceKey] = pair.Sid;
-                            preferredSid = pair.Sid;
+                            preferredAudio[preferenceKey] = trackPublication.Sid;
+                            preferredSid = trackPublication.Sid;
                         }
                         // Only the preferred publication per identity and source is subscribed;
                         // duplicates are switched off.
-                        allow &= preferredSid == pair.Sid;
+                        allow &= preferredSid == trackPublication.Sid;
                     }
-                    if (receivers.TryGetValue(pair.Sid, out var active_receiver))
-                        active_receiver.Allowed = allow;
+                    if (receivers.TryGetValue(trackPublication.Sid, out var activeReceiver))
+                        activeReceiver.Allowed = allow;
                     // SetSubscribed is called only when the wanted state differs from the last one
                     // sent.
-                    if (!subscriptionStates.TryGetValue(pair.Sid, out var old)
+                    if (!subscriptionStates.TryGetValue(trackPublication.Sid, out var old)
                         || old != allow)
-                    { subscriptionStates[pair.Sid] = allow;
+                    { subscriptionStates[trackPublication.Sid] = allow;
                       publication.SetSubscribed(allow); }
-                    if (allow && pair.Track is RemoteTrack remoteTrack
-                        && pair.Kind == TrackKind.KindAudio)
+                    if (allow && trackPublication.Track is RemoteTrack remoteTrack
+                        && trackPublication.Kind == TrackKind.KindAudio)
                     {
                         // A receiver that is still running and whose output is not stopped is left
                         // alone.
-                        if (receivers.TryGetValue(pair.Sid, out var receiver)
+                        if (receivers.TryGetValue(trackPublication.Sid, out var receiver)
                             && !(receiver.Task?.IsCompleted ?? false)
                             && (receiver.Output == null
                                 || receiver.Output.PlaybackState
                                     != PlaybackState.Stopped)) continue;
                         // Restarts of one publication are limited to one every 5 seconds.
-                        if (receiverAttempts.TryGetValue(pair.Sid, out var previous)
+                        if (receiverAttempts.TryGetValue(trackPublication.Sid, out var previous)
                             && (DateTime.UtcNow - previous).TotalSeconds < 5) continue;
-                        receiverAttempts[pair.Sid] = DateTime.UtcNow;
+                        receiverAttempts[trackPublication.Sid] = DateTime.UtcNow;
                         try
                         {
-                            StopReceiver(pair.Sid);
+                            StopReceiver(trackPublication.Sid);
                             StartReceiver(remoteTrack, publication, participant);
                         }
                         catch (Exception ex)
@@ -421,7 +417,7 @@ public sealed partial class NativeVoice : IDisposable
         lock (playbackLock) foreach (var receiver in receivers.Values)
             if (receiver.Output != null)
                 receiver.Output.Volume = OutputMuted ? 0
-                    : (float)Math.Max(0, Math.Min(1,
+                    : Math.Max(0, Math.Min(1,
                         transmitting ? TxOutputVolume : OutputVolume));
     }
     private void StartReceiver(RemoteTrack remoteTrack, RemoteTrackPublication publication,
@@ -445,13 +441,11 @@ public sealed partial class NativeVoice : IDisposable
                 pair.Value.Identity == participant.Identity
                 && pair.Value.Source == publication.Source).Select(pair => pair.Key).ToArray())
                 StopReceiver(old);
-            var remote = remoteTrack;
-            var output = OutputDevice;
             // Two channels are used when either check passes, otherwise one.
             var channels = LatestParity.Jingle(
                         new JObject { ["metadata"] = participant.Metadata }) ? 2
                     : Grant?["audioStereo"]?.Value<bool>() == true ? 2 : 1;
-            receiver = new Receiver(remote, output, channels, !receiveWithoutPlayback);
+            receiver = new Receiver(remoteTrack, OutputDevice, channels, !receiveWithoutPlayback);
             receiver.Identity = participant.Identity; receiver.Source = publication.Source;
             receivers[publication.Sid] = receiver;
             receiverStreams[receiver.Identity] = receivers.Values.Where(
@@ -483,8 +477,7 @@ public sealed partial class NativeVoice : IDisposable
                 // Two bytes per 16-bit sample; the raw copy is what recording listeners receive.
                 var raw = new byte[pcm.Length * 2];
                 System.Runtime.InteropServices.MemoryMarshal.AsBytes(pcm).CopyTo(raw);
-                var record = RecordAudioEnabled?.Invoke() == true;
-                if (record)
+                if (RecordAudioEnabled?.Invoke() == true)
                     RecordAudio?.Invoke(receiver.Identity, raw,
                         frame.Frame.NumChannels);
                 var decoded = receiver.Enqueue(pcm, raw);

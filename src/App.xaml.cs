@@ -90,7 +90,7 @@ namespace Cyvitec.Wpf
             }
             if (Array.IndexOf(e.Args, "--fix67-test") >= 0)
             {
-                ShutdownMode = ShutdownMode.OnExplicitShutdown; RunFix67Test(); return;
+                ShutdownMode = ShutdownMode.OnExplicitShutdown; RunPermissionsDevicesAndRosterTest(); return;
             }
             if (Array.IndexOf(e.Args, "--event-test") >= 0)
             {
@@ -155,13 +155,13 @@ namespace Cyvitec.Wpf
             }
             catch (Exception e) { File.WriteAllText("feedback-error.txt", e.ToString()); Shutdown(1); }
         }
-        async void RunFix67Test()
+        async void RunPermissionsDevicesAndRosterTest()
         {
             try
             {
                 PlatformApi.TestDataDirectory = Path.Combine(Environment.CurrentDirectory, "fix67-session");
                 var window = new MainWindow();
-                await window.CheckFix67();
+                await window.CheckPermissionsDevicesAndRoster();
                 window.Close();
                 Shutdown(0);
             }
@@ -237,10 +237,10 @@ namespace Cyvitec.Wpf
                 };
                 using (System.Diagnostics.Process.Start(start))
                 {
-                    bool timedOut = await System.Threading.Tasks.Task.WhenAny(received.Task,
+                    bool failed = await System.Threading.Tasks.Task.WhenAny(received.Task,
                         System.Threading.Tasks.Task.Delay(10000)) != received.Task;
-                    if (!timedOut) timedOut = await received.Task != "radio";
-                    if (timedOut) throw new Exception("Activation forwarding failed");
+                    if (!failed) failed = await received.Task != "radio";
+                    if (failed) throw new Exception("Activation forwarding failed");
                 }
                 File.WriteAllText("channel-activation-test.txt", "PASS: URI validation and forwarding to existing WPF instance");
             }

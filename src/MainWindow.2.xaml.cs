@@ -141,7 +141,7 @@ rosterHintTimer.Stop();
 selectedRosterUser = null;
 departedUsers.Clear();
 speakerRevision++; speakerId = speakerName = null; rosterOrder.Sort("", Enumerable.Empty<JObject>(), false, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-remoteCueRevision++; cues.Stop("tx-off"); remoteCueTalking = false; speakerId = speakerName = null;
+remoteCueRevision++; cues.Stop("tx-off"); remoteCueTalking = false;
 lastLatencyMs = null; sentBytes = receivedBytes = 0; statisticsAt = DateTime.UtcNow;
 RateLabel.Text = "TX: 0.0 KiB/s\nRX: 0.0 KiB/s";
 recorderProbe.Dispose();

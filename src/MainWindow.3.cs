@@ -213,8 +213,7 @@ namespace Cyvitec.Wpf
             headerOverflow = actions.Skip(capacity).ToList();
             HeaderMore.Visibility = headerOverflow.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             AccountLabel.Visibility = Api.User != null && width >= 600 ? Visibility.Visible : Visibility.Collapsed;
-            double part = width < 600 ? 70 : 120;
-            PttFooterWidth.Width = AudioFooterWidth.Width = new GridLength(part);
+            PttFooterWidth.Width = AudioFooterWidth.Width = new GridLength(width < 600 ? 70 : 120);
             PttButton.FontSize = width < 600 ? 12 : 22;
             // A sidebar is only resized when it is visible. Its width is capped at 48% of the
             // usable width but never below 100, and the user's saved width is the upper limit.

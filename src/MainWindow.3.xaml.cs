@@ -228,7 +228,7 @@ public partial class MainWindow:Window
         {
             // Mute drops the microphone slider to a value that scales to zero percent and
             // remembers the previous value. Unmuting restores it.
-            if(AudioScale.MicrophonePercent(InputVolume.Value)>0){previousMicrophone=InputVolume.Value;InputVolume.Value=-61;}
+            if(AudioScale.MicrophonePercent(InputVolume.Value)>0){previousMicrophone=InputVolume.Value;InputVolume.Value=AudioScale.MicrophoneMute;}
             else InputVolume.Value=previousMicrophone;
         }
         else if(TxVolume.Value>0){previousTx=TxVolume.Value;TxVolume.Value=0;}else TxVolume.Value=previousTx;

@@ -37,10 +37,10 @@ namespace Cyvitec.Wpf {
   listener.Prefixes.Add($"http://127.0.0.1:{port}/"); listener.Start();
   int hits = 0, refreshHits = 0, unauthorizedHits = 0;
   byte[] png, gif;
-  using (var png_stream = Application.GetResourceStream(new Uri("pack://application:,,,/Assets/logo.png")).Stream)
-  using (var png_memory = new MemoryStream()) { png_stream.CopyTo(png_memory); png = png_memory.ToArray(); }
-  using (var gif_stream = Application.GetResourceStream(new Uri("pack://application:,,,/Tests/finite.gif")).Stream)
-  using (var gif_memory = new MemoryStream()) { gif_stream.CopyTo(gif_memory); gif = gif_memory.ToArray(); }
+  using (var pngStream = Application.GetResourceStream(new Uri("pack://application:,,,/Assets/logo.png")).Stream)
+  using (var pngMemory = new MemoryStream()) { pngStream.CopyTo(pngMemory); png = pngMemory.ToArray(); }
+  using (var gifStream = Application.GetResourceStream(new Uri("pack://application:,,,/Tests/finite.gif")).Stream)
+  using (var gifMemory = new MemoryStream()) { gifStream.CopyTo(gifMemory); gif = gifMemory.ToArray(); }
   // The loop stops after exactly 7 counted responses: 1 photo download for account one, 1 for
   // account two, 1 for the stage-cache account, 1 missing, 1 unauthorized, 1 refresh and 1
   // animated GIF. The retried expired photo and other PNG reads are not counted. If a check sends
@@ -89,8 +89,8 @@ namespace Cyvitec.Wpf {
     api.SetBase($"http://127.0.0.1:{port}"); api.SetUser(new JObject { ["id"] = "avatar-one" });
     // Token is set through reflection so the test can change the access token without going
     // through login.
-    var token = typeof(PlatformApi).GetProperty("Token");
-    token.SetValue(api, "before-renewal");
+    var tokenProperty = typeof(PlatformApi).GetProperty("Token");
+    tokenProperty.SetValue(api, "before-renewal");
     // All 20 loads start before any finishes. Passing means concurrent callers share one in-flight
     // download and one bitmap instance, not merely the cache filled after the first download.
     var images = await Task.WhenAll(Enumerable.Range(0, 20).Select(_ => api.LoadAvatar("/v1/avatars/test/photo")));
@@ -98,7 +98,7 @@ namespace Cyvitec.Wpf {
     // The scope is captured before the token changes. The next check requires that a token change
     // does not start a new cache scope.
     var scope = api.MediaCacheScope;
-    token.SetValue(api, "after-renewal");
+    tokenProperty.SetValue(api, "after-renewal");
     var cached = await api.LoadAvatar("/v1/avatars/test/photo");
     Check(api.MediaCacheScope == scope && hits == 1 && cached == images[0], "token renewal retains cached photo without server request", cases);
     // A different user id must get a separate cache, so the same URL downloads again and hits goes
@@ -111,7 +111,7 @@ namespace Cyvitec.Wpf {
     try { await api.LoadAvatar("/v1/avatars/test/missing"); } catch (InvalidOperationException) { }
     for (int i = 0; i < 20; i++) await api.LoadAvatar("/v1/avatars/test/missing");
     Check(hits == 3, "missing image retries are suppressed instead of hammering backend", cases);
-    token.SetValue(api, "expired-token");
+    tokenProperty.SetValue(api, "expired-token");
     // A refresh token is needed for the 401 on the expired photo to trigger one refresh and then a
     // retry with the fresh token.
     typeof(PlatformApi).GetProperty("RefreshToken").SetValue(api, "fixture-refresh");
@@ -139,7 +139,7 @@ namespace Cyvitec.Wpf {
     var rowPhoto = await Api.LoadAvatar("/v1/avatars/test/photo");
     var before = hits; await RenderImageAsync(SpeakerAvatar, "/v1/avatars/test/photo");
     Check(rowPhoto == SpeakerAvatar.Source && hits == before, "stage and resident avatar share the same bitmap and download", cases);
-    token.SetValue(Api, "rotated-stage-token");
+    tokenProperty.SetValue(Api, "rotated-stage-token");
     for (int i = 0; i < 20; i++) await RenderImageAsync(SpeakerAvatar, "/v1/avatars/test/photo");
     Check(rowPhoto == SpeakerAvatar.Source && hits == before, "repeated stage renders and token renewal do not clear or reload photo", cases);
     bool oldLight = PresentationPolicy.Lightweight, oldMeters = PresentationPolicy.ShowMeters;

@@ -21,8 +21,6 @@ using Microsoft.Win32;
 using NAudio.Wave;
 using Cyvitec.Windows.Controls;
 using Newtonsoft.Json.Linq;
-using q = System.Windows.Documents;
-using v = System.Windows.Shapes;
 using SkiaSharp;
 using Newtonsoft.Json;
 
@@ -49,7 +47,7 @@ namespace Cyvitec.Wpf {
                 Api.SetUser(new JObject{["id"]="feedback-fixture",["roles"]=new JArray("user")});Active=new JObject{["slug"]="150"};eventSync.SetReady(true);
                 FeedbackRequest=(path,method,body)=>{if(method=="POST"&&path.EndsWith("/answer")){answers++;Expect((int)JObject.FromObject(body)["choice"]==1,"selected choice index");return Task.FromResult(new JObject{["ok"]=true});}reads++;return Task.FromResult(new JObject{["channelReady"]=true,["suggestionsEnabled"]=true,["polls"]=new JArray(poll.DeepClone())});};
                 await ReadFeedback();Expect(reads==1&&feedbackEnabled&&feedbackWindow!=null,"initial config and pending popup");await ReadFeedback();Expect(reads==1,"no duplicate feedback read");
-                var panel=(StackPanel)((ScrollViewer)feedbackWindow.Content).Content;((RadioButton)panel.Children.OfType<StackPanel>().First().Children.OfType<RadioButton>().ElementAt(1)).IsChecked=true;panel.Children.OfType<Button>().First(b=>(string)b.Content=="KIRIM").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));Expect(answers==0,"selection and KIRIM do not submit");panel.Children.OfType<StackPanel>().Last().Children.OfType<Button>().First(b=>(string)b.Content=="OK").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                var panel=(StackPanel)((ScrollViewer)feedbackWindow.Content).Content;panel.Children.OfType<StackPanel>().First().Children.OfType<RadioButton>().ElementAt(1).IsChecked=true;panel.Children.OfType<Button>().First(b=>(string)b.Content=="KIRIM").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));Expect(answers==0,"selection and KIRIM do not submit");panel.Children.OfType<StackPanel>().Last().Children.OfType<Button>().First(b=>(string)b.Content=="OK").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 Expect(answers==1&&feedbackWindow==null,"only final OK submits once");OpenSuggestions();Expect(feedbackWindow!=null,"suggestion form");CloseFeedback();
                 // The request is held open while the slug changes, so the late reply belongs to
                 // the old scope and must be dropped.
@@ -102,14 +100,14 @@ namespace Cyvitec.Wpf {
                 foreach(JObject action in (JArray)list["events"]??new JArray()){
                     // When the server sends no nextAfter, the cursor follows the id of the last
                     // event in the page.
-                    if(list["nextAfter"]==null)stageAfter=(string)action["id"];int id=((int?)action["action"]??0);int seenAction;DateTime at;
+                    if(list["nextAfter"]==null)stageAfter=(string)action["id"];int actionCode=((int?)action["action"]??0);int pendingCount;DateTime at;
                     // While a POST for this action is still counted in pendingStage, our own echo
                     // is skipped, because the sender already shows it locally.
-                    if((string)action["senderId"]==(string)Api.User?["id"] && pendingStage.TryGetValue(id,out seenAction) && seenAction>0)continue; // Echo from POST response
+                    if((string)action["senderId"]==(string)Api.User?["id"] && pendingStage.TryGetValue(actionCode,out pendingCount) && pendingCount>0)continue; // Echo from POST response
                     // Remove also acts as the test, so each id taken from a POST response
                     // suppresses one polled copy and then leaves the set.
                     if(seenStage.Remove((string)action["id"]))continue; // Duplicate poll after POST response
-                    StageEffects.Push(new StageReactionEvent{Action=id,Sender=(string)action["senderName"],ReceivedAt=DateTime.TryParse((string)action["createdAt"],null,DateTimeStyles.RoundtripKind,out at)?at.ToUniversalTime():DateTime.UtcNow});
+                    StageEffects.Push(new StageReactionEvent{Action=actionCode,Sender=(string)action["senderName"],ReceivedAt=DateTime.TryParse((string)action["createdAt"],null,DateTimeStyles.RoundtripKind,out at)?at.ToUniversalTime():DateTime.UtcNow});
                 }
                 // Poll again at once when the event stream's stage version moved during the call
                 // or a full page of 30 came back. Otherwise wait 60 s if the stream is ready and a
@@ -133,7 +131,7 @@ namespace Cyvitec.Wpf {
         }
         internal async Task SendStageReaction(JObject channel,int action)
         {
-            if(reactionUser!=(string)Api.User?["id"] || reactionSlug!=(string)Active?["slug"])ResetReactions();string slug=(string)channel["slug"],account=(string)Api.User?["id"];
+            if(reactionUser!=(string)Api.User?["id"] || reactionSlug!=(string)Active?["slug"])ResetReactions();string slug=(string)channel["slug"];
             if(reactionPending)return;if(!IsCurrentReactionScope())throw new InvalidOperationException("Masuk ke channel terlebih dahulu.");
             // Counts sends per action so the poll can recognise echoes of this account's own
             // reactions.
@@ -208,7 +206,7 @@ namespace Cyvitec.Wpf {
                 .Select(p=>((JArray)(Active?["occupants"]??new JArray())).OfType<JObject>().FirstOrDefault(u=>(string)u["id"]==(string)p["id"])??((string)p["id"]==(string)Api.User?["id"]?Api.User:p))
                 .ToArray();
             // Entries for which LatestParity.Jingle is true take the channel logo as their avatar.
-            foreach(var policy in stage)if(LatestParity.Jingle(policy))policy["avatarUrl"]=Active?["logoUrl"]?.DeepClone();
+            foreach(var speaker in stage)if(LatestParity.Jingle(speaker))speaker["avatarUrl"]=Active?["logoUrl"]?.DeepClone();
             stageTransmitterCount=stage.Length;
             double avatar=StageLanding?64:88;
             bool combined=multiStageStrip.Render(

@@ -178,12 +178,12 @@ namespace Cyvitec.Wpf {
                 SoundMute_Click(MicrophoneMute,new RoutedEventArgs());
                 // Mute drops the fader to -61 and the gain to exactly zero; unmuting brings back 0
                 // dB, which is unity gain.
-                Assert(Voice.InputGain==0&&InputVolume.Value==-61,"microphone mute is actual silence");
+                Assert(Voice.InputGain==0&&InputVolume.Value==AudioScale.MicrophoneMute,"microphone mute is actual silence");
                 SoundMute_Click(MicrophoneMute,new RoutedEventArgs());
                 Assert(Same(Voice.InputGain,1)&&InputVolume.Value==0,"microphone unmute restores unity");
                 // +12 dB is a gain of 10^(12/20), about 3.98, and the stored percent must map back
                 // to the same position.
-                InputVolume.Value=12;Settings.Save();loaded=AppSettings.Load();Assert(Same(Voice.InputGain,Math.Pow(10,.6))&&Same((double)loaded.InputGain,AudioScale.MicrophonePercent(12)),"plus twelve dB reaches engine and persisted settings");
+                InputVolume.Value=12;Settings.Save();loaded=AppSettings.Load();Assert(Same(Voice.InputGain,Math.Pow(10,.6))&&Same(loaded.InputGain,AudioScale.MicrophonePercent(12)),"plus twelve dB reaches engine and persisted settings");
                 ApplySettings();Assert(Same(InputVolume.Value,12)&&InputValue.Text=="+12.0 dB","plus twelve dB survives settings normalization");
                 await new Features(this).CheckEffectSettings();checks.Add("effect popup sync, save and cancel");
                 await new Features(this).CheckSettingsWorkflows(false);checks.Add("settings workflows preserve scales and mute");

@@ -116,7 +116,7 @@ public partial class MainWindow {
  }
  void FeedbackText(Panel panel,string text,int size=12)=>panel.Children.Add(new EmojiBlock{Text=text??"",FontSize=size,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(6,8,6,8)});
  void OpenSuggestions(){
-  if(!feedbackEnabled||Api.User==null)return; StackPanel panel;var title="SARAN UNTUK CYVITEC";var w=FeedbackDialog(title,out panel);var id=(string)Api.User["id"];
+  if(!feedbackEnabled||Api.User==null)return; StackPanel panel;var w=FeedbackDialog("SARAN UNTUK CYVITEC",out panel);var id=(string)Api.User["id"];
   FeedbackText(panel,"Saran Anda akan diterima oleh administrator.");var input=Dialogs.Field(panel,"Tulis saran Anda","",true);input.MaxLength=2000;input.MinHeight=140;
   Dialogs.Action(panel,"KIRIM SARAN",async()=>{var m=input.Text.Trim();if(m.Length==0)throw new InvalidOperationException("Isi saran terlebih dahulu.");if(id!=(string)Api.User?["id"])throw new InvalidOperationException("Akun berubah.");try{await FeedbackCall("/v1/feedback/suggestions","POST",new{message=m});if(id==(string)Api.User?["id"]){w.Close();Status("Terima kasih. Saran terkirim.");}}catch(Exception e){if(e.Message=="suggestions_closed"){feedbackEnabled=false;AdaptHeader(ActualWidth);throw new InvalidOperationException("Menu SARAN sudah ditutup oleh admin.");}throw;}});
   Dialogs.Action(panel,"TUTUP",()=>{w.Close();return Task.CompletedTask;});w.Show();

@@ -29,7 +29,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector {
     /// matches both the active channel and the voice channel, and its account matches the signed-in
     /// user id.
     /// </summary>
-    private bool CutoffConverged(ref CutoffRequest a) { return Voice.Connected && !((bool?)Voice.Grant?["monitor"] ?? false) && a.slug == (string)Active?["slug"] && a.slug == Voice.ChannelSlug && a.account == (string)Api.User?["id"]; }
+    private bool CutoffConverged(ref CutoffRequest request) { return Voice.Connected && !((bool?)Voice.Grant?["monitor"] ?? false) && request.slug == (string)Active?["slug"] && request.slug == Voice.ChannelSlug && request.account == (string)Api.User?["id"]; }
     /// <summary>
     /// Waits up to 80 polls 50 ms apart, about 4 seconds, until the voice session is connected, the
     /// signed-in account appears as a remote participant in the expected room, and it is absent

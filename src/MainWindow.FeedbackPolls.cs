@@ -13,12 +13,12 @@ namespace Cyvitec.Wpf
     public partial class MainWindow
     {
         /// <summary>
-        /// Shows one pending poll. KIRIM only asks for confirmation (hf.Confirm); the answer is
+        /// Shows one pending poll. KIRIM only asks for confirmation (FeedbackPollForm.Confirm); the answer is
         /// sent by the confirmation's OK.
         /// </summary>
         void ShowFeedbackPoll(JObject poll)
         {
-            var form = new hf { bzw = this, poll = poll, id = (string)Api.User["id"], slug = (string)Active?["slug"] ?? "" };
+            var form = new FeedbackPollForm { main = this, poll = poll, id = (string)Api.User["id"], slug = (string)Active?["slug"] ?? "" };
             form.window = FeedbackDialog((string)poll["slug"] == null ? "POLLING GLOBAL" : "POLLING CH", out form.panel);
             feedbackPollId = (string)poll["id"];
             FeedbackText(form.panel, (string)poll["question"], 18); FeedbackText(form.panel, (string)poll["description"]);
@@ -34,9 +34,9 @@ namespace Cyvitec.Wpf
             Dialogs.Action(form.panel, "TUTUP", form.CloseWindow);
             form.window.Show();
         }
-        sealed partial class hf
+        sealed partial class FeedbackPollForm
         {
-            internal MainWindow bzw;
+            internal MainWindow main;
             internal string id, slug;
             internal JObject poll;
             internal DialogWindow window;
@@ -58,7 +58,7 @@ namespace Cyvitec.Wpf
                 choices.Visibility = send.Visibility = Visibility.Collapsed;
                 step.confirm = new StackPanel();
                 panel.Children.Add(step.confirm);
-                bzw.FeedbackText(step.confirm, "Apakah pilihan Anda: " + options[step.answer] + "?", 12);
+                main.FeedbackText(step.confirm, "Apakah pilihan Anda: " + options[step.answer] + "?", 12);
                 Dialogs.Action(step.confirm, "KEMBALI", step.Back);
                 Dialogs.Action(step.confirm, "OK", step.Submit);
                 return Task.CompletedTask;
@@ -66,9 +66,9 @@ namespace Cyvitec.Wpf
             internal bool SamePoll(JObject p) => (string)p["id"] == (string)poll["id"];
             internal Task CloseWindow() { window.Close(); return Task.CompletedTask; }
         }
-        sealed class ChoiceStep { public int index; public hf owner; internal void Select(object s, RoutedEventArgs e) { owner.selected = index; } }
+        sealed class ChoiceStep { public int index; public FeedbackPollForm owner; internal void Select(object s, RoutedEventArgs e) { owner.selected = index; } }
         sealed class AnswerStep {
-            public StackPanel confirm; public int answer; public hf owner;
+            public StackPanel confirm; public int answer; public FeedbackPollForm owner;
             /// <summary>
             /// Restores the choice list, keeping the earlier selection.
             /// </summary>
@@ -77,25 +77,25 @@ namespace Cyvitec.Wpf
             {
                 // Refuses to send if the session or channel changed or a different feedback window
                 // is now open since the poll was shown.
-                if (!owner.bzw.FeedbackCurrent(owner.id, owner.slug) || owner.bzw.feedbackWindow != owner.window) throw new InvalidOperationException("Sesi atau CH berubah. Buka polling kembali.");
+                if (!owner.main.FeedbackCurrent(owner.id, owner.slug) || owner.main.feedbackWindow != owner.window) throw new InvalidOperationException("Sesi atau CH berubah. Buka polling kembali.");
                 try {
-                    await owner.bzw.FeedbackCall(
+                    await owner.main.FeedbackCall(
                         "/v1/feedback/polls/" + Uri.EscapeDataString((string)owner.poll["id"]) + "/answer",
                         "POST",
                         new { choice = answer });
                     // Checked again after the await, since the session or the open feedback window
                     // may have changed while the request ran; a stale result leaves the current
                     // state alone.
-                    if (owner.bzw.FeedbackCurrent(owner.id, owner.slug) && owner.bzw.feedbackWindow == owner.window) {
-                        owner.bzw.feedbackPolls.RemoveAll(owner.SamePoll);
-                        owner.bzw.CloseFeedback();
-                        owner.bzw.Status("Jawaban polling tersimpan.");
+                    if (owner.main.FeedbackCurrent(owner.id, owner.slug) && owner.main.feedbackWindow == owner.window) {
+                        owner.main.feedbackPolls.RemoveAll(owner.SamePoll);
+                        owner.main.CloseFeedback();
+                        owner.main.Status("Jawaban polling tersimpan.");
                     }
                 } catch {
                     // On any failure the poll policy is reset and polls re-read before rethrowing,
                     // so the list reflects the server.
-                    owner.bzw.feedbackPolicy.Reset();
-                    owner.bzw.ReadFeedback();
+                    owner.main.feedbackPolicy.Reset();
+                    owner.main.ReadFeedback();
                     throw;
                 }
             }

@@ -190,7 +190,7 @@ namespace Cyvitec.Wpf {
                 DialogWindow announcement = BuildAnnouncement();
                 announcement.Show();
                 var announcementPanel = (Grid)((ScrollViewer)announcement.Content).Content;
-                var announcementBody = (TextBlock)(object)announcementPanel.Children[0];
+                var announcementBody = (TextBlock)announcementPanel.Children[0];
                 Check(announcementBody.FontSize == 16 && announcementBody.TextAlignment == TextAlignment.Center && double.IsPositiveInfinity(announcementBody.MaxWidth), "Overlay centered full width 16px without close footer", cases);
                 announcementValue = null;
                 // Marking the mouse as the holder makes the capture loss count as a loss of the
@@ -288,7 +288,7 @@ namespace Cyvitec.Wpf {
         /// Each step throws on the first wrong visibility, so the result file is written only when
         /// every step passed.
         /// </summary>
-        internal async Task CheckFix67() {
+        internal async Task CheckPermissionsDevicesAndRoster() {
             // A window handle is created so the checks can run without the window being shown.
             new WindowInteropHelper(this).EnsureHandle();
             Api.SetUser(new JObject { ["roles"] = new JArray("user") });

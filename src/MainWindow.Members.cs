@@ -23,12 +23,12 @@ namespace Cyvitec.Wpf
             /// </summary>
             internal JObject Display(JObject u)
             {
-                var display = (JObject)((JToken)u).DeepClone();
+                var display = (JObject)u.DeepClone();
                 JToken joined = owner.Voice.ParticipantJoined((string)u["id"]);
                 // Outside private_room transport, the local join time replaces joinedAt when
                 // joinedAt is missing, not numeric, or earlier, e.g. 120 beats 100.
                 if ((string)owner.Voice.Grant?["transportMode"] != "private_room" && double.TryParse((string)joined, out double order)
-                    && (!double.TryParse((string)display["joinedAt"], out double fallback) || order > fallback)) display["joinedAt"] = joined;
+                    && (!double.TryParse((string)display["joinedAt"], out double known) || order > known)) display["joinedAt"] = joined;
                 if (u["wpfTalking"] != null) display["transmitting"] = u["wpfTalking"];
                 return display;
             }

@@ -65,15 +65,15 @@ namespace Cyvitec.Wpf
                 (bool?)Active?["policy"]?["moveTalkingFirst"] != false,
                 DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), null, joining && !monitorMode ? (string)Api.User?["id"] : null, joining)
                 .Select(u => new UserRow { Data = u, Avatar = Api.MediaUrl((string)u["avatarUrl"]) }).ToList();
-            var pr = Active?["privateRoom"] as JObject;
+            var privateRoom = Active?["privateRoom"] as JObject;
             var insidePrivate = (string)Voice.Grant?["transportMode"] == "private_room";
-            var privateIds = new HashSet<string>((pr?["memberIds"] as JArray ?? new JArray()).Select(x => (string)x));
-            if ((bool?)pr?["active"] ?? false)
+            var privateIds = new HashSet<string>((privateRoom?["memberIds"] as JArray ?? new JArray()).Select(x => (string)x));
+            if ((bool?)privateRoom?["active"] ?? false)
             {
                 // Admins always see both sides. "hidden" hides the other side from everyone else.
                 // "one_way" hides it only from people outside the private room.
                 bool hideOpposite = !((Api.User?["roles"] as JArray ?? new JArray()).Any(x => (string)x == "admin"))
-                    && ((string)pr["visibilityMode"] == "hidden" || ((string)pr["visibilityMode"] == "one_way" && !insidePrivate));
+                    && ((string)privateRoom["visibilityMode"] == "hidden" || ((string)privateRoom["visibilityMode"] == "one_way" && !insidePrivate));
                 // Even when nothing is hidden, the viewer's own side is listed first; the stable
                 // sort keeps the order within each side.
                 visible = visible.Where(u => !hideOpposite || privateIds.Contains(u.Id) == insidePrivate)
@@ -85,8 +85,8 @@ namespace Cyvitec.Wpf
                 u.Data["wpfActiveSlug"] = (string)Active?["slug"];
                 features.ApplyAddress(u);
                 u.Data["wpfSelf"] = u.Id == (string)Api.User?["id"];
-                u.Data["wpfPrivate"] = ((bool?)pr?["active"] ?? false) && privateIds.Contains(u.Id);
-                u.Data["wpfOtherSide"] = ((bool?)pr?["active"] ?? false) && privateIds.Contains(u.Id) != insidePrivate;
+                u.Data["wpfPrivate"] = ((bool?)privateRoom?["active"] ?? false) && privateIds.Contains(u.Id);
+                u.Data["wpfOtherSide"] = ((bool?)privateRoom?["active"] ?? false) && privateIds.Contains(u.Id) != insidePrivate;
                 u.Data["wpfRecord"] = (string)Active?["roomType"] == "audio_record";
                 u.Data["wpfRecording"] = IsRecorder && u.Id == (string)Api.User?["id"] && RecorderTalking(recordPhase);
             }
@@ -98,10 +98,9 @@ namespace Cyvitec.Wpf
             foreach (ChannelRow row in channels)
                 foreach (UserRow person in row.People)
                 {
-                    JObject active = row.Slug == (string)Active?["slug"] ? ((Active["occupants"] as JArray ?? new JArray()).OfType<JObject>()
+                    JObject occupant = row.Slug == (string)Active?["slug"] ? ((Active["occupants"] as JArray ?? new JArray()).OfType<JObject>()
                         .FirstOrDefault(p => (string)p["id"] == person.Id)) : null;
-                    bool? talking = (bool?)active?["wpfTalking"];
-                    person.SetDirectoryTalking(talking);
+                    person.SetDirectoryTalking((bool?)occupant?["wpfTalking"]);
                 }
             // ToDictionary throws on a duplicate Id, so the roster must never hold two rows with
             // the same Id.
@@ -125,16 +124,16 @@ namespace Cyvitec.Wpf
             StageUserCount.Text = ChannelRow.DisplayCount(Active) + " USER";
             JObject stage = SelectedBackground("stageBackground");
             string stageImage = Api.MediaUrl((string)stage?["stageBackgroundUrl"]);
-            JObject ss = stage?["stageBackgroundSettings"] as JObject;
+            JObject stageSettings = stage?["stageBackgroundSettings"] as JObject;
             StageBorder.Background = stage == null ? Brushes.Transparent
                 : new SolidColorBrush(Color.FromRgb(17, 17, 17));
-            StageImage.Visibility = stageImage == null || (bool?)ss?["enabled"] == false ? Visibility.Collapsed : Visibility.Visible;
+            StageImage.Visibility = stageImage == null || (bool?)stageSettings?["enabled"] == false ? Visibility.Collapsed : Visibility.Visible;
             if (stageImage != null) RenderImage(StageImage, stageImage);
-            StageImage.Stretch = (string)ss?["mode"] == "contain" ? Stretch.Uniform : (string)ss?["mode"] == "stretch" ? Stretch.Fill : Stretch.UniformToFill;
-            MediaImage.Configure(StageImage, ss);
+            StageImage.Stretch = (string)stageSettings?["mode"] == "contain" ? Stretch.Uniform : (string)stageSettings?["mode"] == "stretch" ? Stretch.Fill : Stretch.UniformToFill;
+            MediaImage.Configure(StageImage, stageSettings);
             // Opacity and dim are stored as percentages; 40 becomes 0.4.
-            StageImage.Opacity = ((double?)ss?["opacity"] ?? 100) / 100d;
-            StageDim.Opacity = stage == null ? 0 : ((double?)ss?["dim"] ?? 0) / 100d;
+            StageImage.Opacity = ((double?)stageSettings?["opacity"] ?? 100) / 100d;
+            StageDim.Opacity = stage == null ? 0 : ((double?)stageSettings?["dim"] ?? 0) / 100d;
             SelectVideo(StageImage, stageVideoSurface, stage, "stageBackground");
 
             JObject channel = SelectedBackground("background");
@@ -284,10 +283,9 @@ namespace Cyvitec.Wpf
                 : SpeakerName.Text.Substring(0, char.IsHighSurrogate(SpeakerName.Text[0]) && SpeakerName.Text.Length > 1 ? 2 : 1).ToUpperInvariant();
             if (avatar == null)
             {
-                BitmapImage fallback = DefaultStageLogo;
                 AnimatedImage.Stop(SpeakerAvatar);
                 SpeakerAvatar.Tag = null;
-                SpeakerAvatar.Source = (ImageSource)fallback;
+                SpeakerAvatar.Source = DefaultStageLogo;
             }
             else RenderImage(SpeakerAvatar, avatar);
             // The chosen size goes to the frame. The image is then reset to NaN so it fills the

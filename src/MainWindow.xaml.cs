@@ -72,10 +72,10 @@ namespace Cyvitec.Wpf
                 // Redirects are ignored while monitoring. One is followed only to a joinable
                 // channel in this snapshot, and only if the client is not already connected there.
                 if (Voice.Grant?["monitor"]?.Value<bool>() != true
-                    && snapshot["channelRedirect"] is JObject redirectOnly
-                    && redirectOnly["channelSlug"] != null)
+                    && snapshot["channelRedirect"] is JObject redirect
+                    && redirect["channelSlug"] != null)
                 {
-                    var destinationSlug = redirectOnly["channelSlug"].ToString();
+                    var destinationSlug = redirect["channelSlug"].ToString();
                     var destination = channels.FirstOrDefault(c => c.Slug == destinationSlug
                         && c.Data["canJoin"]?.Value<bool>() == true);
                     if (destination != null && (Active?["slug"]?.ToString() != destinationSlug || !Voice.Connected))

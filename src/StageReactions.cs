@@ -491,7 +491,7 @@ namespace Cyvitec.Wpf
             string prefix = current.Like && current.Outgoing ? "Kirim LIKE ke " : string.Empty;
             string name = current.Like && current.Outgoing ? current.Target : current.Sender;
             string suffix = current.Like && current.Outgoing ? string.Empty : current.Like ? " mengirim LIKE" : " mengirim reaksi";
-            FormattedText text = new FormattedText(prefix + (name ?? "Anggota") + suffix, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"), 13.0, (Brush)Brushes.White, 1.0);
+            FormattedText text = new FormattedText(prefix + (name ?? "Anggota") + suffix, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"), 13.0, Brushes.White, 1.0);
             // The name is highlighted at the prefix length, which is zero unless this is an
             // outgoing like.
             if (!string.IsNullOrEmpty(name)) text.SetForegroundBrush(Brush(alpha(YELLOW, 1)), prefix.Length, name.Length);
@@ -513,20 +513,20 @@ namespace Cyvitec.Wpf
             // t is a fraction of 4200 ms, so t*4.2 is seconds: action 42 loops its frames every
             // 0.8 s, and 45 and 46 play once over the first 72 percent.
             switch (action) { case 42: progress = (t * 4.2 / 0.8) % 1; break; case 43: progress = (t * 4.2 / 0.64) % 1; break; case 44: progress = (t * 4.2 / 1.12) % 1; break; default: progress = Math.Min(.999, t / .72); break; }
-            double di = x, dy = y, tilt = 0, scale = 1;
+            double dx = x, dy = y, tilt = 0, scale = 1;
             if (action == 42) { dy += Math.Sin(t * 4.2 * 11) * 5; tilt = Math.Sin(t * 4.2 * 7) * 4; scale = .98 + .02 * Math.Cos(t * 4.2 * 11); }
-            if (action == 43) { di += (t * 2 - 1) * ActualWidth * .4; dy += Math.Sin(t * 4.2 * 18) * 3; tilt = -5; }
-            if (action == 44) { di += Math.Sin(t * 4.2 * 4) * 18; dy += 20; tilt = Math.Sin(t * 4.2 * 5) * 22; }
+            if (action == 43) { dx += (t * 2 - 1) * ActualWidth * .4; dy += Math.Sin(t * 4.2 * 18) * 3; tilt = -5; }
+            if (action == 44) { dx += Math.Sin(t * 4.2 * 4) * 18; dy += 20; tilt = Math.Sin(t * 4.2 * 5) * 22; }
             if (action == 45) { dy -= Math.Sin(progress * Math.PI) * 60; scale = .96 + .04 * Math.Cos(progress * 6); }
-            if (action == 46) { di += Math.Sin(progress * Math.PI) * 45; dy -= Math.Sin(progress * Math.PI) * 24; tilt = -Math.Sin(progress * Math.PI) * 12; }
+            if (action == 46) { dx += Math.Sin(progress * Math.PI) * 45; dy -= Math.Sin(progress * Math.PI) * 24; tilt = -Math.Sin(progress * Math.PI) * 12; }
             // The clamp keeps progress just below 1 on frame 7 instead of stepping past the last
             // column.
             int sprite = Math.Min(7, (int)Math.Floor(progress * 8));
             double size = Math.Min(128, ActualWidth * .28);
-            context.PushOpacity(opacity); context.PushTransform(new RotateTransform(tilt, di, dy)); context.PushTransform(new ScaleTransform(scale, scale, di, dy));
-            context.DrawImage(new CroppedBitmap(atlas, new Int32Rect(sprite * atlas.PixelWidth / 8, index * atlas.PixelHeight / 5, atlas.PixelWidth / 8, atlas.PixelHeight / 5)), new Rect(di - size / 2, dy - size / 2, size, size));
+            context.PushOpacity(opacity); context.PushTransform(new RotateTransform(tilt, dx, dy)); context.PushTransform(new ScaleTransform(scale, scale, dx, dy));
+            context.DrawImage(new CroppedBitmap(atlas, new Int32Rect(sprite * atlas.PixelWidth / 8, index * atlas.PixelHeight / 5, atlas.PixelWidth / 8, atlas.PixelHeight / 5)), new Rect(dx - size / 2, dy - size / 2, size, size));
             context.Pop(); context.Pop(); context.Pop();
-            if (action == 44) emoji(c, "HA HA HA!", di, dy - size * .62, 17, opacity, 1);
+            if (action == 44) emoji(c, "HA HA HA!", dx, dy - size * .62, 17, opacity, 1);
         }
     }
 }

@@ -347,7 +347,7 @@ sealed partial class Features
     /// </summary>
     internal void ApplyAddress(UserRow row)
     {
-        var device = AddressChoice(row.Id) == "device" ? LatestParity.Address(row.Data["location"] as JObject) : "";
+        var device = AddressChoice(row.Id) == "device" ? ParticipantRules.Address(row.Data["location"] as JObject) : "";
         if (device.Length > 0) row.Data["wpfDeviceAddress"] = device; else row.Data.Remove("wpfDeviceAddress");
     }
 
@@ -355,7 +355,7 @@ sealed partial class Features
     internal void AddressSource(UserRow row)
     {
         var data = row.Data["location"] as JObject;
-        var device = LatestParity.Address(data);
+        var device = ParticipantRules.Address(data);
         var dialog = Popup("SUMBER ALAMAT", 400, 400, out var panel);
         Line(panel, row.Name, 16);
         var profile = new RadioButton { GroupName = "address-source", Margin = new Thickness(6, 10, 6, 4), Content = new EmojiBlock { Text = "Alamat profil: " + ((string)row.Data["address"] is string a && a.Length > 0 ? a : "-"), TextWrapping = TextWrapping.Wrap } };

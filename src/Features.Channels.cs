@@ -140,7 +140,7 @@ sealed partial class Features
 
     /// <summary>
     /// The moderation entries that the channel's rights allow on this person, as caption, action
-    /// and request body. Nobody acts on himself or on a higher role (LatestParity.MayModerate);
+    /// and request body. Nobody acts on himself or on a higher role (ParticipantRules.MayModerate);
     /// the own rank counts the account roles and the roles held in this channel.
     /// </summary>
     List<Tuple<string, string, object>> MemberActions(JObject channel, JObject person)
@@ -150,7 +150,7 @@ sealed partial class Features
         if (channel == null || self == null || id == null || id == self) return list;
         var own = ((channel["occupants"] as JArray) ?? new JArray()).OfType<JObject>().FirstOrDefault(p => (string)p["id"] == self);
         var actor = new JObject { ["id"] = self, ["roles"] = new JArray(((window.Api.User["roles"] as JArray) ?? new JArray()).Concat((own?["roles"] as JArray) ?? new JArray()).Select(r => (string)r).ToArray()) };
-        if (!LatestParity.MayModerate(actor, person)) return list;
+        if (!ParticipantRules.MayModerate(actor, person)) return list;
         bool tx = (bool?)person["txRestricted"] == true, rx = (bool?)person["rxRestricted"] == true, citizen = (bool?)person["citizen"] == true;
         if (Permission(channel, "block_tx")) list.Add(Tuple.Create(tx ? "BUKA BLOKIR TX" : "BLOKIR TX", "block-tx", (object)new { blocked = !tx }));
         if (Permission(channel, "block_rx")) list.Add(Tuple.Create(rx ? "BUKA BLOKIR RX" : "BLOKIR RX", "block-rx", (object)new { blocked = !rx }));
@@ -253,7 +253,7 @@ sealed partial class Features
         Line(panel, active ? "Private room sedang aktif di " + (string)channel["name"] + "." : "Pilih warga yang diajak masuk private room.", 13);
         string self = (string)window.Api.User?["id"];
         var boxes = new List<Tuple<string, CheckBox>>();
-        foreach (var person in ((channel["occupants"] as JArray) ?? new JArray()).OfType<JObject>().Where(p => (string)p["id"] != self && !LatestParity.Jingle(p)))
+        foreach (var person in ((channel["occupants"] as JArray) ?? new JArray()).OfType<JObject>().Where(p => (string)p["id"] != self && !ParticipantRules.Jingle(p)))
             boxes.Add(Tuple.Create((string)person["id"], ChannelCheck(panel, (string)person["displayName"] ?? (string)person["username"], members.Contains((string)person["id"]))));
         if (boxes.Count == 0) Line(panel, "Belum ada warga lain di CH ini.", 12, Brushes.LightGray);
         Line(panel, "Cara mengajak");

@@ -127,9 +127,9 @@ sealed partial class Features
             ["consent"] = consent,
             ["location"] = new JObject { ["latitude"] = latitude, ["longitude"] = 106.8, ["countryCode"] = "id", ["city"] = "Bandung", ["locality"] = "Bandung", ["provinceName"] = "Jawa Barat", ["countryName"] = "Indonesia", ["mock"] = mock, ["accuracyMeters"] = 12 }
         };
-        Case(LatestParity.Address(Location(true, -6.9)) == "🇮🇩 Bandung, Jawa Barat, Indonesia", "address with flag, repeated city once");
-        Case(LatestParity.Address(Location("true", -6.9)) == "" && DeviceLocationProfile.Description(Location("true", -6.9)) == "Belum diizinkan", "only boolean consent counts");
-        Case(LatestParity.Address(Location(true, -6.9, true)) == "", "mock location hidden");
+        Case(ParticipantRules.Address(Location(true, -6.9)) == "🇮🇩 Bandung, Jawa Barat, Indonesia", "address with flag, repeated city once");
+        Case(ParticipantRules.Address(Location("true", -6.9)) == "" && DeviceLocationProfile.Description(Location("true", -6.9)) == "Belum diizinkan", "only boolean consent counts");
+        Case(ParticipantRules.Address(Location(true, -6.9, true)) == "", "mock location hidden");
         Case(DeviceLocationProfile.MapUrl(Location(true, "-6.9")) == null && DeviceLocationProfile.MapUrl(Location(true, 91)) == null, "string and out-of-range latitude refused");
         Case(DeviceLocationProfile.MapUrl(Location(true, -6.9)) == "https://www.google.com/maps?q=-6.9%2C106.8", "map link from a valid fix");
         Case(DeviceLocationProfile.Description(Location(true, -6.9)).Contains("akurasi ±12 m") && DeviceLocationProfile.Description(null) == "Lokasi belum dapat dimuat.", "location description");
@@ -579,7 +579,7 @@ sealed partial class Features
         string self = (string)window.Api.User!["id"];
         var directory = await window.Api.Call("/v1/channels");
         var peer = ((JArray)directory["channels"]!).SelectMany(c => (c["occupants"] as JArray ?? new JArray()).OfType<JObject>())
-            .FirstOrDefault(p => (string)p["id"] != self && !LatestParity.Jingle(p))
+            .FirstOrDefault(p => (string)p["id"] != self && !ParticipantRules.Jingle(p))
             ?? ((JArray?)(await window.Api.Call("/v1/messages"))["conversations"] ?? new JArray()).Select(c => c["user"] as JObject).FirstOrDefault(p => p != null)
             ?? throw new Exception("Features check failed: the test server lists nobody to write to");
         await ContactFromRoster(new UserRow { Data = peer });

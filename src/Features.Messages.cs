@@ -38,7 +38,7 @@ sealed partial class Features
     {
         if (window.Api.User == null) throw new InvalidOperationException("Silakan masuk untuk mengirim pesan.");
         if (person.Id == (string)window.Api.User["id"]) throw new InvalidOperationException("Tidak dapat mengirim pesan ke akun sendiri.");
-        if (LatestParity.Automated(person.Data)) throw new InvalidOperationException("Pengguna ini tidak menerima pesan.");
+        if (ParticipantRules.Automated(person.Data)) throw new InvalidOperationException("Pengguna ini tidak menerima pesan.");
         var screen = OpenChat();
         await screen.Open(person.Data);
         await screen.LoadInbox(false);

@@ -59,7 +59,7 @@ sealed partial class Features
         card.Render = data => PersonCardBody(body, new UserRow { Data = data }, compact);
         card.Render(row.Data);
         bool self = row.Id == (string)window.Api.User?["id"];
-        bool automatic = LatestParity.Automated(row.Data);
+        bool automatic = ParticipantRules.Automated(row.Data);
         if (self) Dialogs.Action(panel, "EDIT PROFIL", () => { dialog.Close(); Profile(); return Task.CompletedTask; });
         else if (!automatic && window.Api.User != null) Dialogs.Action(panel, "KIRIM PESAN", async () => { await ContactFromRoster(row); dialog.Close(); });
         if (!automatic) Dialogs.Action(panel, "SUMBER ALAMAT", () => { AddressSource(row); return Task.CompletedTask; });
@@ -82,7 +82,7 @@ sealed partial class Features
         var name = Line(body, person.Name, 20, (Brush)new BrushConverter().ConvertFromString(person.Color));
         name.HorizontalAlignment = HorizontalAlignment.Center; name.FontWeight = FontWeights.Bold; name.Effect = person.Aura;
         VipEffects.SetNameEffect(name, person.NameEffect);
-        if (LatestParity.Jingle(data)) { Line(body, "Jingle / siaran otomatis CH", 12, Brushes.LightGray).HorizontalAlignment = HorizontalAlignment.Center; return; }
+        if (ParticipantRules.Jingle(data)) { Line(body, "Jingle / siaran otomatis CH", 12, Brushes.LightGray).HorizontalAlignment = HorizontalAlignment.Center; return; }
         var badges = new List<string>();
         if (person.BadgeVisibility == "Visible") badges.Add("♛ MEMBER VIP");
         if (person.RoleBadge.Length > 0) badges.Add(person.RoleBadge);
@@ -133,7 +133,7 @@ sealed partial class Features
         void Item(string header, Action action) => ChannelMenuItem(menu, header, action);
         bool self = row.Id == (string)window.Api.User?["id"];
         Item("LIHAT PROFIL", () => UserProfile(row));
-        if (!self && window.Api.User != null && !LatestParity.Jingle(row.Data)) Item("KIRIM PESAN", () => _ = window.Run(() => ContactFromRoster(row)));
+        if (!self && window.Api.User != null && !ParticipantRules.Jingle(row.Data)) Item("KIRIM PESAN", () => _ = window.Run(() => ContactFromRoster(row)));
         // LIKE and COLEK go to the endpoints that ActionCooldown guards; its errors name the wait.
         if (!self && window.Api.User != null && (string)window.Active?["slug"] is string slug)
             Item("KIRIM LIKE", () => _ = window.Run(async () => { await window.Api.Call("/v1/channels/" + Uri.EscapeDataString(slug) + "/likes/" + Uri.EscapeDataString(row.Id), "POST"); window.ShowSentLike(row.Name); }));
@@ -172,7 +172,7 @@ sealed partial class Features
         {
             var query = search.Text.Trim();
             var people = window.ChannelSnapshot
-                .SelectMany(c => ((c["occupants"] as JArray) ?? new JArray()).OfType<JObject>().Where(p => !LatestParity.Jingle(p)).Select(p => new { Person = p, Channel = c }))
+                .SelectMany(c => ((c["occupants"] as JArray) ?? new JArray()).OfType<JObject>().Where(p => !ParticipantRules.Jingle(p)).Select(p => new { Person = p, Channel = c }))
                 .GroupBy(x => (string)x.Person["id"]).Select(g => g.First())
                 .Where(x => query.Length == 0 || new[] { "displayName", "username", "userCode" }.Any(k => ((string)x.Person[k] ?? "").IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0))
                 .OrderBy(x => (string)x.Person["displayName"] ?? (string)x.Person["username"], StringComparer.CurrentCultureIgnoreCase).ToList();

@@ -7,8 +7,8 @@ using Newtonsoft.Json.Linq;
 
 namespace Cyvitec.Wpf;
 
-/// <summary>Latest structured client rules, compatibility projections and location display/build helpers.</summary>
-internal static class LatestParity {
+/// <summary>Structured participant rules, compatibility projections and location display/build helpers.</summary>
+internal static class ParticipantRules {
     /// <summary>
     /// True when the top-level "jingle" flag is true, or when "metadata" holds a JSON string whose
     /// own "jingle" is true; metadata that is missing, not a string or not valid JSON counts as
@@ -113,7 +113,7 @@ internal static class DeviceLocationProfile {
         if (MapUrl(data) == null) return "Lokasi belum tersedia";
 
         var location = (JObject)data["location"]!;
-        string address = LatestParity.Address(data);
+        string address = ParticipantRules.Address(data);
         string? accuracy = Text(location["accuracyMeters"]), captured = Text(location["capturedAt"]);
         return (string.IsNullOrWhiteSpace(address) ? "Lokasi perangkat terakhir" : address)
             + (string.IsNullOrEmpty(accuracy) ? "" : " · akurasi ±" + accuracy + " m")

@@ -113,7 +113,7 @@ namespace Cyvitec.Wpf
             InitializeNotifications();
             InitializeUpdates();
             features = new Features(this);
-            InitializeLatestParity();
+            InitializeVoiceEvents();
             InitializeFeedback();
             WindowMemory.Attach(this, "main");
             SidebarWidth.Width = new GridLength(Settings.SidebarVisible ? Settings.SidebarWidth : 0);

@@ -368,7 +368,7 @@ await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ContextIdle);
 directoryPaused = false;
 CheckRosterReference();
 CheckStageGeometry();
-await CheckInteractionFixes();
+await CheckInteractions();
 await CheckStartupResume();
 await CheckPerformancePreservation();
 await CheckPresentationRefresh();

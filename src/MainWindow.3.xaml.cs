@@ -375,7 +375,7 @@ public partial class MainWindow:Window
         }
     }
     internal void RenderCurrentRoster()=>RenderActive();
-    private void InitializeLatestParity()
+    private void InitializeVoiceEvents()
     {
         features.InitializeAudioTools();
         // TransmitEnded may be raised off the UI thread, so the stop is marshalled through the

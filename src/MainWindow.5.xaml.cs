@@ -205,8 +205,8 @@ namespace Cyvitec.Wpf {
                 .Where(p=>!departedUsers.Contains((string)p["id"]))
                 .Select(p=>((JArray)(Active?["occupants"]??new JArray())).OfType<JObject>().FirstOrDefault(u=>(string)u["id"]==(string)p["id"])??((string)p["id"]==(string)Api.User?["id"]?Api.User:p))
                 .ToArray();
-            // Entries for which LatestParity.Jingle is true take the channel logo as their avatar.
-            foreach(var speaker in stage)if(LatestParity.Jingle(speaker))speaker["avatarUrl"]=Active?["logoUrl"]?.DeepClone();
+            // Entries for which ParticipantRules.Jingle is true take the channel logo as their avatar.
+            foreach(var speaker in stage)if(ParticipantRules.Jingle(speaker))speaker["avatarUrl"]=Active?["logoUrl"]?.DeepClone();
             stageTransmitterCount=stage.Length;
             double avatar=StageLanding?64:88;
             bool combined=multiStageStrip.Render(

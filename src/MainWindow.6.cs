@@ -40,8 +40,8 @@ namespace Cyvitec.Wpf {
             // With a 2000 ms hold, voice above the threshold keeps the gate open until 1999 ms
             // after it ends and closes it by 2001 ms.
             Assert(gate.Update(.2, .1, start, 2000) && gate.Update(0, .1, start.AddMilliseconds(1999), 2000) && !gate.Update(0, .1, start.AddMilliseconds(2001), 2000), "Voice hold bounds");
-            Assert(!LatestParity.MayModerate(new JObject { ["roles"] = new JArray("permanent_operator") }, new JObject { ["id"] = "target", ["roles"] = new JArray("channel_moderator") }), "Higher role protected");
-            Assert(LatestParity.ProtectedTx(new JObject { ["capabilities"] = new JArray("radio_request") }), "Bot protected");
+            Assert(!ParticipantRules.MayModerate(new JObject { ["roles"] = new JArray("permanent_operator") }, new JObject { ["id"] = "target", ["roles"] = new JArray("channel_moderator") }), "Higher role protected");
+            Assert(ParticipantRules.ProtectedTx(new JObject { ["capabilities"] = new JArray("radio_request") }), "Bot protected");
             var end = new JObject { ["type"]="tx_ended", ["channelSlug"]="ch111", ["participantSid"]="sid-new", ["trackSids"]=new JArray("track-new") };
             // An end-of-transmission event applies only when the channel, participant sid and
             // track sid all match; changing any one of them is ignored.

@@ -25,7 +25,7 @@ namespace Cyvitec.Wpf {
         /// first and restored in the finally block, so a failed check does not leave the window
         /// altered.
         /// </summary>
-        internal async Task CheckInteractionFixes() {
+        internal async Task CheckInteractions() {
             var oldCaptureDirectory = DialogWindow.CaptureDirectory;
             DialogWindow.CaptureDirectory = Path.Combine(Environment.CurrentDirectory, "ui-audit");
             AvatarView.CheckTxRing();

@@ -60,7 +60,7 @@ namespace Cyvitec.Wpf
                     if (u["wpfTalking"] != null) display["transmitting"] = u["wpfTalking"];
                     return display;
                 })
-                 .Where(u => !LatestParity.Jingle(u))
+                 .Where(u => !ParticipantRules.Jingle(u))
                  .Where(u => !Features.BroadcastRoom(Active) || !((bool?)Active?["hideBroadcasters"] ?? false) || !((bool?)u["broadcaster"] ?? false)),
                 (bool?)Active?["policy"]?["moveTalkingFirst"] != false,
                 DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), null, joining && !monitorMode ? (string)Api.User?["id"] : null, joining)
@@ -263,7 +263,7 @@ namespace Cyvitec.Wpf
                 ?? Voice.StageTransmitters().FirstOrDefault(p => (string)p["id"] == id);
             // This writes the logo into the participant object itself, which may be an entry of
             // Active's occupants.
-            if (LatestParity.Jingle(participant)) participant["avatarUrl"] = Active?["logoUrl"]?.DeepClone();
+            if (ParticipantRules.Jingle(participant)) participant["avatarUrl"] = Active?["logoUrl"]?.DeepClone();
             // The speaker is kept when they are the local recorder while recording. Otherwise they
             // must not have departed, and must either be in the roster or be a stage participant
             // of the channel the voice layer is in. Failing both, the stage falls back to the

@@ -258,7 +258,7 @@ public partial class MainWindow : Window {
         foreach(var person in participants) {
             // Jingle participants, the local user, empty ids and people already listed are never
             // added as fallbacks.
-            string id=(string)person["id"];if(LatestParity.Jingle(person)||string.IsNullOrEmpty(id)||id==self||seen.Contains(id))continue;
+            string id=(string)person["id"];if(ParticipantRules.Jingle(person)||string.IsNullOrEmpty(id)||id==self||seen.Contains(id))continue;
             JObject metadata;try{metadata=JObject.Parse((string)person["metadata"]??"{}");}catch{continue;}
             // Monitors and participants whose metadata names another channel are skipped, so a
             // stale connection does not appear in this room.

@@ -276,7 +276,7 @@ namespace Cyvitec.Wpf
             {
                 MainWindow window = new MainWindow();
                 window.Show();
-                await window.CheckInteractionFixes();
+                await window.CheckInteractions();
                 window.Close();
                 return;
             }

@@ -183,7 +183,7 @@ public sealed partial class NativeVoice : IDisposable
         try
         {
             var room = this.room; if (room == null || !Connected) return Array.Empty<JObject>();
-            var list = room.RemoteParticipants.Values.Where(p => RemoteTransmitting(p.Identity)==true).Select(p => new JObject { ["id"]=p.Identity, ["displayName"]=p.Name??p.Identity, ["metadata"]=p.Metadata, ["jingle"]=LatestParity.Jingle(new JObject{["metadata"]=p.Metadata}) }).ToList();
+            var list = room.RemoteParticipants.Values.Where(p => RemoteTransmitting(p.Identity)==true).Select(p => new JObject { ["id"]=p.Identity, ["displayName"]=p.Name??p.Identity, ["metadata"]=p.Metadata, ["jingle"]=ParticipantRules.Jingle(new JObject{["metadata"]=p.Metadata}) }).ToList();
             // While transmitting, the local participant is put first, ahead of the remote
             // transmitters.
             if (transmitting && room.LocalParticipant != null) list.Insert(0, new JObject { ["id"]=room.LocalParticipant.Identity, ["displayName"]=room.LocalParticipant.Name??room.LocalParticipant.Identity });

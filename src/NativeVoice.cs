@@ -442,7 +442,7 @@ public sealed partial class NativeVoice : IDisposable
                 && pair.Value.Source == publication.Source).Select(pair => pair.Key).ToArray())
                 StopReceiver(old);
             // Two channels are used when either check passes, otherwise one.
-            var channels = LatestParity.Jingle(
+            var channels = ParticipantRules.Jingle(
                         new JObject { ["metadata"] = participant.Metadata }) ? 2
                     : Grant?["audioStereo"]?.Value<bool>() == true ? 2 : 1;
             receiver = new Receiver(remoteTrack, OutputDevice, channels, !receiveWithoutPlayback);

@@ -79,32 +79,32 @@ public class MediaRetryTests
     }
 }
 
-public class LatestParityTests
+public class ParticipantRulesTests
 {
     [Fact]
     public void RanksDecideWhoMayModerate()
     {
         JObject Person(string id, params string[] roles) => new JObject { ["id"] = id, ["roles"] = new JArray(roles) };
-        Assert.False(LatestParity.MayModerate(Person("a", "permanent_operator"), Person("b", "channel_moderator")));
-        Assert.True(LatestParity.MayModerate(Person("a", "moderator"), Person("b", "global_operator")));
-        Assert.True(LatestParity.MayModerate(Person("a", "admin"), Person("b", "admin")));
-        Assert.True(LatestParity.MayModerate(Person("a"), Person("a", "admin")));
-        Assert.Equal(0, LatestParity.Rank(Person("a", "unknown")));
-        Assert.True(LatestParity.Jingle(new JObject { ["metadata"] = "{\"jingle\":true}" }));
-        Assert.False(LatestParity.Jingle(new JObject { ["metadata"] = "not json" }));
+        Assert.False(ParticipantRules.MayModerate(Person("a", "permanent_operator"), Person("b", "channel_moderator")));
+        Assert.True(ParticipantRules.MayModerate(Person("a", "moderator"), Person("b", "global_operator")));
+        Assert.True(ParticipantRules.MayModerate(Person("a", "admin"), Person("b", "admin")));
+        Assert.True(ParticipantRules.MayModerate(Person("a"), Person("a", "admin")));
+        Assert.Equal(0, ParticipantRules.Rank(Person("a", "unknown")));
+        Assert.True(ParticipantRules.Jingle(new JObject { ["metadata"] = "{\"jingle\":true}" }));
+        Assert.False(ParticipantRules.Jingle(new JObject { ["metadata"] = "not json" }));
     }
 
     [Fact]
     public void LocationIsShownOnlyWithConsentAndValidCoordinates()
     {
         var data = JObject.Parse("{\"consent\":true,\"location\":{\"latitude\":-6.9,\"longitude\":107.6,\"city\":\"Bandung\",\"locality\":\"Bandung\",\"provinceName\":\"Jawa Barat\",\"countryCode\":\"id\",\"accuracyMeters\":12}}");
-        Assert.Equal("\U0001F1EE\U0001F1E9 Bandung, Jawa Barat", LatestParity.Address(data));
+        Assert.Equal("\U0001F1EE\U0001F1E9 Bandung, Jawa Barat", ParticipantRules.Address(data));
         Assert.Equal("https://www.google.com/maps?q=-6.9%2C107.6", DeviceLocationProfile.MapUrl(data));
         Assert.Equal("\U0001F1EE\U0001F1E9 Bandung, Jawa Barat · akurasi ±12 m", DeviceLocationProfile.Description(data));
         data["location"]!["latitude"] = "-6.9";
         Assert.Equal("Lokasi belum tersedia", DeviceLocationProfile.Description(data));
         data["consent"] = "true";
         Assert.Equal("Belum diizinkan", DeviceLocationProfile.Description(data));
-        Assert.Equal("", LatestParity.Address(data));
+        Assert.Equal("", ParticipantRules.Address(data));
     }
 }

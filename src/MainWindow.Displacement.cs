@@ -156,7 +156,7 @@ namespace Cyvitec.Wpf {
             JObject original = JObject.FromObject(Settings);
             var checks = new JArray();
             try {
-                // The volume taper is quadratic at the midpoint: position 50 gives 12.5 percent,
+                // The volume taper is cubic: position 50 gives 12.5 percent,
                 // and 0 and 100 map to themselves.
                 Assert(AudioScale.VolumePercent(0)==0 && AudioScale.VolumePercent(100)==100 && AudioScale.VolumePercent(50)==12.5,"audio taper endpoints and midpoint");
                 for(int i=1;i<=100;i++) if(AudioScale.VolumePercent(i)<=AudioScale.VolumePercent(i-1)) throw new Exception("Volume must increase monotonically");
